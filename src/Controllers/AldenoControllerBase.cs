@@ -1,0 +1,48 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.OpenApi.Extensions;
+using System.Security.Claims;
+using ALDENO.Types.ApiResponses;
+
+namespace ALDENO.API.Controllers;
+
+public abstract class AldenoControllerBase : ControllerBase
+{
+    internal bool IsAdmin(ClaimsPrincipal? user = null)
+    {
+        user ??= User;
+        // Role checks use the exact role name "Admin".
+        return user.IsInRole("Admin");
+    }
+
+    internal int GetUserId(ClaimsPrincipal? user = null)
+    {
+        user ??= User;
+        // A missing PlayerId claim gives a null value, which converts to 0; a non-numeric value
+        // throws.
+        return Convert.ToInt32(user.FindFirst("PlayerId")?.Value);
+    }
+
+    internal string? GetEmail(ClaimsPrincipal? user = null)
+    {
+        user ??= User;
+        return user.FindFirst(ClaimTypes.Email)?.Value;
+    }
+
+    internal virtual ObjectResult Error(ErrorCode errorCode, string detail, int status, string? title = null)
+    {
+        // The error code's display name is the title unless one is given; the response body status
+        // and HTTP status always match.
+        title ??= errorCode.GetDisplayName();
+        return new ObjectResult(new ErrorResponse 
+        { 
+            Title = title,
+            Status = status,
+            Detail = detail,
+            ErrorCode = errorCode
+        })
+        {
+            StatusCode = status
+        };
+    }
+}

@@ -1,0 +1,19 @@
+using ALDENO.DataProviders.Models;
+
+namespace ALDENO.API.Models.Responses;
+
+/// <summary>A block the recipient sees: the blocked player (via <see cref="PlayerResponse" />) and when it was set.</summary>
+public class BlockedPlayerResponse
+{
+    public BlockedPlayerResponse(PlayerBlockModel block)
+    {
+        // The positional flags decide which fields of the blocked player are exposed; their
+        // meaning is set by the PlayerResponse constructor.
+        Player = new PlayerResponse(block.Blocked, false, false, null, false, true, false, null, null, true, false);
+        // The block's creation time, not the time of the request.
+        BlockedAt = block.CreatedAt;
+    }
+
+    public PlayerResponse Player { get; set; }
+    public DateTime BlockedAt { get; set; }
+}

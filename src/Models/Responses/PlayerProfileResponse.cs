@@ -1,0 +1,46 @@
+using ALDENO.DataProviders.Models;
+using ALDENO.StringVersion;
+
+namespace ALDENO.API.Models.Responses;
+
+/// <summary>
+/// Profile returned to clients; Telegram, Rttf and location fields are nullable.
+/// </summary>
+public class PlayerProfileResponse
+{
+    public int Id { get; set; }
+
+    public string? Name { get; set; }
+
+    public long? TelegramUserId { get; set; }
+
+    public string? TelegramUsername { get; set; }
+
+    public string? TelegramName { get; set; }
+
+    public string? Email { get; set; }
+
+    public bool ShouldCopyPmToTelegram { get; set; }
+
+    public int? RttfUserId { get; set; }
+
+    public string? RttfUsername { get; set; }
+
+    public bool IsRttfProfileConfirmed { get; set; }
+
+    public GeoPoint? Location { get; set; }
+
+    /// <summary>
+    /// Version is not initialised here and stays null unless assigned.
+    /// </summary>
+    public Version Version { get; set; }
+
+    /// <summary>
+    /// Chats, Hands and Images may be null rather than empty.
+    /// </summary>
+    public IEnumerable<ChatResponse>? Chats { get; set; }
+
+    public IEnumerable<Hand>? Hands { get; set; }
+
+    public IEnumerable<PlayerImage>? Images { get; set; }
+}

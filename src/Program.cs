@@ -1,0 +1,108 @@
+using Microsoft.AspNetCore.Diagnostics;
+using Microsoft.AspNetCore.HttpOverrides;
+using Microsoft.Extensions.Options;
+using System.Text.Json.Serialization;
+using ALDENO.API.Configuration;
+using ALDENO.API.DI;
+using ALDENO.API.Services;
+using ALDENO.Commands.BotEngine;
+using ALDENO.Configuration;
+using ALDENO.DI;
+using ALDENO.PushNotifications;
+using ALDENO.RatingSystems;
+using ALDENO.Services.Abstractions;
+using ALDENO.Types;
+
+internal class Program
+{
+    private static void Main(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var services = builder.Services;
+
+        // Add services to the container.
+        var config = builder.Configuration;
+
+        services.AddControllers(options =>
+        {
+            // Without the string formatter, string results from actions go through the JSON
+            // formatter and are returned as JSON strings rather than plain text.
+            options.OutputFormatters.RemoveType<Microsoft.AspNetCore.Mvc.Formatters.StringOutputFormatter>();
+        }).AddJsonOptions(options =>
+        {
+            // Enums are written and read as their names rather than numbers, in both requests and
+            // responses.
+            options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter());
+        });
+
+        var appSettingsSection = config.GetSection("AppSettings");
+        // Startup stops here when the section is absent or cannot be bound, rather than running
+        // with default settings.
+        var appSettings = appSettingsSection.Get<AppSettings>()
+            ?? throw new InvalidOperationException("AppSettings section is missing or invalid in configuration.");
+
+        services.Configure<AppSettings>(appSettingsSection);
+        // Consumers can take the settings either as options or directly as this instance, which is
+        // bound once at startup.
+        services.AddSingleton(appSettings);
+
+        services.AddDatabaseServices(config, appSettings)
+            .AddCoreServices(config)
+            .SetupBotSettings(config)
+            .AddSingleton<IRatingSystem>(sp =>
+            {
+                var conf = sp.GetRequiredService<AldenoConfiguration>();
+                // WinsDivider is passed explicitly to the EloSystem constructor, and its remaining
+                // parameters come from the container.
+                return ActivatorUtilities.CreateInstance<EloSystem>(sp, conf.WinsDivider);
+            })
+            .AddScoped<IRatingCalculator, RatingCalculator>()
+            .AddTelegramBotEngine(config)
+            .AddActions(config) //must be before services that expects actions to be initialized
+            .ConfigureFirebaseSdk()
+            .AddScoped<IGameRegistrationService, GameRegistrationService>()
+            .ConfigureAuthentication(config)
+            .ConfigureSwagger();
+
+        builder.Services.AddCors(options =>
+        {
+            options.AddDefaultPolicy(policy =>
+            {
+                // This throws when the CORS policy is built, not while services are being
+                // registered.
+                var origins = appSettings.Cors ?? throw new InvalidOperationException("CORS origin is not configured.");
+                policy.WithOrigins(origins).AllowAnyHeader().AllowAnyMethod();
+            });
+        });
+
+        var app = builder.Build();
+
+        // The handler is resolved and registered before the pipeline is set up, and the same
+        // instance is handed to the error endpoints below.
+        IErrorReporting exceptionHandler = app.Services.GetRequiredService<IErrorReporting>();
+        exceptionHandler.Register();
+
+        // Configure the HTTP request pipeline.
+        if (!app.Environment.IsProduction())
+        {
+            app.UseSwagger();
+            app.UseSwaggerUI();
+        }
+
+        // With these headers, the client address and scheme come from the proxy headers, so later
+        // middleware sees the original request values.
+        app.UseForwardedHeaders(new ForwardedHeadersOptions
+        {
+            ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto
+        });
+
+        app.UseStaticFiles();
+        app.UseRouting();
+        app.UseAuthentication();
+        app.UseAuthorization();
+        app.UseCors();
+        app.UseExceptionHandler(exceptionHandlerApp => exceptionHandlerApp.MapErrorEndpoints(exceptionHandler));
+        app.MapControllers();
+        app.Run();
+    }
+}
