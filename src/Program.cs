@@ -1,9 +1,12 @@
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.Extensions.Options;
+using System.Net.Mail;
 using System.Text.Json.Serialization;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using ALDENO.API.Configuration;
 using ALDENO.API.DI;
+using ALDENO.API.Middleware;
 using ALDENO.API.Services;
 using ALDENO.Commands.BotEngine;
 using ALDENO.Configuration;
@@ -60,9 +63,21 @@ internal class Program
             .AddTelegramBotEngine(config)
             .AddActions(config) //must be before services that expects actions to be initialized
             .ConfigureFirebaseSdk()
-            .AddScoped<IGameRegistrationService, GameRegistrationService>()
+            // issue 5 brings the game registration service into the build:
+            // .AddScoped<IGameRegistrationService, GameRegistrationService>()
             .ConfigureAuthentication(config)
             .ConfigureSwagger();
+
+        services.ConfigureApiBehavior()
+            .AddIdempotency(config)
+            .AddAldenoRateLimiter(config)
+            .ConfigureForwardedHeaders(config)
+            .ConfigureOpenIddict(config, builder.Environment)
+            .AddScoped<ILanguageRequestService, LanguageRequestService>()
+            .AddSingleton(_ => CreateSmtpClient(config))
+            .AddMemoryCache()
+            .TryAddSingleton(TimeProvider.System);
+        services.AddSignalR();
 
         builder.Services.AddCors(options =>
         {
@@ -82,27 +97,45 @@ internal class Program
         IErrorReporting exceptionHandler = app.Services.GetRequiredService<IErrorReporting>();
         exceptionHandler.Register();
 
+        // With these headers, the client address and scheme come from the proxy headers, so later
+        // middleware sees the original request values. The options, with the known proxies, come
+        // from ConfigureForwardedHeaders.
+        app.UseForwardedHeaders();
+        app.UseExceptionHandler(exceptionHandlerApp => exceptionHandlerApp.MapErrorEndpoints(exceptionHandler));
+        app.UseMiddleware<ClientLogScopeMiddleware>();
+        app.UseNoIndexOutsideProduction();
+
         // Configure the HTTP request pipeline.
         if (!app.Environment.IsProduction())
         {
-            app.UseSwagger();
-            app.UseSwaggerUI();
+            app.UseSwaggerWithIpRestriction();
         }
-
-        // With these headers, the client address and scheme come from the proxy headers, so later
-        // middleware sees the original request values.
-        app.UseForwardedHeaders(new ForwardedHeadersOptions
-        {
-            ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto
-        });
 
         app.UseStaticFiles();
         app.UseRouting();
+        app.UseCors();
         app.UseAuthentication();
         app.UseAuthorization();
-        app.UseCors();
-        app.UseExceptionHandler(exceptionHandlerApp => exceptionHandlerApp.MapErrorEndpoints(exceptionHandler));
+        app.UseRateLimiter();
+        app.UseIdempotencySupportedHeader();
+        app.UseIdempotency();
         app.MapControllers();
         app.Run();
+    }
+
+    /// <summary>The SMTP client of the "Smtp" settings; with a PickupDirectory, mails are written there as files.</summary>
+    private static SmtpClient CreateSmtpClient(IConfiguration config)
+    {
+        var smtp = config.GetSection("Smtp");
+        if (smtp["PickupDirectory"] is { Length: > 0 } pickup)
+        {
+            Directory.CreateDirectory(pickup);
+            return new SmtpClient { DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory, PickupDirectoryLocation = Path.GetFullPath(pickup) };
+        }
+        return new SmtpClient(smtp["Host"], smtp.GetValue("Port", 587))
+        {
+            EnableSsl = smtp.GetValue("EnableSsl", true),
+            Credentials = new System.Net.NetworkCredential(smtp["User"], smtp["Password"])
+        };
     }
 }

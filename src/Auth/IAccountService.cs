@@ -7,10 +7,8 @@ using ALDENO.API.Auth;
 using ALDENO.API.Configuration;
 using ALDENO.API.Models;
 using ALDENO.API.Models.Responses;
-using ALDENO.API.Telegram.Types;
 using ALDENO.DataProviders.Database;
 using ALDENO.DataProviders.Models;
-using ALDENO.DataProviders.Repositories;
 
 namespace ALDENO.API.Auth
 {

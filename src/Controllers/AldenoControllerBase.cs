@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.OpenApi.Extensions;
+using Microsoft.OpenApi;
 using System.Security.Claims;
 using ALDENO.Types.ApiResponses;
 
@@ -29,7 +29,10 @@ public abstract class AldenoControllerBase : ControllerBase
         return user.FindFirst(ClaimTypes.Email)?.Value;
     }
 
-    internal virtual ObjectResult Error(ErrorCode errorCode, string detail, int status, string? title = null)
+    internal virtual ObjectResult Error(ErrorCode errorCode, string detail, int status = StatusCodes.Status400BadRequest, string? title = null)
+        => ErrorResult(errorCode, detail, status, title);
+
+    internal static ObjectResult ErrorResult(ErrorCode errorCode, string detail, int status, string? title)
     {
         // The error code's display name is the title unless one is given; the response body status
         // and HTTP status always match.

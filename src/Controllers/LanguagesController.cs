@@ -41,7 +41,7 @@ namespace ALDENO.API.Controllers
         public async Task<IActionResult> RequestLanguage(NewLanguageRequest request, CancellationToken cancellationToken = default)
         {
             // The app and its version are read from the request headers the client sends.
-            var client = ClientDescriptor.FromRequest(Request);
+            var client = ClientDescriptor.FromRequest(Request, HttpContext.Connection.RemoteIpAddress?.ToString());
             // OfType<string> drops a missing app or version, so the join never leaves a stray
             // space. With neither, device is empty.
             var device = string.Join(' ', new[] { client.App?.ToString(), client.AppVersion }.OfType<string>());

@@ -7,6 +7,7 @@ using ALDENO.API.Auth.OpenId;
 using ALDENO.API.Configuration;
 using ALDENO.API.Data;
 using ALDENO.API.Extensions;
+using ALDENO.DataProviders.Database;
 using ALDENO.DataProviders.Models;
 
 namespace ALDENO.API.DI;
@@ -153,6 +154,8 @@ public static class OpenIddictConfiguration
             });
 
         // Runs at host start, after the database and OpenIddict services above are registered.
+        // The token tables are made, when missing, before the clients are seeded into them.
+        services.AddHostedService<SchemaCreator<OpenIddictDbContext>>();
         services.AddHostedService<OpenIddictClientSeeder>();
 
         return services;

@@ -1,9 +1,7 @@
-using Microsoft.OpenApi.Any;
-using Microsoft.OpenApi.Models;
+using System.Text.Json.Nodes;
+using Microsoft.OpenApi;
 using System.Reflection;
 using Swashbuckle.AspNetCore.SwaggerGen;
-using ALDENO.Models;
-using ALDENO.Models.Game.Cells;
 
 namespace ALDENO.API.DI
 {
@@ -36,20 +34,12 @@ namespace ALDENO.API.DI
 
                 // Applied globally, so every operation is shown as needing the token, including
                 // [AllowAnonymous] ones.
-                opt.AddSecurityRequirement(new OpenApiSecurityRequirement
+                opt.AddSecurityRequirement(doc => new OpenApiSecurityRequirement
                 {
-                    {
-                        new OpenApiSecurityScheme
-                        {
-                            Reference = new OpenApiReference
-                            {
-                                Type = ReferenceType.SecurityScheme,
-                                Id = "Bearer"
-                            }
-                        },
-                        Array.Empty<string>()
-                    }
+                    [new OpenApiSecuritySchemeReference("Bearer", doc)] = new List<string>()
                 });
+                opt.OperationFilter<AuthOperationFilter>();
+                opt.ParameterFilter<NullableParameterFilter>();
                 opt.DocumentFilter<EnumsDocumentFilter>();
                 // The XML file is named after the executing assembly and read from the base
                 // directory, so documentation generation must be enabled in the build for this
@@ -73,11 +63,10 @@ namespace ALDENO.API.DI
             {
                 // Add throws on a duplicate key, so two enum types with the same short name cannot
                 // both be listed.
-                swaggerDoc.Components.Schemas.Add(type.Name, new OpenApiSchema
+                swaggerDoc.Components!.Schemas!.Add(type.Name, new OpenApiSchema
                 {
-                    Type = "string",
-                    Enum = new List<IOpenApiAny>(
-                        Enum.GetNames(type).Select(n => new OpenApiString(n)))
+                    Type = JsonSchemaType.String,
+                    Enum = Enum.GetNames(type).Select(n => (JsonNode)JsonValue.Create(n)!).ToList()
                 });
             }
         }

@@ -85,9 +85,10 @@ namespace ALDENO.API.Idempotency
 
 			var options = _options.Value;
 			// Any request lacking the header, or not covered, passes straight through untouched.
+			StringValues headerValue = default;
 			var covered = options.Enabled &&
 				IsCovered(context) &&
-				context.Request.Headers.TryGetValue("Idempotency-Key", out var headerValue);
+				context.Request.Headers.TryGetValue("Idempotency-Key", out headerValue);
 			if (!covered)
 			{
 				await _next(context);

@@ -1,5 +1,5 @@
 using ALDENO.DataProviders.Models;
-using ALDENO.StringVersion;
+using ALDENO.Extensions;
 
 namespace ALDENO.API.Models.Responses;
 
@@ -8,6 +8,25 @@ namespace ALDENO.API.Models.Responses;
 /// </summary>
 public class PlayerProfileResponse
 {
+    public PlayerProfileResponse(PlayerModel player)
+    {
+        Id = player.Id;
+        Name = player.GetDisplayName();
+        TelegramUserId = player.TelegramUserId;
+        TelegramUsername = player.TelegramUsername;
+        TelegramName = player.TelegramName;
+        Email = player.Email;
+        ShouldCopyPmToTelegram = player.ShouldCopyPmToTelegram;
+        RttfUserId = player.RttfUserId;
+        RttfUsername = player.RttfUsername;
+        IsRttfProfileConfirmed = player.IsRttfProfileConfirmed;
+        Location = player.Location is { } location ? new GeoPoint(location.X, location.Y) : null;
+        Version = player.Version;
+        Chats = player.PlayersChats.Select(c => new ChatResponse(c.Chat));
+        Hands = player.Hands.Select(h => new Hand(h));
+        Images = player.Images.Select(i => new PlayerImage(i));
+    }
+
     public int Id { get; set; }
 
     public string? Name { get; set; }

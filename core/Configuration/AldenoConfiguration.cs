@@ -1,0 +1,19 @@
+namespace ALDENO.Configuration;
+
+/// <summary>
+/// Application-wide settings, bound from the "ALDENO" configuration section.
+/// </summary>
+public class AldenoConfiguration
+{
+    /// <summary>Qualification points a hand needs before its rating counts.</summary>
+    public static int EloQualificationPoints { get; set; } = 10;
+
+    /// <summary>Rating difference that makes a win ten times more likely (Elo scale).</summary>
+    public double WinsDivider { get; set; } = 400;
+
+    /// <summary>Telegram user id of the super administrator.</summary>
+    public long? SuperAdmin { get; set; }
+
+    /// <summary>Shared secret that peer instances send to /internal/live-refresh.</summary>
+    public string? InternalBroadcastKey { get; set; }
+}

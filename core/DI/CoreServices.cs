@@ -1,0 +1,34 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using ALDENO.Configuration;
+using ALDENO.Core;
+using ALDENO.DataProviders.Database;
+using ALDENO.Services;
+using ALDENO.Services.Abstractions;
+
+namespace ALDENO.DI;
+
+public static class CoreServices
+{
+    /// <summary>The application's database context on the "Default" connection string, with its tables made at start.</summary>
+    public static IServiceCollection AddDatabase(this IServiceCollection services, IConfiguration configuration)
+    {
+        var connectionString = configuration.GetConnectionString("Default")
+            ?? throw new InvalidOperationException("Connection string 'Default' is missing.");
+        services.AddDbContext<AldenoDbContext>(o => o.UseAldenoMySql(connectionString));
+        services.AddHostedService<SchemaCreator<AldenoDbContext>>();
+        return services;
+    }
+
+    public static IServiceCollection AddCoreServices(this IServiceCollection services, IConfiguration configuration)
+    {
+        services.AddSingleton(configuration.GetSection("ALDENO").Get<AldenoConfiguration>() ?? new AldenoConfiguration());
+        services.TryAddSingleton(TimeProvider.System);
+        services.AddMemoryCache();
+        services.AddSingleton<IErrorReporting, ErrorReporting>();
+        services.AddScoped<ISystemService, SystemService>();
+        return services;
+    }
+}

@@ -1,0 +1,19 @@
+using ALDENO.DataProviders.Models;
+
+namespace ALDENO.Extensions;
+
+public static class PlayerModelExtensions
+{
+    /// <summary>The name a player chose, else the name taken from Telegram or the sign-in provider.</summary>
+    public static string? GetDisplayName(this PlayerModel player) =>
+        !string.IsNullOrWhiteSpace(player.CustomName) ? player.CustomName : player.Name;
+
+    public static bool IsTelegramUser(this PlayerModel player) => player.TelegramUserId.HasValue;
+}
+
+public static class HandModelExtensions
+{
+    /// <summary>A hand that has not yet gathered the qualification points a rated hand needs.</summary>
+    public static bool IsNotQualified(this HandModel hand) =>
+        hand.QualificationPoints < ALDENO.Configuration.AldenoConfiguration.EloQualificationPoints;
+}

@@ -1,0 +1,39 @@
+namespace ALDENO.Types;
+
+/// <summary>
+/// A rating line of a player. Names from different versions of the clients that mean the same hand share one value;
+/// the first name of each value is the one written to JSON.
+/// </summary>
+public enum HandType
+{
+    Unknown = 0,
+    Left = 1,
+    LeftHand = Left,
+    Subjective = Left,
+    Backhand = Left,
+    Defensive = Left,
+    Pingpong = Left,
+    FourPool = Left,
+    Right = 2,
+    Attacking = Right,
+    Weak = Right,
+}
+
+public enum ImageType
+{
+    Avatar = 0,
+}
+
+public enum Role
+{
+    Admin = 1,
+    SupportAdmin = 2,
+}
+
+public enum ClientApp
+{
+    Browser = 1,
+    Android = 2,
+    iOS = 3,
+    Windows = 4,
+}

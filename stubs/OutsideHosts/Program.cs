@@ -1,0 +1,163 @@
+// Stand-in for the Telegram Bot API and Firebase Cloud Messaging servers, used in development and tests; not a real implementation.
+// Every call received is kept in memory and can be read back with GET /sent (?host=telegram|fcm) and cleared with DELETE /sent.
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+var builder = WebApplication.CreateBuilder(args);
+if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:5081");
+var app = builder.Build();
+var log = new CallLog();
+
+// ---- recorded calls ----
+app.MapGet("/sent", (string? host) => Results.Json(log.All(host)));
+app.MapDelete("/sent", () => { log.Clear(); return Results.NoContent(); });
+
+// ---- Telegram Bot API: {baseUrl}/bot{token}/{method} ----
+app.MapMethods("/{botToken:regex(^bot.*$)}/{method}", ["GET", "POST"], async (HttpRequest req, string botToken, string method) =>
+{
+    var token = botToken[3..];
+    var body = await Body.Read(req);
+    log.Add("telegram", method, token, body);
+    if (token.Length == 0) return Telegram.Error(401, "Unauthorized");
+    return Telegram.Handle(method, token, body);
+});
+
+// ---- Firebase Cloud Messaging HTTP v1: /v1/projects/{project}/messages:send ----
+var fcmCounter = 0L;
+app.MapPost("/v1/projects/{project}/{action}", async (HttpRequest req, string project, string action) =>
+{
+    if (action != "messages:send") return Results.NotFound();
+    var body = await Body.Read(req);
+    log.Add("fcm", "send", project, body);
+    var msg = body["message"] as JsonObject;
+    var error = msg is null ? "Invalid JSON payload received. Missing \"message\"."
+        : string.IsNullOrEmpty(Body.Str(msg, "token")) ? "Recipient of the message is not set."
+        : msg["notification"] is JsonObject n && !string.IsNullOrEmpty(Body.Str(n, "title")) ? null
+        : "Notification title is missing.";
+    if (error is not null)
+        return Results.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = 400, ["message"] = error, ["status"] = "INVALID_ARGUMENT" } }, statusCode: 400);
+    return Results.Json(new JsonObject { ["name"] = $"projects/{project}/messages/{Interlocked.Increment(ref fcmCounter)}" });
+});
+
+// New outside hosts (Google OAuth, RTTF pages, map short links, IP geolocation...) go here as more Map* calls using log.Add(...).
+
+app.Run();
+
+record Call(string Host, string Method, string Token, JsonNode? Body, DateTime At);
+
+class CallLog
+{
+    readonly List<Call> calls = [];
+    public void Add(string host, string method, string token, JsonNode? body) { lock (calls) calls.Add(new(host, method, token, body?.DeepClone(), DateTime.UtcNow)); }
+    public Call[] All(string? host) { lock (calls) return calls.Where(c => host is null || c.Host == host).ToArray(); }
+    public void Clear() { lock (calls) calls.Clear(); }
+}
+
+static class Body
+{
+    // JSON body, form/multipart fields, or query string, all turned into one JSON object.
+    public static async Task<JsonObject> Read(HttpRequest req)
+    {
+        var obj = new JsonObject();
+        foreach (var (k, v) in req.Query) obj[k] = v.ToString();
+        if (req.HasFormContentType)
+        {
+            var form = await req.ReadFormAsync();
+            foreach (var (k, v) in form) obj[k] = v.ToString();
+            foreach (var f in form.Files)
+                obj[f.Name] = new JsonObject { ["file_name"] = f.FileName, ["content_type"] = f.ContentType, ["length"] = f.Length };
+            foreach (var (k, v) in form) // Telegram.Bot sends "photo":"attach://0" plus a file part named "0"
+                if (v.ToString() is var s && s.StartsWith("attach://") && obj[s[9..]] is JsonObject file) obj[k] = file.DeepClone();
+            return obj;
+        }
+        var text = await new StreamReader(req.Body).ReadToEndAsync();
+        if (string.IsNullOrWhiteSpace(text)) return obj;
+        try
+        {
+            if (JsonNode.Parse(text) is not JsonObject json) return obj;
+            foreach (var (k, v) in obj) json[k] ??= v?.DeepClone();
+            return json;
+        }
+        catch (JsonException) { obj["_raw"] = text; return obj; }
+    }
+
+    public static string? Str(JsonObject o, string key) => o[key] switch
+    {
+        JsonValue v when v.TryGetValue<string>(out var s) => s,
+        JsonNode n => n.ToJsonString(),
+        null => null,
+    };
+}
+
+static class Telegram
+{
+    static long messageId;
+    public static IResult Error(int code, string description) =>
+        Results.Json(new JsonObject { ["ok"] = false, ["error_code"] = code, ["description"] = description }, statusCode: code);
+    static IResult Ok(JsonNode? result) => Results.Json(new JsonObject { ["ok"] = true, ["result"] = result });
+
+    static long BotId(string token) => long.TryParse(token.Split(':')[0], out var id) ? id : 1;
+    static JsonObject BotUser(string token) => new() { ["id"] = BotId(token), ["is_bot"] = true, ["first_name"] = "Bot", ["username"] = "stand_in_bot" };
+    static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    static string ChatType(long id) => id < 0 ? "supergroup" : "private";
+
+    // chat_id is a number, or "@username" (mapped to a stable negative id).
+    static JsonObject Chat(string chatId)
+    {
+        if (long.TryParse(chatId, out var id)) return new() { ["id"] = id, ["type"] = ChatType(id) };
+        var name = chatId.TrimStart('@');
+        var hash = name.Aggregate(17L, (h, c) => (h * 31 + c) % 1_000_000_000_000);
+        return new() { ["id"] = -hash, ["type"] = ChatType(-hash), ["username"] = name };
+    }
+
+    static JsonObject Message(string token, JsonObject body, long id)
+    {
+        var m = new JsonObject
+        {
+            ["message_id"] = id, ["date"] = Now, ["chat"] = Chat(Body.Str(body, "chat_id") ?? "0"),
+            ["from"] = new JsonObject { ["id"] = BotId(token), ["is_bot"] = true, ["first_name"] = "Bot" },
+        };
+        if (Body.Str(body, "text") is { } text) m["text"] = text;
+        if (Body.Str(body, "caption") is { } caption) m["caption"] = caption;
+        if (body["reply_markup"] is JsonObject markup) m["reply_markup"] = markup.DeepClone();
+        return m;
+    }
+
+    static string FileId() => Guid.NewGuid().ToString("N");
+
+    public static IResult Handle(string method, string token, JsonObject body)
+    {
+        string? Get(string k) => Body.Str(body, k);
+        long Num(string k) => long.TryParse(Get(k), out var n) ? n : 0;
+        switch (method)
+        {
+            case "getMe": return Ok(BotUser(token));
+            case "sendMessage":
+                if (string.IsNullOrEmpty(Get("chat_id")) || string.IsNullOrEmpty(Get("text"))) return Error(400, "Bad Request: chat_id/text is empty");
+                return Ok(Message(token, body, Interlocked.Increment(ref messageId)));
+            case "sendPhoto" or "sendDocument":
+                if (string.IsNullOrEmpty(Get("chat_id"))) return Error(400, "Bad Request: chat_id is empty");
+                var m = Message(token, body, Interlocked.Increment(ref messageId));
+                if (method == "sendPhoto") m["photo"] = new JsonArray(new JsonObject { ["file_id"] = FileId(), ["file_unique_id"] = FileId()[..16], ["width"] = 800, ["height"] = 600 });
+                else m["document"] = new JsonObject { ["file_id"] = FileId(), ["file_unique_id"] = FileId()[..16], ["file_name"] = (body["document"] as JsonObject)?["file_name"]?.GetValue<string>() };
+                return Ok(m);
+            case "editMessageText":
+                if (string.IsNullOrEmpty(Get("text"))) return Error(400, "Bad Request: text is empty");
+                if (Get("inline_message_id") is not null) return Ok(true);
+                return Ok(Message(token, body, Num("message_id")));
+            case "getChat":
+                var chat = Chat(Get("chat_id") ?? "0");
+                chat["title"] = $"Chat {chat["id"]}";
+                return Ok(chat);
+            case "getChatMember":
+                return Ok(new JsonObject { ["status"] = "member", ["user"] = new JsonObject { ["id"] = Num("user_id"), ["is_bot"] = false, ["first_name"] = $"User {Num("user_id")}" } });
+            case "createChatInviteLink" or "exportChatInviteLink":
+                var link = $"https://t.me/+{Convert.ToBase64String(Guid.NewGuid().ToByteArray())[..16].Replace('/', '_').Replace('+', '-')}";
+                if (method == "exportChatInviteLink") return Ok(link);
+                var invite = new JsonObject { ["invite_link"] = link, ["creator"] = BotUser(token), ["creates_join_request"] = false, ["is_primary"] = false, ["is_revoked"] = false };
+                foreach (var k in new[] { "name", "expire_date", "member_limit" }) if (body[k] is { } v) invite[k] = v.DeepClone();
+                return Ok(invite);
+            default: return Ok(true);
+        }
+    }
+}
