@@ -30,25 +30,15 @@ public class AldenoDbContext(DbContextOptions<AldenoDbContext> options) : DbCont
     public static AldenoDbContext Create(string connectionString) =>
         new(new DbContextOptionsBuilder<AldenoDbContext>().UseAldenoMySql(connectionString).Options);
 
-    private static readonly ValueConverter<Point, string> PointConverter = new(
-        p => p.X.ToString("R", CultureInfo.InvariantCulture) + " " + p.Y.ToString("R", CultureInfo.InvariantCulture),
-        s => Geocoding.CreatePoint(
-            double.Parse(s.Substring(0, s.IndexOf(' ')), CultureInfo.InvariantCulture),
-            double.Parse(s.Substring(s.IndexOf(' ') + 1), CultureInfo.InvariantCulture)));
-
     protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
     {
-        configurationBuilder.Properties<Point>().HaveConversion<string>().HaveMaxLength(64);
+        configurationBuilder.Properties<Point>().HaveConversion<PointConverter>().HaveMaxLength(64);
     }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
-        foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(e => e.GetProperties())
-                     .Where(p => p.ClrType == typeof(Point)))
-        {
-            property.SetValueConverter(PointConverter);
-        }
-
+        // Each area maps its own entities in an IEntityTypeConfiguration beside them.
+        modelBuilder.ApplyConfigurationsFromAssembly(typeof(AldenoDbContext).Assembly);
         modelBuilder.Entity<PlayerModel>(player =>
         {
             player.Property(p => p.Version).HasConversion(v => v!.ToString(), s => Version.Parse(s)).HasMaxLength(32);
@@ -75,3 +65,10 @@ public class AldenoDbContext(DbContextOptions<AldenoDbContext> options) : DbCont
         });
     }
 }
+
+/// <summary>Stores a point as "longitude latitude".</summary>
+public class PointConverter() : ValueConverter<Point, string>(
+    p => p.X.ToString("R", CultureInfo.InvariantCulture) + " " + p.Y.ToString("R", CultureInfo.InvariantCulture),
+    s => Geocoding.CreatePoint(
+        double.Parse(s.Substring(0, s.IndexOf(' ')), CultureInfo.InvariantCulture),
+        double.Parse(s.Substring(s.IndexOf(' ') + 1), CultureInfo.InvariantCulture)));
