@@ -1,9 +1,10 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using ALDENO.Configuration;
 using ALDENO.Core;
+using ALDENO.DataProviders;
+using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Database;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
@@ -19,14 +20,13 @@ public static class CoreServices
             ?? throw new InvalidOperationException("Connection string 'Default' is missing.");
         services.AddDbContext<AldenoDbContext>(o => o.UseAldenoMySql(connectionString));
         services.AddHostedService<SchemaCreator<AldenoDbContext>>();
+        services.AddScoped<IPlayerRepository, PlayerRepository>();
         return services;
     }
 
     public static IServiceCollection AddCoreServices(this IServiceCollection services, IConfiguration configuration)
     {
         services.AddSingleton(configuration.GetSection("ALDENO").Get<AldenoConfiguration>() ?? new AldenoConfiguration());
-        services.TryAddSingleton(TimeProvider.System);
-        services.AddMemoryCache();
         services.AddSingleton<IErrorReporting, ErrorReporting>();
         services.AddScoped<ISystemService, SystemService>();
         return services;
