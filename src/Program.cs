@@ -74,6 +74,7 @@ internal class Program
             .ConfigureForwardedHeaders(config)
             .ConfigureOpenIddict(config, builder.Environment)
             .AddScoped<ILanguageRequestService, LanguageRequestService>()
+            .AddDonations(config)
             .AddSingleton(_ => CreateSmtpClient(config))
             .AddMemoryCache()
             .TryAddSingleton(TimeProvider.System);

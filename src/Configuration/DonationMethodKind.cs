@@ -12,5 +12,6 @@ public enum DonationMethodKind
 
     Wallet,
 
+    /// <summary>Pay by transfer: phone number, link or card.</summary>
     Transfer,
 }

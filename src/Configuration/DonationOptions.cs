@@ -137,12 +137,3 @@ public class DonationMethodOptions
     /// <summary>ISO 3166-1 alpha-2 regions this method must not show in even when Countries is open; empty == no exclusions. Lets a fallback row ("everywhere we have not named") be closed for the few markets that have their own instrument, without enumerating every other country.</summary>
     public List<string> ExceptCountries { get; set; } = new();
 }
-
-/// <summary>How a donation method is paid.</summary>
-public enum DonationMethodKind
-{
-    /// <summary>An external app or page the client opens with the URL.</summary>
-    External,
-    /// <summary>Pay by transfer: phone number, link or card.</summary>
-    Transfer
-}

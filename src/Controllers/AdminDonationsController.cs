@@ -1,7 +1,6 @@
 using ALDENO.API.Models.Donations;
 using ALDENO.API.Services;
 using ALDENO.Types.ApiResponses;
-using ALDENO.Types.ApiResponses.Statistics;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;

@@ -1,10 +1,13 @@
 using ALDENO.API.Idempotency;
 using ALDENO.API.Models.Donations;
-using ALDENO.API.RateLimiting;
 using ALDENO.API.Services;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.Types;
 using ALDENO.Types.ApiResponses;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.RateLimiting;
+using System.Net;
 
 namespace ALDENO.API.Controllers;
 
@@ -94,8 +97,8 @@ public class DonationsController : AldenoControllerBase
         if (!Enum.IsDefined(request.Type.Value))
         {
             return Error(ErrorCode.DonationPageEventInvalid,
-                m: "Unknown event type.",
-                statusCode: (int)HttpStatusCode.BadRequest);
+                detail: "Unknown event type.",
+                status: (int)HttpStatusCode.BadRequest);
         }
 
         // Only the event type is stored; the call returns 204 with nothing to read back.

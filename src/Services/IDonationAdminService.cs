@@ -25,7 +25,7 @@ public interface IDonationAdminService
     /// <summary>
     /// Month-level admin view; year and month identify the ledger entry.
     /// </summary>
-    Task<DonationAdminMonthResponse> GetMonthAsync(
+    Task<DonationAdminMonthResponse?> GetMonthAsync(
         int year,
         int month,
         CancellationToken cancellationToken = default);

@@ -32,7 +32,7 @@ public interface IDonationService
     /// <summary>Donation methods for the player and the client address.</summary>
     Task<DonationMethodsResponse> GetMethodsAsync(
         int playerId,
-        IPAddress clientAddress,
+        IPAddress? clientAddress,
         CancellationToken cancellationToken = default);
 
     /// <summary>Records one donation page event.</summary>

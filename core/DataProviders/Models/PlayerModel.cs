@@ -37,6 +37,8 @@ public class PlayerModel
     public string? ContactPhone { get; set; }
     public bool ShowPhoneToPlayers { get; set; }
     public bool ShowPhoneToOrganizers { get; set; }
+    /// <summary>The country the player lives in (ISO 3166-1 alpha-2), as set in the profile.</summary>
+    public string? LiveCountryCode { get; set; }
 
     public IList<ImageModel> Images { get; set; } = new List<ImageModel>();
     public IList<HandModel> Hands { get; set; } = new List<HandModel>();
