@@ -50,6 +50,8 @@ public sealed class ApiFixture : IDisposable
                 builder.UseSetting(key, value);
             }
         });
+        // Starting the host creates the tables before a test seeds them.
+        _ = _factory.Server;
     }
 
     public IServiceProvider Services => _factory.Services;
