@@ -63,8 +63,7 @@ internal class Program
             .AddTelegramBotEngine(config)
             .AddActions(config) //must be before services that expects actions to be initialized
             .ConfigureFirebaseSdk()
-            // issue 5 brings the game registration service into the build:
-            // .AddScoped<IGameRegistrationService, GameRegistrationService>()
+            .AddScoped<IGameRegistrationService, GameRegistrationService>()
             .ConfigureAuthentication(config)
             .ConfigureSwagger();
 

@@ -6,7 +6,13 @@ namespace ALDENO.Configuration;
 public class AldenoConfiguration
 {
     /// <summary>Qualification points a hand needs before its rating counts.</summary>
-    public static int EloQualificationPoints { get; set; } = 10;
+    public static int EloQualificationPoints { get; set; } = 15;
+
+    /// <summary>Default page size of the lists.</summary>
+    public static int PageSize { get; set; } = 20;
+
+    /// <summary>Language of the texts where a chat or request gives none.</summary>
+    public static string LanguageCode { get; set; } = "en";
 
     /// <summary>Rating difference that makes a win ten times more likely (Elo scale).</summary>
     public double WinsDivider { get; set; } = 400;

@@ -13,7 +13,10 @@ public static class PlayerModelExtensions
 
 public static class HandModelExtensions
 {
-    /// <summary>A hand that has not yet gathered the qualification points a rated hand needs.</summary>
+    /// <summary>
+    /// A hand that has not yet gathered the qualification points a rated hand needs. A rated hand keeps 0 points, so
+    /// this is false for it.
+    /// </summary>
     public static bool IsNotQualified(this HandModel hand) =>
-        hand.QualificationPoints < ALDENO.Configuration.AldenoConfiguration.EloQualificationPoints;
+        !hand.IsRated && hand.QualificationPoints < ALDENO.Configuration.AldenoConfiguration.EloQualificationPoints;
 }

@@ -36,7 +36,8 @@ namespace ALDENO.API.Controllers
         [HttpGet("{playerId}", Name = "GetGames")]
         [AllowAnonymous]
         [ProducesResponseType(200)]
-        public async Task<GamesPageResponse> GetGames(int playerId, HandType handType = HandType.Subjective,
+        [ProducesResponseType(404)]
+        public async Task<ActionResult<GamesPageResponse>> GetGames(int playerId, HandType handType = HandType.Subjective,
             int currentPage = 1, int? pageSize = null, CancellationToken cancellationToken = default)
         {
             pageSize ??= AldenoConfiguration.PageSize;
@@ -46,7 +47,15 @@ namespace ALDENO.API.Controllers
                 PageSize = pageSize.Value
             };
             
-            var playerHand = await _database.GetOrCreatePlayerHandAsync(playerId, handType, cancellationToken);
+            HandModel playerHand;
+            try
+            {
+                playerHand = await _database.GetOrCreatePlayerHandAsync(playerId, handType, cancellationToken);
+            }
+            catch (PlayerNotFoundException)
+            {
+                return Error(ErrorCode.PlayerNotFound, "Player id not found", StatusCodes.Status404NotFound);
+            }
             var (gamesList, _) = await _gameRepository
                 .GetLatestGamesAsync(playerHand.Id, pageInfo, computeTotalCount: true, cancellationToken);
             var response = new GamesPageResponse(gamesList.ToGameList(), pageInfo);
@@ -59,7 +68,7 @@ namespace ALDENO.API.Controllers
         public async Task<List<GameBatchEntityResponse>> CreateNewGames(List<NewGameRequest> request,
             CancellationToken cancellationToken = default)
         {
-            var userId = GetUserId(HttpContext);
+            var userId = GetUserId(HttpContext.User);
             var response = await _gameRegistrationService.RegisterGamesAsync(userId, request, cancellationToken);
             
             return response;
@@ -85,7 +94,7 @@ namespace ALDENO.API.Controllers
         public async Task<ActionResult<GameResponse>> ConfirmGame(int gameId, int playerId, 
             CancellationToken cancellationToken = default)
         {
-            if (!IsAdmin(HttpContext) && GetUserId(HttpContext) != playerId)
+            if (!IsAdmin(HttpContext.User) && GetUserId(HttpContext.User) != playerId)
             {
                 return Error(ErrorCode.Forbidden, "Only admins can confirm someone else's game", 
                     StatusCodes.Status403Forbidden);
@@ -150,8 +159,8 @@ namespace ALDENO.API.Controllers
         [ProducesErrorResponseType(typeof(ErrorResponse))]
         public async Task<ActionResult<GameResponse>> DiscardGame([Required] int gameId, CancellationToken cancellationToken)
         {
-            var isAdmin = IsAdmin(HttpContext);
-            var userId = GetUserId(HttpContext);
+            var isAdmin = IsAdmin(HttpContext.User);
+            var userId = GetUserId(HttpContext.User);
             var game = await _gameRepository.GetGameAsync(gameId);
             if (game is null)
             {

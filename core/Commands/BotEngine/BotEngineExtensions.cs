@@ -1,6 +1,8 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Telegram.Bot;
+using ALDENO.Actions;
+using ALDENO.Actions.Abstractions;
 using ALDENO.Services;
 
 namespace ALDENO.Commands.BotEngine;
@@ -30,6 +32,9 @@ public static class BotEngineExtensions
     /// <summary>Registers the game actions that the bot and the API share.</summary>
     public static IServiceCollection AddActions(this IServiceCollection services, IConfiguration configuration)
     {
+        services.AddScoped<INewGameAction, NewGameAction>();
+        services.AddScoped<IConfirmAction, ConfirmAction>();
+        services.AddScoped<IDiscardAction, DiscardAction>();
         return services;
     }
 }
