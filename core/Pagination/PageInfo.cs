@@ -7,7 +7,4 @@ public class PageInfo
     public int PageSize { get; set; }
     public int? TotalCount { get; set; }
     public int? TotalPages => TotalCount is int count && PageSize > 0 ? (count + PageSize - 1) / PageSize : null;
-
-    /// <summary>How many items the pages before this one hold.</summary>
-    public int Skip => Math.Max(CurrentPage - 1, 0) * PageSize;
 }

@@ -25,7 +25,7 @@ public class GameRepository(AldenoDbContext db, TimeProvider time) : IGameReposi
             pageInfo.TotalCount = await games.CountAsync(cancellationToken);
         }
         var page = await games.OrderByDescending(g => g.SubmitDate).ThenByDescending(g => g.Id)
-            .Skip(pageInfo.Skip).Take(pageInfo.PageSize).ToListAsync(cancellationToken);
+            .Skip(Math.Max(pageInfo.CurrentPage - 1, 0) * pageInfo.PageSize).Take(pageInfo.PageSize).ToListAsync(cancellationToken);
         return (page, pageInfo);
     }
 
