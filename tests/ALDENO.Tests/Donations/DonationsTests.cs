@@ -168,7 +168,6 @@ public class DonationSettingsTests
     [InlineData("Donations:Methods:0:Countries:0", "XX")]
     public void ABadDonationSettingStopsTheStart(string key, string value)
     {
-        using var api = new ApiFixture(new() { [key] = value });
-        Assert.Throws<OptionsValidationException>(() => api.Client());
+        Assert.Throws<OptionsValidationException>(() => new ApiFixture(new() { [key] = value }));
     }
 }
