@@ -160,6 +160,22 @@ namespace ALDENO.API.Auth
             return player;
         }
 
+        public async Task<bool> IsAccountRemovedAsync(string? email, CancellationToken cancellationToken = default) =>
+            email != null && await _db.AccountRemovalRequests.AnyAsync(r => r.Email == email, cancellationToken);
+
+        public async Task<int?> RedeemLoginCodeAsync(string code, CancellationToken cancellationToken = default)
+        {
+            var now = Now;
+            // One conditional update, so two redemptions of the same code cannot both succeed.
+            var used = await _db.Set<LoginCodeModel>().Where(c => c.Code == code && c.UsedAt == null && c.Expires > now)
+                .ExecuteUpdateAsync(s => s.SetProperty(c => c.UsedAt, now), cancellationToken);
+            if (used == 0)
+            {
+                return null;
+            }
+            return await _db.Set<LoginCodeModel>().Where(c => c.Code == code).Select(c => (int?)c.PlayerId).FirstAsync(cancellationToken);
+        }
+
         private Task<PlayerModel?> LoadPlayerAsync(int playerId, CancellationToken cancellationToken) =>
             _db.Players
                 .Include(p => p.Hands)
@@ -170,7 +186,7 @@ namespace ALDENO.API.Auth
 
         private async Task ThrowIfRemovedAsync(string? email, CancellationToken cancellationToken)
         {
-            if (email != null && await _db.AccountRemovalRequests.AnyAsync(r => r.Email == email, cancellationToken))
+            if (await IsAccountRemovedAsync(email, cancellationToken))
             {
                 throw new AccountRemovedException(email);
             }

@@ -37,5 +37,9 @@ namespace ALDENO.API.Auth
         Task<AuthenticateResponse> AuthenticateByTelegramTokenAsync(Guid token, CancellationToken cancellationToken = default);
         Task<PlayerModel> UpdateVersionInformationAsync(int userId, Version version, CancellationToken cancellationToken = default);
         Task<PlayerModel> UpdateLocationAsync(int userId, Point location, CancellationToken cancellationToken = default);
+        /// <summary>Whether the removal of the account of this e-mail address was requested; false for no address.</summary>
+        Task<bool> IsAccountRemovedAsync(string? email, CancellationToken cancellationToken = default);
+        /// <summary>The player of an unused, unexpired login code, which is used up by this call; otherwise null.</summary>
+        Task<int?> RedeemLoginCodeAsync(string code, CancellationToken cancellationToken = default);
     }
 }

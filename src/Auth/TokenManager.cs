@@ -18,10 +18,15 @@ namespace ALDENO.API.Auth
     public class TokenManager : ITokenManager
     {
         private readonly AuthOptions _authOptions;
+        private readonly IServiceScopeFactory _scopeFactory;
 
-        public TokenManager(AuthOptions authOptions)
+        /// <summary>
+        /// The roles come from the scoped IRoleResolver, reached through a scope of its own since this is a singleton.
+        /// </summary>
+        public TokenManager(AuthOptions authOptions, IServiceScopeFactory scopeFactory)
         {
             _authOptions = authOptions;
+            _scopeFactory = scopeFactory;
         }
 
 
@@ -85,6 +90,11 @@ namespace ALDENO.API.Auth
                 new Claim(ClaimTypes.Email, user.Email ?? string.Empty),
                 new Claim("PlayerId", user.Id.ToString())
             ];
+            using (var scope = _scopeFactory.CreateScope())
+            {
+                claims.AddRange(scope.ServiceProvider.GetRequiredService<IRoleResolver>().GetRoles(user)
+                    .Select(role => new Claim(ClaimTypes.Role, role.ToString())));
+            }
             return GetBearerToken(claims);
         }
 

@@ -163,6 +163,7 @@ namespace ALDENO.API.Controllers
 
         [HttpGet("Google/response")]
         [Authorize(AuthenticationSchemes = "Google")]
+        [ExternalSignInFailure("Google")]
         [ProducesResponseType(200)] // Successful response
         [ProducesResponseType(typeof(string), 302)] // Redirect response
         [ProducesResponseType(401)] // Unauthorized response

@@ -135,7 +135,7 @@ public partial class AuthorizationController(
       OpenIddictConstants.Claims.Name,
       OpenIddictConstants.Claims.Role);
 
-    var scopes = OpenIddictExtensions.GetScopes(request);
+    var scopes = request.GetScopes();
     foreach (var claim in _claimsService.BuildClaims(player, scopes))
     {
       identity.AddClaim(claim);

@@ -23,6 +23,7 @@ namespace ALDENO.API.DI
             // The value from configuration wins over the process environment variable, so a test
             // host can switch schemes without touching the environment.
             var environment = configuration["ASPNETCORE_ENVIRONMENT"] ?? Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
+            services.AddScoped<IRoleResolver, RoleResolver>();
             // Under "Test" every request is authenticated by TestAuthHandler, and none of the
             // AuthOptions, Google or JWT setup below runs, so those settings need not exist in
             // tests.
@@ -65,6 +66,10 @@ namespace ALDENO.API.DI
                     // from flat environment-style keys.
                     googleOptions.ClientId = configuration["Authentication:Google:ClientId"] ?? configuration["Authentication_Google_ClientId"];
                     googleOptions.ClientSecret = configuration["Authentication:Google:ClientSecret"] ?? configuration["Authentication_Google_ClientSecret"];
+                    // The provider's endpoints may be moved, e.g. to a stand-in host; unset, the package's Google URLs stay.
+                    googleOptions.AuthorizationEndpoint = configuration["Authentication:Google:AuthorizationEndpoint"] ?? googleOptions.AuthorizationEndpoint;
+                    googleOptions.TokenEndpoint = configuration["Authentication:Google:TokenEndpoint"] ?? googleOptions.TokenEndpoint;
+                    googleOptions.UserInformationEndpoint = configuration["Authentication:Google:UserInformationEndpoint"] ?? googleOptions.UserInformationEndpoint;
                     googleOptions.SaveTokens = true;
                     // The Google result is written to the cookie scheme, which lets a later
                     // request to the callback action be authorized with the "Google" scheme.

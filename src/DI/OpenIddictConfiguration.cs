@@ -1,8 +1,13 @@
 using System.ComponentModel.DataAnnotations;
+using System.Security.Claims;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.DataProtection;
+using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.EntityFrameworkCore;
 using OpenIddict.Abstractions;
 using OpenIddict.Server;
+using OpenIddict.Validation;
+using OpenIddict.Validation.AspNetCore;
 using ALDENO.API.Auth.OpenId;
 using ALDENO.API.Configuration;
 using ALDENO.API.Data;
@@ -151,7 +156,45 @@ public static class OpenIddictConfiguration
                 {
                     aspNetCoreBuilder.DisableTransportSecurityRequirement();
                 }
+            })
+
+            // Validates the access tokens of this server on API requests; the bearer scheme hands them over (below).
+            .AddValidation(validation =>
+            {
+                validation.UseLocalServer();
+                validation.UseAspNetCore();
+                // The API reads the player from the PlayerId claim; these tokens name the player in "sub".
+                validation.AddEventHandler<OpenIddictValidationEvents.ProcessAuthenticationContext>(handler =>
+                    handler.UseInlineHandler(context =>
+                    {
+                        if (context.AccessTokenPrincipal?.Identity is ClaimsIdentity identity
+                            && identity.FindFirst(OpenIddictConstants.Claims.Subject) is { } subject
+                            && !identity.HasClaim(claim => claim.Type == "PlayerId"))
+                        {
+                            identity.AddClaim(new Claim("PlayerId", subject.Value));
+                        }
+                        return default;
+                    }).SetOrder(int.MaxValue));
             });
+
+        // A bearer token that is not of the API's own issuer is one of this server's access tokens.
+        services.PostConfigure<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme, bearer =>
+        {
+            var ownIssuer = bearer.TokenValidationParameters.ValidIssuer;
+            bearer.ForwardDefaultSelector = context =>
+            {
+                var header = context.Request.Headers.Authorization.ToString();
+                if (!header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+                {
+                    return null;
+                }
+                var handler = new JsonWebTokenHandler();
+                var token = header["Bearer ".Length..].Trim();
+                return handler.CanReadToken(token) && handler.ReadJsonWebToken(token).Issuer != ownIssuer
+                    ? OpenIddictValidationAspNetCoreDefaults.AuthenticationScheme
+                    : null;
+            };
+        });
 
         // Runs at host start, after the database and OpenIddict services above are registered.
         // The token tables are made, when missing, before the clients are seeded into them.

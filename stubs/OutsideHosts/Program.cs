@@ -1,4 +1,4 @@
-// Stand-in for the Telegram Bot API and Firebase Cloud Messaging servers, used in development and tests; not a real implementation.
+// Stand-in for the Telegram Bot API and Firebase Cloud Messaging servers (and Google sign-in, see Google.cs), used in development and tests; not a real implementation.
 // Every call received is kept in memory and can be read back with GET /sent (?host=telegram|fcm) and cleared with DELETE /sent.
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -39,7 +39,10 @@ app.MapPost("/v1/projects/{project}/{action}", async (HttpRequest req, string pr
     return Results.Json(new JsonObject { ["name"] = $"projects/{project}/messages/{Interlocked.Increment(ref fcmCounter)}" });
 });
 
-// New outside hosts (Google OAuth, RTTF pages, map short links, IP geolocation...) go here as more Map* calls using log.Add(...).
+// ---- Google OAuth sign-in: /google/authorize, /google/token, /google/userinfo (Google.cs) ----
+Google.Map(app, log);
+
+// New outside hosts (RTTF pages, map short links, IP geolocation...) go here as more Map* calls using log.Add(...).
 
 app.Run();
 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Security.Claims;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Microsoft.Extensions.DependencyInjection;
 using OpenIddict.Abstractions;
 using ALDENO.API.Configuration;
 using ALDENO.DataProviders.Models;
@@ -21,10 +22,15 @@ public sealed class OpenIdClaimsService : IOpenIdClaimsService
     private static readonly JsonSerializerOptions _ratingJson = new(JsonSerializerDefaults.Web);
 
     private readonly OpenIddictOptions _options;
+    private readonly IServiceScopeFactory _scopeFactory;
 
-    public OpenIdClaimsService(OpenIddictOptions _options)
+    /// <summary>
+    /// The roles come from the scoped IRoleResolver, reached through a scope of its own since this is a singleton.
+    /// </summary>
+    public OpenIdClaimsService(OpenIddictOptions _options, IServiceScopeFactory _scopeFactory)
     {
         this._options = _options;
+        this._scopeFactory = _scopeFactory;
     }
 
     public List<Claim> BuildClaims(PlayerModel player, IEnumerable<string> grantedScopes)
@@ -55,6 +61,15 @@ public sealed class OpenIdClaimsService : IOpenIdClaimsService
             // The literal "true" is sent because the value is unreachable unless IsEmailVerified
             // holds.
             Add(claims, "email_verified", "true", "id_token", "access_token");
+        }
+
+        // Roles are not gated by a scope: the API's role checks read them from the access token.
+        using (var scope = _scopeFactory.CreateScope())
+        {
+            foreach (var role in scope.ServiceProvider.GetRequiredService<IRoleResolver>().GetRoles(player))
+            {
+                Add(claims, "role", role.ToString(), "id_token", "access_token");
+            }
         }
 
         // A null or empty hand list emits no rating claim at all rather than an empty JSON array.

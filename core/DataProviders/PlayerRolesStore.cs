@@ -1,0 +1,12 @@
+using ALDENO.DataProviders.Abstractions;
+using ALDENO.DataProviders.Database;
+using ALDENO.DataProviders.Models;
+using ALDENO.Types;
+
+namespace ALDENO.DataProviders;
+
+public class PlayerRolesStore(AldenoDbContext db) : IPlayerRolesStore
+{
+    public IReadOnlyCollection<Role> GetRoles(int playerId) =>
+        db.Set<PlayerRoleModel>().Where(r => r.PlayerId == playerId).Select(r => r.Role).Distinct().ToList();
+}
