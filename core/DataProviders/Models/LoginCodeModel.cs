@@ -17,6 +17,7 @@ public class LoginCodeConfiguration : IEntityTypeConfiguration<LoginCodeModel>
 {
     public void Configure(EntityTypeBuilder<LoginCodeModel> builder)
     {
+        builder.ToTable("LoginCodes");
         builder.Property(c => c.Code).HasMaxLength(128);
         builder.HasIndex(c => c.Code).IsUnique();
     }
