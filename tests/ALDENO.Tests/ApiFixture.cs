@@ -24,7 +24,7 @@ public sealed class ApiFixture : IDisposable
     {
     }
 
-    internal ApiFixture(Dictionary<string, string?>? settings, string environment = "Test")
+    internal ApiFixture(Dictionary<string, string?>? settings, string environment = "Test", Action<IWebHostBuilder>? configure = null)
     {
         var all = new Dictionary<string, string?>
         {
@@ -49,6 +49,7 @@ public sealed class ApiFixture : IDisposable
             {
                 builder.UseSetting(key, value);
             }
+            configure?.Invoke(builder);
         });
     }
 
@@ -65,6 +66,9 @@ public sealed class ApiFixture : IDisposable
         }
         return client;
     }
+
+    /// <summary>A client of the program with the given options (e.g. an https address, so secure cookies come back).</summary>
+    public HttpClient CreateClient(WebApplicationFactoryClientOptions options) => _factory.CreateClient(options);
 
     /// <summary>A context on the test database, for seeding and checking data.</summary>
     public static AldenoDbContext Db() => AldenoDbContext.Create(ConnectionString);
