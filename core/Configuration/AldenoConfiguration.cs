@@ -11,6 +11,9 @@ public class AldenoConfiguration
     /// <summary>Rating difference that makes a win ten times more likely (Elo scale).</summary>
     public double WinsDivider { get; set; } = 400;
 
+    /// <summary>Tournaments may start without the participants' confirmation.</summary>
+    public bool AllowStartWithoutConfirmation { get; set; }
+
     /// <summary>Telegram user id of the super administrator.</summary>
     public long? SuperAdmin { get; set; }
 

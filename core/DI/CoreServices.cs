@@ -29,6 +29,7 @@ public static class CoreServices
         services.AddSingleton(configuration.GetSection("ALDENO").Get<AldenoConfiguration>() ?? new AldenoConfiguration());
         services.AddSingleton<IErrorReporting, ErrorReporting>();
         services.AddScoped<ISystemService, SystemService>();
+        services.AddPlayerServices(configuration);
         return services;
     }
 }

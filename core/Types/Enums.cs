@@ -37,3 +37,11 @@ public enum ClientApp
     iOS = 3,
     Windows = 4,
 }
+
+/// <summary>Rating systems besides this one that a player may link a profile of.</summary>
+public enum OtherRatingSystem
+{
+    Other = 0,
+    Rttf = 1,
+    Ittf = 2,
+}

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using ALDENO.Controllers;
 using ALDENO.Exceptions;
 using ALDENO.Services.Abstractions;
 
@@ -41,8 +40,8 @@ namespace ALDENO.API.Controllers
                 return BadRequest("No file uploaded.");
             }
             
-            playerId ??= GetUserId(HttpContext);
-            if (!IsAdmin(HttpContext) && GetUserId(HttpContext) != playerId)
+            playerId ??= GetUserId();
+            if (!IsAdmin() && GetUserId() != playerId)
             {
                 return Problem("Only admins can set someone else's avatars", statusCode: StatusCodes.Status403Forbidden);
             }

@@ -178,9 +178,9 @@ public class RttfController(
     {
         var requesterId = GetUserId();
 
-        // Only the link fields are needed here, so attribute values, tags and other ratings are
+        // Only the link fields are needed here, so hands, images, chats and other ratings are
         // not loaded.
-        var player = await _playerService.GetPlayerAsync(playerId, includeAttributeValues: false, includeTags: false,
+        var player = await _playerService.GetPlayerAsync(playerId, includePrivateData: false, includePlayersChats: false,
             includeOtherRatings: false, cancellationToken: cancellationToken);
         // A missing player and a player with no link give the same 404, so this endpoint does not
         // reveal whether the player id exists.
@@ -240,7 +240,7 @@ public class RttfController(
                 StatusCodes.Status403Forbidden);
         }
 
-        var player = await _playerService.GetPlayerAsync(playerId, includeAttributeValues: false, includeTags: false,
+        var player = await _playerService.GetPlayerAsync(playerId, includePrivateData: false, includePlayersChats: false,
             includeOtherRatings: false, cancellationToken: cancellationToken);
         if (player is null || player.RttfUserId is null)
         {

@@ -1,6 +1,7 @@
 using ALDENO.API.Auth;
 using ALDENO.API.Configuration;
 using ALDENO.DI;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace ALDENO.API.DI
 {
@@ -13,6 +14,7 @@ namespace ALDENO.API.DI
             services.AddScoped<IAccountService, AccountService>(serviceProvider =>
                 ActivatorUtilities.CreateInstance<AccountService>(serviceProvider, configuration.GetConnectionString("Default")));
             services.AddDatabase(configuration);
+            services.TryAddScoped<IRoleResolver, RoleResolver>();
             return services;
         }
     }

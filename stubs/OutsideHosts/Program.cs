@@ -39,6 +39,9 @@ app.MapPost("/v1/projects/{project}/{action}", async (HttpRequest req, string pr
     return Results.Json(new JsonObject { ["name"] = $"projects/{project}/messages/{Interlocked.Increment(ref fcmCounter)}" });
 });
 
+// ---- RTTF ratings site: /player/{id} (Rttf.cs) ----
+app.MapGet("/player/{id:int}", (int id) => { log.Add("rttf", "player", id.ToString(), null); return Rttf.Profile(id); });
+
 // New outside hosts (Google OAuth, RTTF pages, map short links, IP geolocation...) go here as more Map* calls using log.Add(...).
 
 app.Run();

@@ -35,6 +35,8 @@ public sealed class ApiFixture : IDisposable
             ["Telegram:BaseUrl"] = StubUrl,
             ["Firebase:BaseUrl"] = StubUrl,
             ["Firebase:ProjectId"] = "aldeno-test",
+            ["Rttf:BaseUrl"] = StubUrl,
+            ["Images:Folder"] = Path.Combine(MailDirectory, "images"),
             ["Smtp:PickupDirectory"] = MailDirectory,
         };
         foreach (var (key, value) in settings ?? new())

@@ -41,6 +41,7 @@ public class PlayerModel
     public IList<ImageModel> Images { get; set; } = new List<ImageModel>();
     public IList<HandModel> Hands { get; set; } = new List<HandModel>();
     public ICollection<PlayerChatModel> PlayersChats { get; set; } = new List<PlayerChatModel>();
+    public ICollection<PlayerOtherRatingModel> OtherRatings { get; set; } = new List<PlayerOtherRatingModel>();
     public ICollection<PlayerRoleModel> Roles { get; set; } = new List<PlayerRoleModel>();
     public ICollection<RefreshTokenModel> RefreshTokens { get; set; } = new List<RefreshTokenModel>();
 }

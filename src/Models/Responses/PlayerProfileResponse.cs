@@ -1,5 +1,6 @@
 using ALDENO.DataProviders.Models;
 using ALDENO.Extensions;
+using ALDENO.Types;
 
 namespace ALDENO.API.Models.Responses;
 
@@ -26,6 +27,31 @@ public class PlayerProfileResponse
         Hands = player.Hands.Select(h => new Hand(h));
         Images = player.Images.Select(i => new PlayerImage(i));
     }
+
+    /// <summary>The full profile for the player or an admin, with roles and other ratings.</summary>
+    public PlayerProfileResponse(PlayerModel player, bool isSelf, IReadOnlyCollection<Role> roles,
+        IEnumerable<PlayerOtherRatingModel> otherRatings) : this(player)
+    {
+        IsSelf = isSelf;
+        Roles = roles;
+        OtherRatings = OtherRatingResponse.From(otherRatings);
+    }
+
+    private PlayerProfileResponse()
+    {
+    }
+
+    /// <summary>What an organizer who linked the RTTF profile may see: no roles, other ratings, e-mail or Telegram data.</summary>
+    public static PlayerProfileResponse ForRttfLinker(PlayerModel player) => new()
+    {
+        Id = player.Id,
+        Name = player.GetDisplayName(),
+        RttfUserId = player.RttfUserId,
+        RttfUsername = player.RttfUsername,
+        IsRttfProfileConfirmed = player.IsRttfProfileConfirmed,
+        Hands = player.Hands.Select(h => new Hand(h)),
+        Images = player.Images.Select(i => new PlayerImage(i)),
+    };
 
     public int Id { get; set; }
 
@@ -62,4 +88,10 @@ public class PlayerProfileResponse
     public IEnumerable<Hand>? Hands { get; set; }
 
     public IEnumerable<PlayerImage>? Images { get; set; }
+
+    public bool? IsSelf { get; set; }
+
+    public IReadOnlyCollection<Role>? Roles { get; set; }
+
+    public IEnumerable<OtherRatingResponse>? OtherRatings { get; set; }
 }

@@ -1,0 +1,34 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using ALDENO.Configuration;
+using ALDENO.DataProviders;
+using ALDENO.DataProviders.Abstractions;
+using ALDENO.ExternalRatings;
+using ALDENO.ExternalRatings.Abstractions;
+using ALDENO.Notifications;
+using ALDENO.Services;
+using ALDENO.Services.Abstractions;
+using ALDENO.Tournaments;
+
+namespace ALDENO.DI;
+
+public static class PlayerServices
+{
+    /// <summary>Players, their images, RTTF links and the notifications about them.</summary>
+    public static IServiceCollection AddPlayerServices(this IServiceCollection services, IConfiguration configuration)
+    {
+        services.AddScoped<IPlayerService, PlayerService>();
+        services.AddScoped<IImageStore, ImageStore>();
+        services.AddScoped<IRttfRepository, RttfRepository>();
+        services.AddSingleton(configuration.GetSection("Rttf").Get<RttfConfiguration>() ?? new RttfConfiguration());
+        services.AddSingleton<IRttfThrottle, RttfThrottle>();
+        services.AddHttpClient<IExternalProfileProvider, RttfProfileProvider>();
+        services.AddSingleton<INotificationService, PushNotificationService>();
+        services.TryAddScoped<IPlayerRolesStore, PlayerRolesStore>();
+        // Issue 10 brings the rest of the tournaments; these only answer the RTTF questions until then.
+        services.TryAddScoped<ITournamentRepository, TournamentRepository>();
+        services.TryAddScoped<ITournamentService, TournamentService>();
+        return services;
+    }
+}

@@ -1,0 +1,13 @@
+using Microsoft.AspNetCore.Http;
+
+namespace ALDENO.Services.Abstractions;
+
+/// <summary>Players' images, kept as files.</summary>
+public interface IImageStore
+{
+    /// <summary>The avatar file's bytes, or null when there is no such file.</summary>
+    byte[]? GetAvatar(Guid filename);
+
+    /// <summary>Stores the file as the player's avatar in place of the old one and returns its name; PlayerNotFoundException for an unknown player.</summary>
+    Task<Guid> SetAvatarImageAsync(int playerId, IFormFile file, CancellationToken cancellationToken);
+}
