@@ -116,10 +116,15 @@ public class PlayerService(AldenoDbContext db) : IPlayerService
             return [];
         }
 
-        // Each hand starts at the default rating when the player is created. The points of the confirmed games (date,
-        // rating after the game) belong to the games (issue 5) and join each hand's series there.
+        // Each hand starts at the default rating when the player is created and ends at its current rating now. The
+        // points of the confirmed games (date, rating after the game) come from the games (issue 5) and go in between.
+        var now = DateTime.UtcNow;
         var series = player.Hands.Where(h => handType == HandType.Unknown || h.HandType == handType)
-            .Select(h => new List<RatingPoint> { new() { Date = player.CreatedAt, Rating = HandModel.DefaultRating } })
+            .Select(h => new List<RatingPoint>
+            {
+                new() { Date = player.CreatedAt, Rating = HandModel.DefaultRating },
+                new() { Date = now, Rating = h.Rating },
+            })
             .ToList();
         if (handType != HandType.Unknown)
         {

@@ -35,7 +35,7 @@ namespace ALDENO.API.Auth
         {
             // Compared against configuration on every call, so super-admin status is not stored
             // with the player.
-            var isSuperAdmin = player.TelegramUserId == _configuration.SuperAdmin;
+            var isSuperAdmin = player.TelegramUserId != null && player.TelegramUserId == _configuration.SuperAdmin;
 
             IReadOnlyCollection<Role> persisted;
             try
