@@ -32,6 +32,8 @@ namespace ALDENO.API.DI
                     .AddScheme<AuthenticationSchemeOptions, TestAuthHandler>("Test", options => { });
 
                 services.AddAuthorization();
+                // Tokens are still minted in tests (sign-in and merge answers), from the AuthOptions settings when present.
+                services.AddSingleton<ITokenManager>(new TokenManager(configuration.GetSection("AuthOptions").Get<AuthOptions>() ?? new AuthOptions()));
 
                 return services;
             }
