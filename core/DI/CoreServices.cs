@@ -32,6 +32,7 @@ public static class CoreServices
         services.AddDonationServices(configuration);
         services.AddGameServices(configuration);
         services.AddAccountServices(configuration);
+        services.AddPlayerServices(configuration);
         return services;
     }
 }

@@ -33,6 +33,9 @@ namespace ALDENO.API.DI
                     .AddScheme<AuthenticationSchemeOptions, TestAuthHandler>("Test", options => { });
 
                 services.AddAuthorization(AddPolicies);
+                // Tokens are still minted in tests (sign-in and merge answers), from the AuthOptions settings when present.
+                services.AddSingleton<ITokenManager>(sp => ActivatorUtilities.CreateInstance<TokenManager>(sp,
+                    configuration.GetSection("AuthOptions").Get<AuthOptions>() ?? new AuthOptions()));
 
                 return services;
             }

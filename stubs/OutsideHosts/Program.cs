@@ -42,7 +42,10 @@ app.MapPost("/v1/projects/{project}/{action}", async (HttpRequest req, string pr
 // ---- Google OAuth sign-in: /google/authorize, /google/token, /google/userinfo (Google.cs) ----
 Google.Map(app, log);
 
-// New outside hosts (RTTF pages, map short links, IP geolocation...) go here as more Map* calls using log.Add(...).
+// ---- RTTF ratings site: /player/{id} (Rttf.cs) ----
+app.MapGet("/player/{id:int}", (int id) => { log.Add("rttf", "player", id.ToString(), null); return Rttf.Profile(id); });
+
+// New outside hosts (map short links, map short links, IP geolocation...) go here as more Map* calls using log.Add(...).
 
 app.Run();
 

@@ -37,7 +37,7 @@ public sealed class AccountsFixture : IDisposable
             ["OpenIddict:Clients:0:ClientId"] = ClientId,
             ["OpenIddict:Clients:0:RedirectUris:0"] = ClientRedirect,
             ["ALDENO:SuperAdmin"] = SuperAdminTelegramId.ToString(),
-            ["Images:Path"] = ImagesPath,
+            ["Images:Folder"] = ImagesPath,
         }, "Development", builder => builder.ConfigureServices(services =>
             services.AddControllers().AddApplicationPart(typeof(RoleProbeController).Assembly)));
         // Starts the program, which makes the tables, before the tests seed them.

@@ -42,7 +42,7 @@ public class GoogleSignInTests(AccountsFixture fx)
             Assert.Equal(fragment["PlayerId"], player.Id.ToString());
             // The Google picture became the avatar.
             var avatar = Assert.Single(player.Images, i => i.Type == ImageType.Avatar);
-            Assert.True(File.Exists(Path.Combine(fx.ImagesPath, "avatar", avatar.Name)));
+            Assert.True(File.Exists(Path.Combine(fx.ImagesPath, avatar.Name + ".png")));
         }
 
         // Signing in again finds the player; showData answers JSON.
