@@ -116,15 +116,26 @@ public class PlayerService(AldenoDbContext db) : IPlayerService
             return [];
         }
 
-        // Each hand starts at the default rating when the player is created and ends at its current rating now. The
-        // points of the confirmed games (date, rating after the game) come from the games (issue 5) and go in between.
+        // Each hand starts at the default rating when the player is created, moves with each confirmed game (the rating
+        // after the game) and ends at its current rating now.
+        var hands = player.Hands.Where(h => handType == HandType.Unknown || h.HandType == handType).ToList();
+        var handIds = hands.Select(h => h.Id).ToList();
+        var games = await db.Set<GameModel>().AsNoTracking()
+            .Where(g => g.ConfirmDate != null && g.DiscardedById == null &&
+                        (handIds.Contains(g.PlayerHand1Id) || handIds.Contains(g.PlayerHand2Id)))
+            .OrderBy(g => g.ConfirmDate)
+            .ToListAsync(cancellationToken);
         var now = DateTime.UtcNow;
-        var series = player.Hands.Where(h => handType == HandType.Unknown || h.HandType == handType)
-            .Select(h => new List<RatingPoint>
-            {
-                new() { Date = player.CreatedAt, Rating = HandModel.DefaultRating },
-                new() { Date = now, Rating = h.Rating },
-            })
+        var series = hands
+            .Select(h => games.Where(g => g.PlayerHand1Id == h.Id || g.PlayerHand2Id == h.Id)
+                .Select(g => new RatingPoint
+                {
+                    Date = g.ConfirmDate!.Value,
+                    Rating = g.PlayerHand1Id == h.Id ? g.StartRatingPlayer1 + g.RatingDelta1 : g.StartRatingPlayer2 + g.RatingDelta2,
+                })
+                .Prepend(new RatingPoint { Date = player.CreatedAt, Rating = HandModel.DefaultRating })
+                .Append(new RatingPoint { Date = now, Rating = h.Rating })
+                .ToList())
             .ToList();
         if (handType != HandType.Unknown)
         {

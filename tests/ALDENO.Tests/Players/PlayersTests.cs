@@ -187,14 +187,22 @@ public class PlayersTests(ApiFixture api)
     public async Task RatingHistoryOfOneHandAndSummed()
     {
         var player = await PlayerSeed.AddAsync(null, (HandType.Left, 1150, 4), (HandType.Right, 980, 2));
+        var opponent = await PlayerSeed.AddAsync(null, (HandType.Left, 1000, 1));
+        var game = await Games.GameSeed.Game(player.Hands[0], opponent.Hands[0], confirmed2: true);
+        await using (var db = ApiFixture.Db())
+        {
+            db.Attach(game);
+            (game.ConfirmDate, game.StartRatingPlayer1, game.RatingDelta1) = (DateTime.UtcNow, 1100, 20);
+            await db.SaveChangesAsync();
+        }
         var client = api.Client(player.Id);
 
         var left = await client.PostAsync($"/Players/ratingHistory/{player.Id}/Left", null);
         var leftRatings = (await left.Content.ReadFromJsonAsync<JsonObject>())!["ratingHistory"]!.AsArray().Select(p => (int)p!["rating"]!);
-        Assert.Equal([1000, 1150], leftRatings);
+        Assert.Equal([1000, 1120, 1150], leftRatings);
 
         var summed = await client.PostAsync($"/Players/ratingHistory/{player.Id}/0", null);
         var sums = (await summed.Content.ReadFromJsonAsync<JsonObject>())!["ratingHistory"]!.AsArray().Select(p => (int)p!["rating"]!);
-        Assert.Equal([2000, 2130], sums);
+        Assert.Equal([2000, 2120, 2130], sums);
     }
 }
