@@ -6,11 +6,13 @@ using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using ALDENO.API.Configuration;
 using ALDENO.API.DI;
+using ALDENO.API.Hubs;
 using ALDENO.API.Middleware;
 using ALDENO.API.Services;
 using ALDENO.Commands.BotEngine;
 using ALDENO.Configuration;
 using ALDENO.DI;
+using ALDENO.Messages;
 using ALDENO.PushNotifications;
 using ALDENO.RatingSystems;
 using ALDENO.Services.Abstractions;
@@ -77,6 +79,9 @@ internal class Program
             .AddMemoryCache()
             .TryAddSingleton(TimeProvider.System);
         services.AddSignalR();
+        services.AddSingleton<Microsoft.AspNetCore.SignalR.IUserIdProvider, PlayerIdUserIdProvider>()
+            .AddSingleton<IGeoChatWatchers, GeoChatWatchers>()
+            .AddSingleton<IChatLiveBroadcaster, SignalRChatLiveBroadcaster>();
 
         builder.Services.AddCors(options =>
         {
@@ -119,6 +124,7 @@ internal class Program
         app.UseIdempotencySupportedHeader();
         app.UseIdempotency();
         app.MapControllers();
+        app.MapHub<ChatHub>("/hubs/chat");
         app.Run();
     }
 

@@ -22,4 +22,7 @@ public class AldenoConfiguration
 
     /// <summary>Shared secret that peer instances send to /internal/live-refresh.</summary>
     public string? InternalBroadcastKey { get; set; }
+
+    /// <summary>Distinct reporters with open reports from whom on a geo chat message is hidden from other readers.</summary>
+    public int ReportsAutoHideReporters { get; set; } = 3;
 }

@@ -160,6 +160,9 @@ namespace ALDENO.API.Auth
             return player;
         }
 
+        public Task SendEmailVerificationAsync(int userId, Func<string, string> buildLink, string? newEmail, CancellationToken cancellationToken = default) =>
+            throw new NotImplementedException("E-mail verification is not written yet.");
+
         private Task<PlayerModel?> LoadPlayerAsync(int playerId, CancellationToken cancellationToken) =>
             _db.Players
                 .Include(p => p.Hands)

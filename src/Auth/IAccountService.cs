@@ -37,5 +37,7 @@ namespace ALDENO.API.Auth
         Task<AuthenticateResponse> AuthenticateByTelegramTokenAsync(Guid token, CancellationToken cancellationToken = default);
         Task<PlayerModel> UpdateVersionInformationAsync(int userId, Version version, CancellationToken cancellationToken = default);
         Task<PlayerModel> UpdateLocationAsync(int userId, Point location, CancellationToken cancellationToken = default);
+        /// <summary>Mails the player a link, made from a new token by buildLink, that verifies the address (newEmail, else the account's).</summary>
+        Task SendEmailVerificationAsync(int userId, Func<string, string> buildLink, string? newEmail, CancellationToken cancellationToken = default);
     }
 }

@@ -2,6 +2,8 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.OpenApi;
 using System.Security.Claims;
+using ALDENO.Services.Abstractions;
+using ALDENO.Types;
 using ALDENO.Types.ApiResponses;
 
 namespace ALDENO.API.Controllers;
@@ -14,6 +16,8 @@ public abstract class AldenoControllerBase : ControllerBase
         // Role checks use the exact role name "Admin".
         return user.IsInRole("Admin");
     }
+
+    internal bool IsInRole(Role role) => User.IsInRole(role.ToString());
 
     internal int GetUserId(ClaimsPrincipal? user = null)
     {
@@ -31,6 +35,13 @@ public abstract class AldenoControllerBase : ControllerBase
 
     internal virtual ObjectResult Error(ErrorCode errorCode, string detail, int status = StatusCodes.Status400BadRequest, string? title = null)
         => ErrorResult(errorCode, detail, status, title);
+
+    /// <summary>The e-mail preference errors as API errors: no preferences of the player give 404.</summary>
+    internal ObjectResult MapError(EmailPreferencesError error) => error switch
+    {
+        EmailPreferencesError.NotFound => Error(ErrorCode.PlayerNotFound, "No e-mail preferences", StatusCodes.Status404NotFound),
+        _ => Error(ErrorCode.BadRequest, error.ToString()),
+    };
 
     internal static ObjectResult ErrorResult(ErrorCode errorCode, string detail, int status, string? title)
     {

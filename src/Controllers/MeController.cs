@@ -71,7 +71,7 @@ namespace ALDENO.API.Controllers
             // instead of empty flags.
             return preferences == null
                 ? MapError(EmailPreferencesError.NotFound)
-                : Ok(EmailPreferencesResponse.From(preferences));
+                : Ok(EmailPreferencesResponse.From(preferences, false));
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace ALDENO.API.Controllers
 
             return result.Error is { } error
                 ? MapError(error)
-                : Ok(EmailPreferencesResponse.From(result.Preferences));
+                : Ok(EmailPreferencesResponse.From(result.Preferences, false));
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace ALDENO.API.Controllers
         [ProducesResponseType(200)]
         public async Task<List<ConversationInfoResponse>> GetPrivateConversations(CancellationToken cancellationToken = default)
         {
-            var userId = GetUserId(HttpContext);
+            var userId = GetUserId();
             var conversations = await _messagesService.GetConversationsAsync(userId, cancellationToken);
             var response = conversations
                 .Select(c => new ConversationInfoResponse(new PlayerResponse(c.Sender), 
@@ -40,7 +40,7 @@ namespace ALDENO.API.Controllers
         public async Task<ActionResult<PrivateMesssagesPageResponse>> GetPrivateMessages(int fromId, 
             CancellationToken cancellationToken = default)
         {
-            var userId = GetUserId(HttpContext);
+            var userId = GetUserId();
             var participant = await _playerService.GetPlayerAsync(fromId, cancellationToken: cancellationToken);
             if (participant is null)
             {
@@ -65,7 +65,7 @@ namespace ALDENO.API.Controllers
             [FromBody] Models.Requests.SendPrivateMessageRequest request,
             CancellationToken cancellationToken = default)
         {
-            var userId = GetUserId(HttpContext);
+            var userId = GetUserId();
             Point? location = request.GeoPoint?.ToNtsPoint();
             try
             {

@@ -92,6 +92,20 @@ namespace ALDENO.API.DI
                         IssuerSigningKey = authOptions.GetSymmetricSecurityKey(),
                         ValidateIssuerSigningKey = true
                     };
+                    // SignalR clients cannot send the header over WebSockets or server-sent events, so on the hubs
+                    // the token is read from the access_token query value.
+                    options.Events = new JwtBearerEvents
+                    {
+                        OnMessageReceived = context =>
+                        {
+                            if (context.HttpContext.Request.Path.StartsWithSegments("/hubs")
+                                && context.Request.Query["access_token"] is { Count: > 0 } token)
+                            {
+                                context.Token = token;
+                            }
+                            return Task.CompletedTask;
+                        }
+                    };
                 });
 
             services.AddAuthorization();

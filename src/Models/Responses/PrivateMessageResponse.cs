@@ -16,6 +16,14 @@ public class PrivateMessageResponse
         IsLastMessage = message.IsLastMessage;
     }
 
+    /// <summary>
+    /// As above; a given isLastMessage replaces the model's flag, null keeps it.
+    /// </summary>
+    public PrivateMessageResponse(PrivateMessagesModel message, bool? isLastMessage) : this(message)
+    {
+        IsLastMessage = isLastMessage ?? message.IsLastMessage;
+    }
+
     public int Id { get; set; }
     public int SenderId { get; set; }
     public PlayerResponse Sender { get; set; }

@@ -1,0 +1,29 @@
+using Microsoft.EntityFrameworkCore;
+using ALDENO.DataProviders.Abstractions;
+using ALDENO.DataProviders.Database;
+using ALDENO.DataProviders.Models;
+
+namespace ALDENO.DataProviders;
+
+public class NavBadgesRepository(AldenoDbContext db, TimeProvider time) : INavBadgesRepository
+{
+    public async Task<NavBadges> GetBadgesAsync(int playerId, bool isAdmin, bool isSupportAdmin, CancellationToken cancellationToken = default)
+    {
+        var since = time.GetUtcNow().UtcDateTime - GameModel.ConfirmationPeriod;
+        var staff = isAdmin || isSupportAdmin;
+        return new NavBadges
+        {
+            // Unread private messages sent to the player.
+            Messages = await db.Set<PrivateMessagesModel>().CountAsync(m => m.RecipientId == playerId && !m.IsRead, cancellationToken),
+            // Games waiting for the player's confirmation, as GameRepository.GetUnconfirmedGamesAsync lists them.
+            NewGames = await db.Set<GameModel>().CountAsync(g => g.DiscardedById == null && g.ConfirmDate == null && g.SubmitDate >= since
+                && ((g.PlayerHand1.PlayerId == playerId && !g.IsConfirmed1) || (g.PlayerHand2.PlayerId == playerId && !g.IsConfirmed2)),
+                cancellationToken),
+            // Tournaments, venue claims, the admin queue and reports are not stored in this build yet: their counts are 0.
+            Tournaments = 0,
+            Clubs = staff ? 0 : null,
+            Admin = isAdmin ? 0 : null,
+            Reports = staff ? 0 : null,
+        };
+    }
+}
