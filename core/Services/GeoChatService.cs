@@ -156,7 +156,7 @@ public partial class GeoChatService(AldenoDbContext db, IGeoChatReaderResolver r
                 .Select(m => new { m.Id, m.SenderId, m.SentAt, m.Position }).ToListAsync(cancellationToken);
             foreach (var m in batch.Where(m => Geocoding.DistanceMeters(position, m.Position) <= radius * 1000))
             {
-                last ??= m.SentAt;
+                last = last > m.SentAt ? last : m.SentAt;
                 if (m.SentAt >= since)
                 {
                     count++;

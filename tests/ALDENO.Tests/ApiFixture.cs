@@ -50,6 +50,8 @@ public sealed class ApiFixture : IDisposable
                 builder.UseSetting(key, value);
             }
         });
+        // Started at once, so that the tables exist before a test seeds them.
+        _ = _factory.Services;
     }
 
     public IServiceProvider Services => _factory.Services;
