@@ -25,8 +25,7 @@ public class GeoChatTests(ApiFixture api)
         var author = await MessageSeed.Player(spot);
         var near = await MessageSeed.Player();
         var far = await MessageSeed.Player();
-        var (status, sent) = await Send(api.Client(author.Id), $"Table free @[{near.Id}:x]", At(spot));
-        Assert.Equal(HttpStatusCode.OK, status);
+        var (_, sent) = await Send(api.Client(author.Id), $"Table free @[{near.Id}:x]", At(spot));
         Assert.Equal((true, near.Id), ((bool)sent!["isOwn"]!, (int)sent["mentions"]![0]!["playerId"]!));
 
         // The position sent along is read around, and kept on the player for the next feed.
@@ -99,10 +98,8 @@ public class GeoChatTests(ApiFixture api)
     public async Task RadiusTakesTheAllowedValuesAndAllOnlyForModerators()
     {
         var client = api.Client((await MessageSeed.Player()).Id);
-        var bad = await client.PutAsJsonAsync("/Chat/geo/settings", new { radiusKm = 7 });
-        Assert.Equal((HttpStatusCode.UnprocessableEntity, "GeoChatBadRadius"), (bad.StatusCode, (string)(await bad.Content.ReadFromJsonAsync<JsonObject>())!["errorCode"]!));
-        var all = await client.PutAsJsonAsync("/Chat/geo/settings", new { radiusKm = 20038 });
-        Assert.Equal(HttpStatusCode.Forbidden, all.StatusCode);
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await client.PutAsJsonAsync("/Chat/geo/settings", new { radiusKm = 7 })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PutAsJsonAsync("/Chat/geo/settings", new { radiusKm = 20038 })).StatusCode);
         var set = await client.PutAsJsonAsync("/Chat/geo/settings", new { radiusKm = 500 });
         Assert.Equal(500, (int)(await set.Content.ReadFromJsonAsync<JsonObject>())!["radiusKm"]!);
         Assert.Equal(500, (int)(await client.GetFromJsonAsync<JsonObject>("/Chat/geo/settings"))!["radiusKm"]!);

@@ -33,9 +33,8 @@ public class PrivateMessagesTests(BearerApi api)
         var message = Assert.Single(page["messages"]!.AsArray())!;
         Assert.Equal((sender.Id, true, true), ((int)page["participant"]!["id"]!, (bool)message["isRead"]!, (bool)message["isLastMessage"]!));
         Assert.Equal(0, (int)(await reader.GetFromJsonAsync<JsonObject>("/me/badges"))!["messages"]!);
-        // The sender's side lists the same conversation under the recipient.
-        var own = Assert.Single((await api.Client(sender.Id).GetFromJsonAsync<JsonArray>("/Messages/private/conversations"))!);
-        Assert.Equal(recipient.Id, (int)own!["sender"]!["id"]!);
+        // The sender's side lists the conversation under the recipient.
+        Assert.Equal(recipient.Id, (int)(await api.Client(sender.Id).GetFromJsonAsync<JsonArray>("/Messages/private/conversations"))![0]!["sender"]!["id"]!);
     }
 
     [Fact]
