@@ -33,6 +33,7 @@ public static class CoreServices
         services.AddGameServices(configuration);
         services.AddAccountServices(configuration);
         services.AddPlayerServices(configuration);
+        services.AddMessageServices(configuration);
         return services;
     }
 }

@@ -175,6 +175,8 @@ namespace ALDENO.API.Auth
             }
             return await _db.Set<LoginCodeModel>().Where(c => c.Code == code).Select(c => (int?)c.PlayerId).FirstAsync(cancellationToken);
         }
+        public Task SendEmailVerificationAsync(int userId, Func<string, string> buildLink, string? newEmail, CancellationToken cancellationToken = default) =>
+            throw new NotImplementedException("E-mail verification is not written yet.");
 
         private Task<PlayerModel?> LoadPlayerAsync(int playerId, CancellationToken cancellationToken) =>
             _db.Players

@@ -41,5 +41,7 @@ namespace ALDENO.API.Auth
         Task<bool> IsAccountRemovedAsync(string? email, CancellationToken cancellationToken = default);
         /// <summary>The player of an unused, unexpired login code, which is used up by this call; otherwise null.</summary>
         Task<int?> RedeemLoginCodeAsync(string code, CancellationToken cancellationToken = default);
+        /// <summary>Mails the player a link, made from a new token by buildLink, that verifies the address (newEmail, else the account's).</summary>
+        Task SendEmailVerificationAsync(int userId, Func<string, string> buildLink, string? newEmail, CancellationToken cancellationToken = default);
     }
 }

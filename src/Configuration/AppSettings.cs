@@ -17,4 +17,10 @@ public class AppSettings
         (uri.StartsWith('/') && !uri.StartsWith("//") && !uri.StartsWith("/\\"))
         || (Uri.TryCreate(uri, UriKind.Absolute, out var parsed)
             && string.Equals(parsed.Scheme, MobileAppScheme, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The address of the web app.</summary>
+    public string WebUrl { get; set; } = string.Empty;
+
+    /// <summary>The web page that confirms an e-mail address with the token of the mail.</summary>
+    public string ConfirmEmailChangeUrl(string token) => $"{WebUrl.TrimEnd('/')}/confirm-email?token={Uri.EscapeDataString(token)}";
 }
