@@ -37,6 +37,7 @@ public class PlayerModel
     public string? ContactPhone { get; set; }
     public bool ShowPhoneToPlayers { get; set; }
     public bool ShowPhoneToOrganizers { get; set; }
+    public HandSide? MainHand { get; set; }
 
     public IList<ImageModel> Images { get; set; } = new List<ImageModel>();
     public IList<HandModel> Hands { get; set; } = new List<HandModel>();
