@@ -22,4 +22,13 @@ public class AldenoConfiguration
 
     /// <summary>Shared secret that peer instances send to /internal/live-refresh.</summary>
     public string? InternalBroadcastKey { get; set; }
+
+    /// <summary>Base addresses of the peer instances that live pushes are fanned out to (loopback only).</summary>
+    public string[] PeerInstances { get; set; } = [];
+
+    /// <summary>Distances shown to players are rounded down to this many metres.</summary>
+    public int GeoSearchPrecisionInMeters { get; set; } = 500;
+
+    /// <summary>The public web site, for links to its pages.</summary>
+    public string SiteUrl { get; set; } = "https://aldeno.local";
 }

@@ -16,4 +16,7 @@ public class ChatService(AldenoDbContext db) : IChatService
         }
         return chatId is int id ? await chats.FirstOrDefaultAsync(c => c.Id == id, cancellationToken) : null;
     }
+
+    public Task<bool> IsActiveInChatAsync(int playerId, int chatId, CancellationToken cancellationToken = default) =>
+        db.Set<PlayerChatModel>().AnyAsync(c => c.PlayerId == playerId && c.ChatId == chatId, cancellationToken);
 }

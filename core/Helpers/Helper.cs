@@ -1,0 +1,36 @@
+using System.Globalization;
+using ALDENO.Translations;
+
+namespace ALDENO.Helpers;
+
+public static class Helper
+{
+    private static readonly Translation English = new();
+
+    private static readonly Translation Russian = new()
+    {
+        Calendar_Duration_Calculated = "Длительность рассчитана по формату и {0} участникам.",
+        Calendar_Duration_Default = "Длительность — оценка по умолчанию.",
+        Calendar_Organizer = "Организатор: {0}",
+        Calendar_Link = "Страница турнира: {0}",
+    };
+
+    /// <summary>The texts in the culture's language, English when there are none.</summary>
+    public static Translation GetTranslation(CultureInfo culture) => culture.TwoLetterISOLanguageName == "ru" ? Russian : English;
+}
+
+public static class CultureInfoHelper
+{
+    /// <summary>The culture of a language code; the invariant culture for an unknown one.</summary>
+    public static CultureInfo GetCultureInfo(string languageCode)
+    {
+        try
+        {
+            return CultureInfo.GetCultureInfo(languageCode);
+        }
+        catch (CultureNotFoundException)
+        {
+            return CultureInfo.InvariantCulture;
+        }
+    }
+}
