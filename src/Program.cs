@@ -77,6 +77,8 @@ internal class Program
             .AddMemoryCache()
             .TryAddSingleton(TimeProvider.System);
         services.AddSignalR();
+        // Live pushes to this instance's clients; the tournament service also fans them out to the peers.
+        services.AddSingleton<ITournamentLiveBroadcaster, ALDENO.API.Hubs.SignalRTournamentLiveBroadcaster>();
 
         builder.Services.AddCors(options =>
         {
@@ -119,6 +121,7 @@ internal class Program
         app.UseIdempotencySupportedHeader();
         app.UseIdempotency();
         app.MapControllers();
+        app.MapHub<ALDENO.API.Hubs.TournamentHub>("/hubs/tournament");
         app.Run();
     }
 

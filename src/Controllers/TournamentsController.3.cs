@@ -254,7 +254,7 @@ namespace ALDENO.API.Controllers
         private IActionResult? LadderFormError(TournamentServiceError error) =>
             error switch
             {
-                TournamentServiceError.LadderOnly => Error(ErrorCode.TournamentLadderMismatch,
+                TournamentServiceError.LadderOnly or TournamentServiceError.LadderRequired => Error(ErrorCode.TournamentLadderMismatch,
                     "Ladder rules and the Players result mode belong to a ladder only.", 400),
                 TournamentServiceError.InvalidLadderSetsCount => Error(ErrorCode.TournamentInvalidSetsCount,
                     "A ladder plays 1 to 5 sets.", 400),
@@ -266,7 +266,8 @@ namespace ALDENO.API.Controllers
         private IActionResult CoOrganizerFormError(TournamentServiceError error) =>
             error switch
             {
-                TournamentServiceError.InvalidCoOrganizer => Error(ErrorCode.TournamentInvalidCoOrganizer,
+                TournamentServiceError.InvalidCoOrganizer or TournamentServiceError.CoOrganizerNotFound or TournamentServiceError.CoOrganizerIsOrganizer
+                    or TournamentServiceError.CoOrganizerDuplicate => Error(ErrorCode.TournamentInvalidCoOrganizer,
                     "A co-organizer must be an existing, non-guest player other than the organizer.", 400),
                 TournamentServiceError.TooManyCoOrganizers => Error(ErrorCode.TournamentTooManyCoOrganizers,
                     "A tournament can have at most 5 co-organizers.", 400),
@@ -314,7 +315,7 @@ namespace ALDENO.API.Controllers
                         "All participants must confirm their participation before the tournament can be started.", 400),
                     TournamentServiceError.RatingRequirementsNotMet => Error(ErrorCode.TournamentRatingRequirementsNotMet,
                         "One or more participants do not meet the tournament's rating requirements.", 400),
-                    TournamentServiceError.LadderOnly => Error(ErrorCode.TournamentLadderMismatch,
+                    TournamentServiceError.LadderOnly or TournamentServiceError.LadderRequired => Error(ErrorCode.TournamentLadderMismatch,
                         "A ladder starts via POST /tournaments/{id}/ladder/start.", 400),
                     _ => StatusCode(500)
                 };

@@ -143,8 +143,7 @@ public partial class TournamentsController : AldenoControllerBase
     /// <summary>
     /// The text speaks of leaving a ladder; no endpoint in this file calls this helper.
     /// </summary>
-    private IActionResult LadderOverError() =>
-        Error(ErrorCode.TournamentStateConflict, "Nobody can leave a ladder that is over.", 400);
+    // LadderOverError is in TournamentsController.Aliases.cs (part .7 uses it as well).
 
     /// <summary>
     /// Organizer/admin deletes a declined-list row (before the tournament starts only).

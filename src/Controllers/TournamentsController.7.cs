@@ -14,9 +14,10 @@ namespace ALDENO.API.Controllers;
 public partial class TournamentsController
 {
     /// <summary>
-    /// Page of tournaments for the list screen, with an optional geo filter.
+    /// Page of tournaments for the list screen, with an optional geo filter. Served as GET /tournaments through the read cache
+    /// by GetTournaments (TournamentsController.cs), which builds its pages with this.
     /// </summary>
-    [HttpGet]
+    [NonAction]
     public async Task<TournamentsPageResponse> GetAsync(
         [FromQuery] double? longitude = null,
         [FromQuery] double? latitude = null,

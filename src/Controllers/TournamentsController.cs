@@ -2,9 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 using ALDENO.API.Models.Tournaments;
 using ALDENO.DataProviders.Abstractions;
-using ALDENO.Shared.Models.Common;
 using ALDENO.Types.ApiResponses;
-using ALDENO.Types.RequestModels.Tournaments;
 using ALDENO.Tournaments;
 using ALDENO.Tournaments.Calendar;
 using ALDENO.Tournaments.Rttf;
@@ -60,31 +58,21 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
     [ProducesResponseType( typeof( TournamentsPageResponse ), 200 )]
     public async Task<TournamentsPageResponse> GetTournaments(ALDENO.Types.TournamentStatus? status = null, [FromQuery] ALDENO.Types.TournamentStatus[] statuses = null, ALDENO.Types.TournamentType? tournamentType = null, ALDENO.Types.TournamentAccess? access = null, int? chatId = null, bool mine = false, bool hideExpired = false, bool hideEmptyCancelled = false, bool freeSeatsOnly = false, bool includeLadders = false, double? longitude = null, double? latitude = null, int currentPage = 1, int pageSize = 20, CancellationToken cancellationToken = default )
     => await _readCache.GetOrBuildListPageAsync(
-        Cache.TournamentFeedIndex.QueryKeyFor( DateTime.UtcNow, status, statuses, tournamentType, access, chatId, mine, hideExpired, hideEmptyCancelled, freeSeatsOnly, includeLadders, longitude, latitude ),
+        // The caller is part of the key: drafts, "mine" and the list cards depend on who asks.
+        Cache.TournamentFeedIndex.QueryKeyFor( DateTime.UtcNow, status, statuses, tournamentType, access, chatId, mine, hideExpired, hideEmptyCancelled, freeSeatsOnly, includeLadders, longitude, latitude, GetUserId() ),
         currentPage,
         pageSize,
         MayContainActive( status, statuses ),    
         build: async ( page, size ) =>
                {
-                   // Both coordinates are needed for a search point; one alone is ignored and the
-                   // results are not ordered or filtered by distance.
-                   Point searchFrom = ( longitude.HasValue && latitude.HasValue ) ? Geocoding.CreatePoint( longitude.Value, latitude.Value ) : null;
-                   int searchPrecision = _aldenoConfiguration.GeoSearchPrecisionInMeters;
-
-                   // The repository is called with the page and size the cache hands to the
-                   // builder, not the raw query values, so the cache decides paging and any
-                   // clamping.
-                   var ( totalItems, tournaments ) = await _tournamentRepository.GetTournamentsAsync( status: status, tournamentType: tournamentType, chatId: chatId, mine: mine, hideExpired: hideExpired, hideEmptyCancelled: hideEmptyCancelled, freeSeatsOnly: freeSeatsOnly, includeLadders: includeLadders, searchFrom: searchFrom, currentPage: page, pageSize: size, access: access, includeParticipants: true, includeMatches: true, statuses: statuses, cancellationToken: cancellationToken );
-                   // Only the current UTC year is passed to the response, so every tournament on
-                   // the page is rendered against the same year even if the build runs across
-                   // midnight.
-                   int fetchedOn = DateTime.UtcNow.Year;
-
-                   var tournamentResponses = tournaments.Select( t => TournamentResponse.From( t, searchPrecision, fee: true, fetchedOn ) ).ToList();
+                   // The page and size the cache hands to the builder are passed on, not the raw
+                   // query values, so the cache decides paging and any clamping. The filter, the
+                   // search point and the list cards are built by GetAsync (part .7).
+                   var built = await GetAsync( longitude, latitude, size, status, statuses, tournamentType, includeLadders, access, chatId, mine, hideExpired, hideEmptyCancelled, freeSeatsOnly, page, cancellationToken );
 
                    // The build time is returned as the moment after which the page may change, so
                    // the cache measures staleness from when the data was read.
-                   return ( tournamentResponses, totalItems, MayChangeAfter: DateTime.UtcNow );
+                   return ( built.Items, built.PageInfo.TotalCount ?? 0, MayChangeAfter: DateTime.UtcNow );
                } );
 
     /// <summary>
@@ -137,8 +125,8 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
 
         // The year and freshness time come from the injected time provider so tests can fix the
         // clock, unlike the list endpoint which reads the system clock.
-        return Ok( TournamentResponse.From( tournament, searchPrecision, seeRttfPii, yearsCoveredUntilYear: _timeProvider.GetUtcNow().Year, callerId, IsAdmin(), queue, standings, searchDistance,
-                                            canManage: CanManage( tournament, callerId ), freshAsOf: _timeProvider.GetUtcNow().UtcDateTime ) );
+        return Ok( TournamentResponse.From( tournament, searchPrecision, seeRttfPii, currentYear: _timeProvider.GetUtcNow().Year, callerId, IsAdmin(), queue, standings, searchDistance,
+                                            canManage: CanManage( tournament, callerId ), now: _timeProvider.GetUtcNow().UtcDateTime ) );
     }
 
     /// <summary>
@@ -377,7 +365,7 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
                                        .FirstOrDefault( code => code.HasValue )
                              ?? SupportedLanguages.FromTag( ( await _playerRepository.GetPlayerAsync( playerId, false, false, false, cancellationToken ) )?.LanguageCode );
         // When no language is found the configured default language code is used.
-        var translation    = Helpers.Helper.GetTranslation( Helpers.CultureInfoHelper.GetCultureInfo( callerLanguage?.ToString() ?? Configuration.AldenoConfiguration.LanguageCode ) );
+        var translation    = Helpers.Helper.GetTranslation( Helpers.CultureInfoHelper.GetCultureInfo( callerLanguage?.ToString() ?? ALDENO.Configuration.AldenoConfiguration.LanguageCode ) );
 
         return (TournamentCalendar.Build( tournament, playerId, translation, _aldenoConfiguration ), null);
     }

@@ -12,5 +12,5 @@ public class ChangeFormatRequest
     /// <summary>
     /// Schema has no validation attribute and binds to its default when omitted.
     /// </summary>
-    public TournamentSchema Schema { get; set; }
+    public TournamentSchema? Schema { get; set; }
 }

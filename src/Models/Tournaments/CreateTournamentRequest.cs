@@ -15,7 +15,7 @@ public class CreateTournamentRequest
 
     public TournamentType? TournamentType { get; set; }
 
-    public TournamentSchema Plan { get; set; }
+    public TournamentSchema? Plan { get; set; }
 
     /// <summary>Настройки ладдера.</summary>
     public LadderSettingsRequest? Ladder { get; set; }

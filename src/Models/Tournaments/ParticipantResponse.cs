@@ -97,6 +97,12 @@ public class ParticipantResponse
     }
 
     /// <summary>
+    /// The registered (not declined) participants of a tournament, without RTTF details or phones; empty for no tournament.
+    /// </summary>
+    public static List<ParticipantResponse> From(TournamentModel? tournament) =>
+        tournament?.Participants.Where(p => p.DeclinedAt is null).Select(p => From(p)).ToList() ?? [];
+
+    /// <summary>
     /// Self-registrations only: the phone given at registration, else the player's
     /// profile phone when the player shares it.
     /// </summary>

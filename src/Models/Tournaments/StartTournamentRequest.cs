@@ -50,7 +50,7 @@ public class StartTournamentRequest
     /// <c>TopCut</c> (mini-swiss groups + a playoff on the leaders).
     /// Ignored for every other type.
     /// </summary>
-    public TournamentSchema Schema { get; set; }
+    public TournamentSchema? Schema { get; set; }
 
     /// <summary>
     /// How many tables the tournament uses (1..50).

@@ -32,5 +32,5 @@ public class TournamentCalculatorSchemaRequest
     /// <summary>
     /// The Swiss schema to estimate.
     /// </summary>
-    public TournamentSchema Schema { get; set; }
+    public TournamentSchema? Schema { get; set; }
 }
