@@ -55,7 +55,7 @@ public partial class TournamentRepository(AldenoDbContext db, TimeProvider time)
         IQueryable<TournamentModel> q = db.Set<TournamentModel>().AsNoTracking();
         if (filter.VenueId is int venueId) q = q.Where(t => t.VenueId == venueId);
         if (filter.Status is TournamentStatus status) q = q.Where(t => t.Status == status);
-        if (filter.Statuses is { Length: > 0 } statuses) q = q.Where(t => statuses.Contains(t.Status));
+        if (filter.Statuses is { Length: > 0 }) { var statuses = filter.Statuses.ToList(); q = q.Where(t => statuses.Contains(t.Status)); }
         if (filter.TournamentType is TournamentType type) q = q.Where(t => t.TournamentType == type);
         if (filter.ExcludeLadders) q = q.Where(t => t.TournamentType != TournamentType.Ladder);
         if (filter.Access is TournamentAccess access) q = q.Where(t => t.Access == access);

@@ -7,6 +7,7 @@ var builder = WebApplication.CreateBuilder(args);
 if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:5081");
 var app = builder.Build();
 var log = new CallLog();
+Telegram.DataDir = app.Environment.ContentRootPath;
 
 // ---- recorded calls ----
 app.MapGet("/sent", (string? host) => Results.Json(log.All(host)));
@@ -92,6 +93,12 @@ static class Body
 static class Telegram
 {
     static long messageId;
+    public static string DataDir = ".";
+
+    // The forum topics of each chat, from forum-topics.json beside the program.
+    static bool HasTopic(string chatId, long topic) =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(DataDir, "forum-topics.json")))?[chatId] is JsonArray topics
+        && topics.Any(t => (long?)t == topic);
     public static IResult Error(int code, string description) =>
         Results.Json(new JsonObject { ["ok"] = false, ["error_code"] = code, ["description"] = description }, statusCode: code);
     static IResult Ok(JsonNode? result) => Results.Json(new JsonObject { ["ok"] = true, ["result"] = result });
@@ -157,6 +164,10 @@ static class Telegram
                 var invite = new JsonObject { ["invite_link"] = link, ["creator"] = BotUser(token), ["creates_join_request"] = false, ["is_primary"] = false, ["is_revoked"] = false };
                 foreach (var k in new[] { "name", "expire_date", "member_limit" }) if (body[k] is { } v) invite[k] = v.DeepClone();
                 return Ok(invite);
+            case "sendChatAction":
+                if (string.IsNullOrEmpty(Get("chat_id")) || string.IsNullOrEmpty(Get("action"))) return Error(400, "Bad Request: chat_id/action is empty");
+                if (Get("message_thread_id") is { } thread && !HasTopic(Get("chat_id")!, Num("message_thread_id"))) return Error(400, "Bad Request: message thread not found");
+                return Ok(true);
             default: return Ok(true);
         }
     }

@@ -233,7 +233,8 @@ public class TournamentModelConfiguration : IEntityTypeConfiguration<TournamentM
         t.Property(x => x.Schema).HasConversion(s => JsonSerializer.Serialize(s, Json), s => JsonSerializer.Deserialize<TournamentSchema>(s, Json))
             .HasColumnType("text");
         t.Property(x => x.LadderDraw).HasConversion(d => JsonSerializer.Serialize(d, Json), s => JsonSerializer.Deserialize<int[]>(s, Json))
-            .HasColumnType("text");
+            .HasColumnType("text").Metadata.SetValueComparer(new Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<int[]?>(
+                (a, b) => a == null ? b == null : b != null && a.SequenceEqual(b), a => a == null ? 0 : a.Aggregate(0, HashCode.Combine), a => a == null ? null : a.ToArray()));
         t.Property(x => x.Version).IsConcurrencyToken();
         t.HasOne(x => x.Organizer).WithMany().HasForeignKey(x => x.OrganizerId).OnDelete(DeleteBehavior.Restrict);
         t.HasOne(x => x.Venue).WithMany().HasForeignKey(x => x.VenueId);

@@ -36,6 +36,6 @@ public class RttfExportService : IRttfExportService
                 new XAttribute("player1", m.Participant1Id!), new XAttribute("player2", m.Participant2Id!),
                 new XAttribute("score", $"{Num(m.Score1)}:{Num(m.Score2)}"),
                 new XAttribute("stage", SchemaCalculator.StageOf(m.Bracket))))));
-        return new XDocument(new XDeclaration("1.0", "utf-8", null), report).ToString();
+        return "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + Environment.NewLine + report;
     }
 }
