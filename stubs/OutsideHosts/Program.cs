@@ -1,5 +1,5 @@
-// Stand-in for the Telegram Bot API and Firebase Cloud Messaging servers, used in development and tests; not a real implementation.
-// Every call received is kept in memory and can be read back with GET /sent (?host=telegram|fcm) and cleared with DELETE /sent.
+// Stand-in for the Telegram Bot API, Firebase Cloud Messaging and a peer API instance's live-refresh, used in development and tests; not a real implementation.
+// Every call received is kept in memory and can be read back with GET /sent (?host=telegram|fcm|peer) and cleared with DELETE /sent.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -38,6 +38,13 @@ app.MapPost("/v1/projects/{project}/{action}", async (HttpRequest req, string pr
     if (error is not null)
         return Results.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = 400, ["message"] = error, ["status"] = "INVALID_ARGUMENT" } }, statusCode: 400);
     return Results.Json(new JsonObject { ["name"] = $"projects/{project}/messages/{Interlocked.Increment(ref fcmCounter)}" });
+});
+
+// ---- a peer API instance: POST /internal/live-refresh (the tournament live fan-out) ----
+app.MapPost("/internal/live-refresh", async (HttpRequest req) =>
+{
+    log.Add("peer", "live-refresh", req.Headers["X-Internal-Key"].ToString(), await Body.Read(req));
+    return Results.Ok();
 });
 
 // New outside hosts (Google OAuth, RTTF pages, map short links, IP geolocation...) go here as more Map* calls using log.Add(...).
