@@ -28,6 +28,8 @@ public class SchedulingRulesTests
         TournamentScheduler.Link(t);
     }
 
+    private static (int, int) Pair(TournamentMatchModel m) => (Math.Min(m.Participant1Id!.Value, m.Participant2Id!.Value), Math.Max(m.Participant1Id!.Value, m.Participant2Id!.Value));
+
     /// <summary>Plays every open match with both players: the better seed (lower id) wins 2:0, or as given.</summary>
     private static void Play(TournamentModel t, Func<TournamentMatchModel, bool>? firstWins = null)
     {
@@ -44,7 +46,7 @@ public class SchedulingRulesTests
     {
         var t = Tournament(5, TournamentType.RoundRobin);
         Assert.Equal(10, t.Matches.Count);
-        Assert.Equal(10, t.Matches.Select(m => (Math.Min(m.Participant1Id!.Value, m.Participant2Id!.Value), Math.Max(m.Participant1Id!.Value, m.Participant2Id!.Value))).Distinct().Count());
+        Assert.Equal(10, t.Matches.Select(Pair).Distinct().Count());
         Assert.All(t.Matches.GroupBy(m => m.Round), r => Assert.Equal(r.Count() * 2, r.SelectMany(m => new[] { m.Participant1Id, m.Participant2Id }).Distinct().Count()));
     }
 
@@ -59,7 +61,7 @@ public class SchedulingRulesTests
         Play(t);
         Play(t);
         Assert.Equal(3, t.Matches.Max(m => m.Round));
-        var pairs = t.Matches.Where(m => m.Participant2Id is not null).Select(m => (Math.Min(m.Participant1Id!.Value, m.Participant2Id!.Value), Math.Max(m.Participant1Id!.Value, m.Participant2Id!.Value))).ToList();
+        var pairs = t.Matches.Where(m => m.Participant2Id is not null).Select(Pair).ToList();
         Assert.Equal(pairs.Count, pairs.Distinct().Count());
         Assert.Equal(3, t.Matches.Count(m => m.Participant2Id is null));
         Assert.Equal(3, t.Matches.Where(m => m.Participant2Id is null).Select(m => m.WalkoverWinnerId).Distinct().Count());
@@ -96,7 +98,7 @@ public class SchedulingRulesTests
         // Group 1 is seeds 1,4,5,8 and group 2 seeds 2,3,6,7: 1-4 and 2-3 met already and are not replayed.
         var carried = SecondStageBuilder.CarryOverPairs(t);
         Assert.Equal([(1, 4), (2, 3)], carried.Order().ToArray());
-        Assert.All(final.Where(m => carried.Contains((Math.Min(m.Participant1Id!.Value, m.Participant2Id!.Value), Math.Max(m.Participant1Id!.Value, m.Participant2Id!.Value)))),
+        Assert.All(final.Where(m => carried.Contains(Pair(m))),
             m => Assert.Equal(TournamentMatchStatus.Completed, m.Status));
     }
 
@@ -104,7 +106,7 @@ public class SchedulingRulesTests
     public void StandingsRankByPointsWhereAWalkoverLossScoresNothing()
     {
         var t = Tournament(3, TournamentType.RoundRobin);
-        var byPair = t.Matches.ToDictionary(m => (Math.Min(m.Participant1Id!.Value, m.Participant2Id!.Value), Math.Max(m.Participant1Id!.Value, m.Participant2Id!.Value)));
+        var byPair = t.Matches.ToDictionary(Pair);
         void Result(TournamentMatchModel m, decimal s1, decimal s2, int? walkover = null) =>
             (m.Score1, m.Score2, m.Status, m.IsWalkover, m.WalkoverWinnerId) = (s1, s2, TournamentMatchStatus.Completed, walkover is not null, walkover);
         Result(byPair[(1, 2)], byPair[(1, 2)].Participant1Id == 1 ? 2 : 1, byPair[(1, 2)].Participant1Id == 1 ? 1 : 2); // 1 beats 2, 2:1
