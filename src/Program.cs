@@ -83,6 +83,8 @@ internal class Program
         services.AddSingleton<Microsoft.AspNetCore.SignalR.IUserIdProvider, PlayerIdUserIdProvider>()
             .AddSingleton<IGeoChatWatchers, GeoChatWatchers>()
             .AddSingleton<IChatLiveBroadcaster, SignalRChatLiveBroadcaster>();
+        // Live pushes to this instance's clients; the tournament service also fans them out to the peers.
+        services.AddSingleton<ITournamentLiveBroadcaster, ALDENO.API.Hubs.SignalRTournamentLiveBroadcaster>();
 
         builder.Services.AddCors(options =>
         {
@@ -126,6 +128,7 @@ internal class Program
         app.UseIdempotency();
         app.MapControllers();
         app.MapHub<ChatHub>("/hubs/chat");
+        app.MapHub<ALDENO.API.Hubs.TournamentHub>("/hubs/tournament");
         app.Run();
     }
 

@@ -28,4 +28,13 @@ public class AldenoConfiguration
 
     /// <summary>Distinct reporters with open reports from whom on a geo chat message is hidden from other readers.</summary>
     public int ReportsAutoHideReporters { get; set; } = 3;
+
+    /// <summary>Base addresses of the peer instances that live pushes are fanned out to (loopback only).</summary>
+    public string[] PeerInstances { get; set; } = [];
+
+    /// <summary>Distances shown to players are rounded down to this many metres.</summary>
+    public int GeoSearchPrecisionInMeters { get; set; } = 500;
+
+    /// <summary>The public web site, for links to its pages.</summary>
+    public string SiteUrl { get; set; } = "https://aldeno.local";
 }

@@ -1,6 +1,10 @@
+using Microsoft.EntityFrameworkCore;
+using ALDENO.DataProviders.Models;
+using ALDENO.PushNotifications;
+
 namespace ALDENO.Tournaments;
 
-// The RTTF part of the tournament service; the tournaments themselves (issue 10) add the rest of this partial interface.
+// The RTTF part of the tournament service.
 public partial interface ITournamentService
 {
     /// <summary>Refreshes the tournaments and standings of a player whose RTTF link changed.</summary>
@@ -9,6 +13,13 @@ public partial interface ITournamentService
 
 public partial class TournamentService : ITournamentService
 {
-    // No tournament data exists before issue 10 brings tournaments in, so there is nothing to refresh yet.
-    public Task NotifyPlayerRttfChangedAsync(int playerId, CancellationToken cancellationToken) => Task.CompletedTask;
+    public async Task NotifyPlayerRttfChangedAsync(int playerId, CancellationToken cancellationToken)
+    {
+        var tournamentIds = await db.Set<TournamentParticipantModel>().Where(p => p.PlayerId == playerId)
+            .Select(p => p.TournamentId).Distinct().ToListAsync(cancellationToken);
+        foreach (var tournament in await db.Set<TournamentModel>().Where(t => tournamentIds.Contains(t.Id)).ToListAsync(cancellationToken))
+        {
+            await SaveAsync(tournament, TournamentChange.Participants, cancellationToken);
+        }
+    }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the Telegram Bot API and Firebase Cloud Messaging servers (and Google sign-in, see Google.cs), used in development and tests; not a real implementation.
-// Every call received is kept in memory and can be read back with GET /sent (?host=telegram|fcm) and cleared with DELETE /sent.
+// Stand-in for the Telegram Bot API, Firebase Cloud Messaging, Google sign-in (Google.cs), the RTTF site (Rttf.cs) and a peer API instance's live-refresh, used in development and tests; not a real implementation.
+// Every call received is kept in memory and can be read back with GET /sent (?host=telegram|fcm|peer|...) and cleared with DELETE /sent.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -7,6 +7,7 @@ var builder = WebApplication.CreateBuilder(args);
 if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:5081");
 var app = builder.Build();
 var log = new CallLog();
+Telegram.DataDir = app.Environment.ContentRootPath;
 
 // ---- recorded calls ----
 app.MapGet("/sent", (string? host) => Results.Json(log.All(host)));
@@ -45,7 +46,14 @@ Google.Map(app, log);
 // ---- RTTF ratings site: /player/{id} (Rttf.cs) ----
 app.MapGet("/player/{id:int}", (int id) => { log.Add("rttf", "player", id.ToString(), null); return Rttf.Profile(id); });
 
-// New outside hosts (map short links, map short links, IP geolocation...) go here as more Map* calls using log.Add(...).
+// ---- a peer API instance: POST /internal/live-refresh (the tournament live fan-out) ----
+app.MapPost("/internal/live-refresh", async (HttpRequest req) =>
+{
+    log.Add("peer", "live-refresh", req.Headers["X-Internal-Key"].ToString(), await Body.Read(req));
+    return Results.Ok();
+});
+
+// New outside hosts (map short links, IP geolocation...) go here as more Map* calls using log.Add(...).
 
 app.Run();
 
@@ -98,6 +106,12 @@ static class Body
 static class Telegram
 {
     static long messageId;
+    public static string DataDir = ".";
+
+    // The forum topics of each chat, from forum-topics.json beside the program.
+    static bool HasTopic(string chatId, long topic) =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(DataDir, "forum-topics.json")))?[chatId] is JsonArray topics
+        && topics.Any(t => (long?)t == topic);
     public static IResult Error(int code, string description) =>
         Results.Json(new JsonObject { ["ok"] = false, ["error_code"] = code, ["description"] = description }, statusCode: code);
     static IResult Ok(JsonNode? result) => Results.Json(new JsonObject { ["ok"] = true, ["result"] = result });
@@ -163,6 +177,10 @@ static class Telegram
                 var invite = new JsonObject { ["invite_link"] = link, ["creator"] = BotUser(token), ["creates_join_request"] = false, ["is_primary"] = false, ["is_revoked"] = false };
                 foreach (var k in new[] { "name", "expire_date", "member_limit" }) if (body[k] is { } v) invite[k] = v.DeepClone();
                 return Ok(invite);
+            case "sendChatAction":
+                if (string.IsNullOrEmpty(Get("chat_id")) || string.IsNullOrEmpty(Get("action"))) return Error(400, "Bad Request: chat_id/action is empty");
+                if (Get("message_thread_id") is { } thread && !HasTopic(Get("chat_id")!, Num("message_thread_id"))) return Error(400, "Bad Request: message thread not found");
+                return Ok(true);
             default: return Ok(true);
         }
     }

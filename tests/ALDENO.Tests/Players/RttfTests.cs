@@ -96,6 +96,30 @@ public class RttfTests(ApiFixture api)
     }
 
     [Fact]
+    public async Task AnOrganizerLinksOnlyAConfirmedParticipant()
+    {
+        await FreeAsync(1004);
+        var player = await PlayerSeed.AddAsync();
+        var organizer = await PlayerSeed.AddAsync();
+        var participant = new TournamentParticipantModel { PlayerId = player.Id };
+        await using (var db = ApiFixture.Db())
+        {
+            db.Add(new TournamentModel { Name = "Cup", OrganizerId = organizer.Id, Participants = { participant } });
+            await db.SaveChangesAsync();
+        }
+
+        var (refused, error) = await Read(await api.Client(organizer.Id).PostAsJsonAsync($"/rttf/players/{player.Id}", new { rttfId = 1004 }));
+        Assert.Equal((HttpStatusCode.Forbidden, "RttfProfileNotConfirmed"), (refused, (string)error!["errorCode"]!));
+
+        await using (var db = ApiFixture.Db())
+        {
+            await db.Set<TournamentParticipantModel>().Where(p => p.Id == participant.Id)
+                .ExecuteUpdateAsync(s => s.SetProperty(p => p.Confirmed, true));
+        }
+        Assert.Equal(HttpStatusCode.OK, (await api.Client(organizer.Id).PostAsJsonAsync($"/rttf/players/{player.Id}", new { rttfId = 1004 })).StatusCode);
+    }
+
+    [Fact]
     public async Task ConfirmedLinkStaysWithTheOwnerAndConfirmIsTheOwners()
     {
         await FreeAsync(1005);
