@@ -66,6 +66,8 @@ internal class Program
             // issue 5 brings the game registration service into the build:
             // .AddScoped<IGameRegistrationService, GameRegistrationService>()
             .ConfigureAuthentication(config)
+            // Venue claims are moderated by administrators and support administrators.
+            .AddAuthorization(o => o.AddPolicy("VenueModeration", p => p.RequireRole(nameof(Role.Admin), nameof(Role.SupportAdmin))))
             .ConfigureSwagger();
 
         services.ConfigureApiBehavior()

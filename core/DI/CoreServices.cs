@@ -30,6 +30,7 @@ public static class CoreServices
         services.AddSingleton<IErrorReporting, ErrorReporting>();
         services.AddScoped<ISystemService, SystemService>();
         services.AddDonationServices(configuration);
+        services.AddVenueServices(configuration);
         return services;
     }
 }

@@ -1,4 +1,6 @@
 using ALDENO.DataProviders.Models;
+using ALDENO.Helpers;
+using ALDENO.Translations;
 
 namespace ALDENO.Extensions;
 
@@ -9,6 +11,14 @@ public static class PlayerModelExtensions
         !string.IsNullOrWhiteSpace(player.CustomName) ? player.CustomName : player.Name;
 
     public static bool IsTelegramUser(this PlayerModel player) => player.TelegramUserId.HasValue;
+
+    /// <summary>The display name, else the Telegram login, else "#" and the id.</summary>
+    public static string GetDisplayNameOrLogin(this PlayerModel player) =>
+        player.GetDisplayName() ?? player.TelegramUsername ?? $"#{player.Id}";
+
+    /// <summary>The texts in the player's language.</summary>
+    public static TranslationBase GetTranslation(this PlayerModel player) =>
+        Helper.GetTranslation(CultureInfoHelper.GetCultureInfo(player.LanguageCode));
 }
 
 public static class HandModelExtensions

@@ -2,7 +2,10 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.OpenApi;
 using System.Security.Claims;
+using ALDENO.API.Models.Venues;
+using ALDENO.Types;
 using ALDENO.Types.ApiResponses;
+using ALDENO.Venues;
 
 namespace ALDENO.API.Controllers;
 
@@ -23,6 +26,10 @@ public abstract class AldenoControllerBase : ControllerBase
         return Convert.ToInt32(user.FindFirst("PlayerId")?.Value);
     }
 
+    /// <summary>The caller's venue rights from their roles: Admin, or SupportAdmin as the venue moderator.</summary>
+    internal VenueGlobalRole GetVenueGlobalRole() =>
+        IsAdmin() ? VenueGlobalRole.Admin : User.IsInRole(nameof(Role.SupportAdmin)) ? VenueGlobalRole.Moderator : VenueGlobalRole.None;
+
     internal string? GetEmail(ClaimsPrincipal? user = null)
     {
         user ??= User;
@@ -31,6 +38,13 @@ public abstract class AldenoControllerBase : ControllerBase
 
     internal virtual ObjectResult Error(ErrorCode errorCode, string detail, int status = StatusCodes.Status400BadRequest, string? title = null)
         => ErrorResult(errorCode, detail, status, title);
+
+    /// <summary>The error response of a venue service error.</summary>
+    internal ObjectResult MapError(VenueServiceError error)
+    {
+        var (code, message, status) = VenueErrorMap.Map(error);
+        return Error(code, message, status);
+    }
 
     internal static ObjectResult ErrorResult(ErrorCode errorCode, string detail, int status, string? title)
     {

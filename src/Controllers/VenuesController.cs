@@ -600,7 +600,7 @@ public class VenuesController : AldenoControllerBase
             // its markup from breaking the message or being interpreted. Numeric ids and the
             // configured page link are left as they are. The text follows the administrator's
             // configured language, not the caller's.
-            await _botClient.SendMessage(new ChatId(_aldenoConfiguration.SuperAdmin), string.Format(
+            await _botClient.SendMessage(new ChatId(_aldenoConfiguration.SuperAdmin!.Value), string.Format(
                 Helper.GetTranslation(CultureInfoHelper.GetCultureInfo(_aldenoConfiguration.SuperAdminLanguageCode)).Telegram_VenueClaim_ToAdmin,
                 WebUtility.HtmlEncode(venue.Name), venue.Id, WebUtility.HtmlEncode(claimantName), WebUtility.HtmlEncode(role), WebUtility.HtmlEncode(contact ?? "N/A"),
                 _aldenoConfiguration.VenueClaimsModerationPageUrl(_aldenoConfiguration.SuperAdminLanguageCode)),
@@ -626,7 +626,7 @@ public class VenuesController : AldenoControllerBase
 
             // This notice has no e-mail and no cooldown; only Telegram is used. User-supplied
             // values are encoded for HTML parse mode, and a missing place shows "N/A".
-            await _botClient.SendMessage(new ChatId(_aldenoConfiguration.SuperAdmin), string.Format(
+            await _botClient.SendMessage(new ChatId(_aldenoConfiguration.SuperAdmin!.Value), string.Format(
                 Helper.GetTranslation(CultureInfoHelper.GetCultureInfo(_aldenoConfiguration.SuperAdminLanguageCode)).Telegram_VenueCreated_ToAdmin,
                 WebUtility.HtmlEncode(venue.Name), venue.Id, WebUtility.HtmlEncode(venue.Place ?? "N/A"), WebUtility.HtmlEncode(creator?.ToString() ?? $"player #{creatorId}"),
                 _aldenoConfiguration.VenueConsolePageUrl(venue.Id, _aldenoConfiguration.SuperAdminLanguageCode)),

@@ -45,4 +45,7 @@ public class PlayerModel
     public ICollection<PlayerChatModel> PlayersChats { get; set; } = new List<PlayerChatModel>();
     public ICollection<PlayerRoleModel> Roles { get; set; } = new List<PlayerRoleModel>();
     public ICollection<RefreshTokenModel> RefreshTokens { get; set; } = new List<RefreshTokenModel>();
+
+    /// <summary>The name the player is shown under.</summary>
+    public override string ToString() => ALDENO.Extensions.PlayerModelExtensions.GetDisplayNameOrLogin(this);
 }

@@ -1,0 +1,7 @@
+using ALDENO.DataProviders.Abstractions;
+
+namespace ALDENO.DataProviders;
+
+public class DbService : IDbService
+{
+}

@@ -1,0 +1,24 @@
+using Microsoft.EntityFrameworkCore;
+using ALDENO.DataProviders.Database;
+using ALDENO.DataProviders.Models;
+using ALDENO.Services.Abstractions;
+
+namespace ALDENO.Services;
+
+public class PlayerService(AldenoDbContext db) : IPlayerService
+{
+    public Task<PlayerModel?> GetPlayerAsync(int playerId, bool includePrivateData = true, bool includePlayersChats = true,
+        bool includeOtherRatings = true, CancellationToken cancellationToken = default)
+    {
+        IQueryable<PlayerModel> players = db.Players.AsNoTracking();
+        if (includePrivateData)
+        {
+            players = players.Include(p => p.Hands).Include(p => p.Images);
+        }
+        if (includePlayersChats)
+        {
+            players = players.Include(p => p.PlayersChats).ThenInclude(c => c.Chat);
+        }
+        return players.AsSplitQuery().FirstOrDefaultAsync(p => p.Id == playerId, cancellationToken);
+    }
+}
