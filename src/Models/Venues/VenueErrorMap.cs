@@ -33,6 +33,7 @@ public static class VenueErrorMap
         VenueServiceError.ChatNotFound => (ErrorCode.VenueNotFound, "Chat not found.", StatusCodes.Status404NotFound),
         VenueServiceError.InvalidAmount => (ErrorCode.VenueInvalidAmount, "Amount must be positive.", StatusCodes.Status400BadRequest),
         VenueServiceError.ClaimNotFound => (ErrorCode.VenueClaimNotFound, "Venue claim not found.", StatusCodes.Status404NotFound),
+        VenueServiceError.NoteNotFound => (ErrorCode.VenueClaimNotFound, "Venue claim not found.", StatusCodes.Status404NotFound),
         VenueServiceError.ClaimAlreadyResolved => (ErrorCode.VenueClaimAlreadyResolved, "This claim was already resolved.", StatusCodes.Status409Conflict),
         VenueServiceError.ClaimReasonRequired => (ErrorCode.VenueClaimReasonRequired, "A reason code is required to reject a claim.", StatusCodes.Status400BadRequest),
         VenueServiceError.ClaimInvalidReason => (ErrorCode.VenueInvalidAmount, "The reason code is not valid for this claim.", StatusCodes.Status400BadRequest),
