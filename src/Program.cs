@@ -67,6 +67,8 @@ internal class Program
             .ConfigureFirebaseSdk()
             .AddScoped<IGameRegistrationService, GameRegistrationService>()
             .ConfigureAuthentication(config)
+            // Venue claims are moderated by administrators and support administrators.
+            .AddAuthorization(o => o.AddPolicy("VenueModeration", p => p.RequireRole(nameof(Role.Admin), nameof(Role.SupportAdmin))))
             .ConfigureSwagger();
 
         services.ConfigureApiBehavior()

@@ -18,19 +18,3 @@ public static class Helper
     /// <summary>The texts in the culture's language, English when there are none.</summary>
     public static Translation GetTranslation(CultureInfo culture) => culture.TwoLetterISOLanguageName == "ru" ? Russian : English;
 }
-
-public static class CultureInfoHelper
-{
-    /// <summary>The culture of a language code; the invariant culture for an unknown one.</summary>
-    public static CultureInfo GetCultureInfo(string languageCode)
-    {
-        try
-        {
-            return CultureInfo.GetCultureInfo(languageCode);
-        }
-        catch (CultureNotFoundException)
-        {
-            return CultureInfo.InvariantCulture;
-        }
-    }
-}

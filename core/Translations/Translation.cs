@@ -1,7 +1,7 @@
 namespace ALDENO.Translations;
 
 /// <summary>The texts of one language.</summary>
-public class Translation
+public class Translation : TranslationBase
 {
     public string Calendar_Duration_Calculated { get; init; } = "Duration estimated from the format and {0} participants.";
     public string Calendar_Duration_Default { get; init; } = "Duration is a default estimate.";

@@ -214,7 +214,7 @@ public class TournamentModelConfiguration : IEntityTypeConfiguration<TournamentM
     IEntityTypeConfiguration<TournamentParticipantModel>, IEntityTypeConfiguration<TournamentMatchModel>,
     IEntityTypeConfiguration<TournamentCoOrganizerModel>, IEntityTypeConfiguration<TournamentWaitlistEntryModel>,
     IEntityTypeConfiguration<TournamentGuestLinkRequestModel>, IEntityTypeConfiguration<TournamentLadderGameModel>,
-    IEntityTypeConfiguration<TournamentParticipationTokenModel>, IEntityTypeConfiguration<VenueModel>
+    IEntityTypeConfiguration<TournamentParticipationTokenModel>
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
@@ -298,12 +298,5 @@ public class TournamentModelConfiguration : IEntityTypeConfiguration<TournamentM
         t.ToTable("TournamentParticipationTokens");
         t.Property(x => x.TokenHash).HasMaxLength(64);
         t.HasIndex(x => x.TokenHash).IsUnique();
-    }
-
-    public void Configure(EntityTypeBuilder<VenueModel> v)
-    {
-        v.ToTable("Venues");
-        v.Property(x => x.Name).HasMaxLength(255);
-        v.Property(x => x.Address).HasMaxLength(255);
     }
 }

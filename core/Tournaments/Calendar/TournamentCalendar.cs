@@ -58,7 +58,7 @@ public static class TournamentCalendar
         var start = t.StartDate!.Value;
         var end = start.AddMinutes(estimated ?? DefaultDurationMinutes);
         var url = $"{configuration.SiteUrl.TrimEnd('/')}/tournaments/{t.Id}";
-        var location = string.Join(", ", new[] { t.Venue?.Name, t.Venue?.Address ?? t.Place }.Where(s => !string.IsNullOrWhiteSpace(s)));
+        var location = string.Join(", ", new[] { t.Venue?.Name, t.Venue?.Place ?? t.Place }.Where(s => !string.IsNullOrWhiteSpace(s)));
         var organizer = t.Organizer?.CustomName ?? t.Organizer?.Name ?? t.Organizer?.TelegramUsername;
         var description = new StringBuilder();
         if (!string.IsNullOrWhiteSpace(t.Description)) description.AppendLine(t.Description);
@@ -80,7 +80,7 @@ public static class TournamentCalendar
             DurationCalculated = estimated is not null,
             DurationNote = estimated is not null ? string.Format(translation.Calendar_Duration_Calculated, players) : translation.Calendar_Duration_Default,
             PlaceName = t.Venue?.Name,
-            PlaceAddress = t.Venue?.Address ?? t.Place,
+            PlaceAddress = t.Venue?.Place ?? t.Place,
             Location = location.Length > 0 ? location : null,
             Latitude = t.Venue?.Location?.Y,
             Longitude = t.Venue?.Location?.X,
