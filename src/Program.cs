@@ -64,6 +64,7 @@ internal class Program
             .AddActions(config) //must be before services that expects actions to be initialized
             .ConfigureFirebaseSdk()
             .AddScoped<IGameRegistrationService, GameRegistrationService>()
+            .AddScoped<ICachedTopService, CachedTopService>()
             .ConfigureAuthentication(config)
             .ConfigureSwagger();
 

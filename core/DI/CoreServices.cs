@@ -31,6 +31,7 @@ public static class CoreServices
         services.AddScoped<ISystemService, SystemService>();
         services.AddDonationServices(configuration);
         services.AddGameServices(configuration);
+        services.AddTopServices(configuration);
         return services;
     }
 }

@@ -38,7 +38,7 @@ public interface ICachedTopService
 
     /// <summary>Chat rankings of one player page, returned together with
     /// the <see cref="PageInfo"/>.</summary>
-    Task<(List<ApiResponses.TopChats> Chats, PageInfo PageInfo)> GetTopChatsAsync(
+    Task<(List<ALDENO.Types.ApiResponses.TopChats> ChatsList, PageInfo? PageInfo)> GetTopChatsAsync(
         PlayerModel player, PageInfo pageInfo,
         CancellationToken cancellationToken = default);
 }

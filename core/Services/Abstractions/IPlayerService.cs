@@ -1,9 +1,14 @@
+using NetTopologySuite.Geometries;
 using ALDENO.DataProviders.Models;
 
 namespace ALDENO.Services.Abstractions;
 
 public interface IPlayerService
 {
-    /// <summary>A player with hands, images and chats; null when there is none.</summary>
-    Task<PlayerModel?> GetPlayerAsync(int playerId, CancellationToken cancellationToken = default);
+    /// <summary>A player with hands and images, and with chats unless left out; null when there is none.</summary>
+    Task<PlayerModel?> GetPlayerAsync(int playerId, bool includePrivateData = true, bool includePlayersChats = true,
+        bool includeOtherRatings = true, CancellationToken cancellationToken = default);
+
+    /// <summary>Stores the place the player was last seen at as his location.</summary>
+    Task UpdatePlayerLocationAsync(int playerId, Point location, CancellationToken cancellationToken = default);
 }

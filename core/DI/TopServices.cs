@@ -1,0 +1,19 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using ALDENO.Cache;
+using ALDENO.DataProviders;
+using ALDENO.DataProviders.Abstractions;
+
+namespace ALDENO.DI;
+
+public static class TopServices
+{
+    /// <summary>Rating tables, search, dashboard, sitemap, places and statistics.</summary>
+    public static IServiceCollection AddTopServices(this IServiceCollection services, IConfiguration configuration)
+    {
+        services.AddScoped<ITopRepository, TopRepository>();
+        services.AddSingleton<IPlayerReadCache, PlayerReadCache>();
+        services.AddScoped<ISitemapRepository, SitemapRepository>();
+        return services;
+    }
+}
