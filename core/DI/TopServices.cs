@@ -3,6 +3,8 @@ using Microsoft.Extensions.DependencyInjection;
 using ALDENO.Cache;
 using ALDENO.DataProviders;
 using ALDENO.DataProviders.Abstractions;
+using ALDENO.Services;
+using ALDENO.Services.Abstractions;
 
 namespace ALDENO.DI;
 
@@ -14,6 +16,7 @@ public static class TopServices
         services.AddScoped<ITopRepository, TopRepository>();
         services.AddSingleton<IPlayerReadCache, PlayerReadCache>();
         services.AddScoped<ISitemapRepository, SitemapRepository>();
+        services.AddScoped<IStatsService, StatsService>();
         return services;
     }
 }
