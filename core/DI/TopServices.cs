@@ -17,6 +17,7 @@ public static class TopServices
         services.AddSingleton<IPlayerReadCache, PlayerReadCache>();
         services.AddScoped<ISitemapRepository, SitemapRepository>();
         services.AddScoped<IStatsService, StatsService>();
+        services.AddScoped<IDashboardService, DashboardService>();
         return services;
     }
 }

@@ -109,7 +109,7 @@ public class DashboardRatingResponse
         IsRated = data.Hand.IsRated;
         QualificationPoints = data.Hand.QualificationPoints;
         // Read from server configuration, so the UI gets the target instead of hard-coding it.
-        QualificationTarget = Configuration.AldenoConfiguration.EloQualificationPoints;
+        QualificationTarget = ALDENO.Configuration.AldenoConfiguration.EloQualificationPoints;
         Games = data.Hand.Games;
         CurrentRank = new DashboardRankResponse(data.CurrentRank);
         NextRank = data.NextRank is null ? null : new DashboardRankResponse(data.NextRank);
