@@ -88,7 +88,8 @@ public class DashboardService(AldenoDbContext db, BotSettings botSettings) : IDa
         }
         var delta = inPeriod.Sum(g => g.Delta);
         var points = inPeriod.Select(g => g.RatingAfter).Prepend(inPeriod[0].RatingAfter - inPeriod[0].Delta).ToList();
-        double low = delta != 0 ? points[0] : points.Min(), high = delta != 0 ? points[^1] : points.Max();
+        var rose = points[^1] != points[0];
+        double low = rose ? points[0] : points.Min(), high = rose ? points[^1] : points.Max();
         return new DashboardPeriod(delta, inPeriod.Count, points.Select(p => high == low ? 0 : (p - low) / (high - low)).ToList());
     }
 
