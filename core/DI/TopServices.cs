@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using ALDENO.Cache;
 using ALDENO.DataProviders;
 using ALDENO.DataProviders.Abstractions;
+using ALDENO.Places;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
 
@@ -18,6 +19,8 @@ public static class TopServices
         services.AddScoped<ISitemapRepository, SitemapRepository>();
         services.AddScoped<IStatsService, StatsService>();
         services.AddScoped<IDashboardService, DashboardService>();
+        services.Configure<PlacesOptions>(configuration.GetSection("Places"));
+        services.AddHttpClient<IPlaceSuggestionService, PlaceSuggestionService>(client => client.Timeout = TimeSpan.FromSeconds(10));
         return services;
     }
 }

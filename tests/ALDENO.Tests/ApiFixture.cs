@@ -35,6 +35,7 @@ public sealed class ApiFixture : IDisposable
             ["Telegram:BaseUrl"] = StubUrl,
             ["Firebase:BaseUrl"] = StubUrl,
             ["Firebase:ProjectId"] = "aldeno-test",
+            ["Places:BaseUrl"] = StubUrl,
             ["Smtp:PickupDirectory"] = MailDirectory,
         };
         foreach (var (key, value) in settings ?? new())

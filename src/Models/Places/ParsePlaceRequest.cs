@@ -22,6 +22,6 @@ namespace ALDENO.API.Models.Places
 		/// without the server-side HTTP fetch.
 		/// </summary>
 		[MaxLength(6000000)]
-		public string Html { get; set; }
+		public string? Html { get; set; }
 	}
 }
