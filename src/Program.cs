@@ -76,7 +76,6 @@ internal class Program
             .AddScoped<ILanguageRequestService, LanguageRequestService>()
             .AddDonations(config)
             .AddSingleton(_ => CreateSmtpClient(config))
-            .AddAuthorization(options => options.AddPolicy("StatsAccess", policy => policy.RequireRole(nameof(Role.Admin), nameof(Role.SupportAdmin))))
             .AddMemoryCache()
             .TryAddSingleton(TimeProvider.System);
         services.AddSignalR();

@@ -31,7 +31,10 @@ namespace ALDENO.API.DI
                 services.AddAuthentication("Test")
                     .AddScheme<AuthenticationSchemeOptions, TestAuthHandler>("Test", options => { });
 
-                services.AddAuthorization();
+                services.AddAuthorization(AddPolicies);
+                // Tokens are still minted in tests (sign-in and merge answers), from the AuthOptions settings when present.
+                services.AddSingleton<ITokenManager>(sp => ActivatorUtilities.CreateInstance<TokenManager>(sp,
+                    configuration.GetSection("AuthOptions").Get<AuthOptions>() ?? new AuthOptions()));
 
                 return services;
             }
@@ -94,11 +97,21 @@ namespace ALDENO.API.DI
                     };
                 });
 
-            services.AddAuthorization();
+            services.AddAuthorization(AddPolicies);
             // A singleton, so TokenManager must not depend on scoped services such as a database
             // context.
             services.AddSingleton<ITokenManager, TokenManager>();
             return services;
+        }
+
+        /// <summary>The policies the controllers name: chat and venue moderation and the statistics are open to both
+        /// administrator roles.</summary>
+        private static void AddPolicies(Microsoft.AspNetCore.Authorization.AuthorizationOptions options)
+        {
+            foreach (var policy in new[] { "ChatModeration", "StatsAccess", "VenueModeration" })
+            {
+                options.AddPolicy(policy, p => p.RequireRole(nameof(Types.Role.Admin), nameof(Types.Role.SupportAdmin)));
+            }
         }
     }
 }

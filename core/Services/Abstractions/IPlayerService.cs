@@ -5,7 +5,7 @@ namespace ALDENO.Services.Abstractions;
 
 public interface IPlayerService
 {
-    /// <summary>A player with hands and images, and with chats unless left out; null when there is none.</summary>
+    /// <summary>A player, by default with everything: hands and images (private data), chats and other ratings.</summary>
     Task<PlayerModel?> GetPlayerAsync(int playerId, bool includePrivateData = true, bool includePlayersChats = true,
         bool includeOtherRatings = true, CancellationToken cancellationToken = default);
 
