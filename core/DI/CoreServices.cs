@@ -29,9 +29,9 @@ public static class CoreServices
         services.AddSingleton(configuration.GetSection("ALDENO").Get<AldenoConfiguration>() ?? new AldenoConfiguration());
         services.AddSingleton<IErrorReporting, ErrorReporting>();
         services.AddScoped<ISystemService, SystemService>();
+        services.AddTopServices(configuration);
         services.AddDonationServices(configuration);
         services.AddGameServices(configuration);
-        services.AddTopServices(configuration);
         return services;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Telegram Bot API, Firebase Cloud Messaging and map short-link servers, used in development and tests; not a real implementation.
+// Stand-in for the Telegram Bot API and Firebase Cloud Messaging servers, used in development and tests; not a real implementation.
 // Every call received is kept in memory and can be read back with GET /sent (?host=telegram|fcm) and cleared with DELETE /sent.
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -22,6 +22,13 @@ app.MapMethods("/{botToken:regex(^bot.*$)}/{method}", ["GET", "POST"], async (Ht
     return Telegram.Handle(method, token, body);
 });
 
+// ---- map services' short links: the place page each leads to (Places.cs, places.json) ----
+app.MapGet("/places/{host}/{**path}", (HttpRequest req, string host, string? path) =>
+{
+    log.Add("places", "open", $"{host}/{path}", new JsonObject { ["accept_language"] = req.Headers.AcceptLanguage.ToString() });
+    return Places.Page(req, host, path, app.Environment.ContentRootPath);
+});
+
 // ---- Firebase Cloud Messaging HTTP v1: /v1/projects/{project}/messages:send ----
 var fcmCounter = 0L;
 app.MapPost("/v1/projects/{project}/{action}", async (HttpRequest req, string project, string action) =>
@@ -37,13 +44,6 @@ app.MapPost("/v1/projects/{project}/{action}", async (HttpRequest req, string pr
     if (error is not null)
         return Results.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = 400, ["message"] = error, ["status"] = "INVALID_ARGUMENT" } }, statusCode: 400);
     return Results.Json(new JsonObject { ["name"] = $"projects/{project}/messages/{Interlocked.Increment(ref fcmCounter)}" });
-});
-
-// ---- map services' short links: the place page each leads to (Places.cs, places.json) ----
-app.MapGet("/places/{host}/{**path}", (HttpRequest req, string host, string? path) =>
-{
-    log.Add("places", "open", $"{host}/{path}", new JsonObject { ["accept_language"] = req.Headers.AcceptLanguage.ToString() });
-    return Places.Page(req, host, path, app.Environment.ContentRootPath);
 });
 
 // New outside hosts (Google OAuth, RTTF pages, map short links, IP geolocation...) go here as more Map* calls using log.Add(...).

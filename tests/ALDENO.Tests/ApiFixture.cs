@@ -35,8 +35,8 @@ public sealed class ApiFixture : IDisposable
             ["Telegram:BaseUrl"] = StubUrl,
             ["Firebase:BaseUrl"] = StubUrl,
             ["Firebase:ProjectId"] = "aldeno-test",
-            ["Places:BaseUrl"] = StubUrl,
             ["Smtp:PickupDirectory"] = MailDirectory,
+            ["Places:BaseUrl"] = StubUrl,
         };
         foreach (var (key, value) in settings ?? new())
         {

@@ -7,7 +7,7 @@ namespace ALDENO.Tests.Tops;
 /// <summary>Players with a place and a Left hand, chats and confirmed games, put straight into the test database.</summary>
 internal static class TopSeed
 {
-    /// <summary>A spot of its own for each test, so that distance filters see only that test's players.</summary>
+    /// <summary>A spot of its own for each test.</summary>
     public static (double Lon, double Lat) Spot() => (Random.Shared.Next(-170, 170) + Random.Shared.NextDouble(), Random.Shared.Next(-60, 60) + Random.Shared.NextDouble());
 
     public static async Task<HandModel> Hand(int rating, (double Lon, double Lat)? at = null, bool rated = true, int games = 20,

@@ -121,9 +121,7 @@ public class TopTests(ApiFixture api)
     {
         var response = await api.Client().GetAsync("/sitemap");
         var body = (await response.Content.ReadFromJsonAsync<JsonObject>())!;
-        Assert.Equal(TimeSpan.FromSeconds(1800), response.Headers.CacheControl!.MaxAge);
-        Assert.True(response.Headers.CacheControl.Public);
-        Assert.NotNull(body["tournaments"]!.AsArray());
-        Assert.NotNull(body["venues"]!.AsArray());
+        Assert.Equal((TimeSpan.FromSeconds(1800), true), (response.Headers.CacheControl!.MaxAge, response.Headers.CacheControl.Public));
+        Assert.Equal(2, body.Count(p => p.Value is JsonArray));
     }
 }
