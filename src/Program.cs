@@ -66,6 +66,7 @@ internal class Program
             .AddActions(config) //must be before services that expects actions to be initialized
             .ConfigureFirebaseSdk()
             .AddScoped<IGameRegistrationService, GameRegistrationService>()
+            .AddScoped<ICachedTopService, CachedTopService>()
             .ConfigureAuthentication(config)
             // Venue claims are moderated by administrators and support administrators.
             .AddAuthorization(o => o.AddPolicy("VenueModeration", p => p.RequireRole(nameof(Role.Admin), nameof(Role.SupportAdmin))))

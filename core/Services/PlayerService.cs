@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using NetTopologySuite.Geometries;
 using ALDENO.DataProviders.Database;
 using ALDENO.DataProviders.Models;
 using ALDENO.Exceptions;
@@ -155,4 +156,7 @@ public class PlayerService(AldenoDbContext db) : IPlayerService
     public async Task<IEnumerable<PlayerOtherRatingModel>> GetOtherRatingsAsync(int playerId, CancellationToken cancellationToken) =>
         await db.Set<PlayerOtherRatingModel>().AsNoTracking().Where(r => r.PlayerId == playerId).OrderBy(r => r.SortOrder)
             .ToListAsync(cancellationToken);
+
+    public Task UpdatePlayerLocationAsync(int playerId, Point location, CancellationToken cancellationToken = default) =>
+        db.Players.Where(p => p.Id == playerId).ExecuteUpdateAsync(s => s.SetProperty(p => p.Location, location), cancellationToken);
 }

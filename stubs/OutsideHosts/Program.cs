@@ -23,6 +23,13 @@ app.MapMethods("/{botToken:regex(^bot.*$)}/{method}", ["GET", "POST"], async (Ht
     return Telegram.Handle(method, token, body);
 });
 
+// ---- map services' short links: the place page each leads to (Places.cs, places.json) ----
+app.MapGet("/places/{host}/{**path}", (HttpRequest req, string host, string? path) =>
+{
+    log.Add("places", "open", $"{host}/{path}", new JsonObject { ["accept_language"] = req.Headers.AcceptLanguage.ToString() });
+    return Places.Page(req, host, path, app.Environment.ContentRootPath);
+});
+
 // ---- Firebase Cloud Messaging HTTP v1: /v1/projects/{project}/messages:send ----
 var fcmCounter = 0L;
 app.MapPost("/v1/projects/{project}/{action}", async (HttpRequest req, string project, string action) =>

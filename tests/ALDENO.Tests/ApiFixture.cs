@@ -38,6 +38,7 @@ public sealed class ApiFixture : IDisposable
             ["Rttf:BaseUrl"] = StubUrl,
             ["Images:Folder"] = Path.Combine(MailDirectory, "images"),
             ["Smtp:PickupDirectory"] = MailDirectory,
+            ["Places:BaseUrl"] = StubUrl,
         };
         foreach (var (key, value) in settings ?? new())
         {

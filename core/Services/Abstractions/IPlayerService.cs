@@ -1,3 +1,4 @@
+using NetTopologySuite.Geometries;
 using ALDENO.DataProviders.Models;
 using ALDENO.Types;
 using ALDENO.Types.ApiResponses;
@@ -29,4 +30,7 @@ public interface IPlayerService
     Task<IList<RatingPoint>> GetRatingHistoryAsync(int playerId, HandType handType, CancellationToken cancellationToken);
 
     Task<IEnumerable<PlayerOtherRatingModel>> GetOtherRatingsAsync(int playerId, CancellationToken cancellationToken);
+
+    /// <summary>Stores the place the player was last seen at as his location.</summary>
+    Task UpdatePlayerLocationAsync(int playerId, Point location, CancellationToken cancellationToken = default);
 }
