@@ -31,9 +31,26 @@ public enum BookingMode
 public enum VenueAnnouncementKind
 {
     Info,
+    /// <summary>The venue is closed for a range (posted with a block).</summary>
+    Closure,
 }
 
 public enum VenueWalletEntryKind
 {
     TopUp,
+    /// <summary>A completed booking paid for.</summary>
+    Charge,
+}
+
+/// <summary>
+/// Where a booking stands. A pending or confirmed booking holds its amount in the player's wallet; a completed one is charged.
+/// </summary>
+public enum VenueBookingStatus
+{
+    /// <summary>Waits for the venue to confirm it.</summary>
+    Pending,
+    Confirmed,
+    Declined,
+    Cancelled,
+    Completed,
 }

@@ -6,7 +6,7 @@ using ALDENO.Types;
 namespace ALDENO.Venues;
 
 /// <summary>
-/// The venues: directory, registration and edits, claims and their moderation, representatives, and (issue 15) tables,
+/// The venues: directory, registration and edits, claims and their moderation, representatives, and their
 /// bookings, wallets, blocks, announcements and the linked chat. Rights are decided here from the caller.
 /// </summary>
 public interface IVenueService

@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 using NetTopologySuite.Geometries;
+using Telegram.Bot;
 using ALDENO.DataProviders.Database;
 using ALDENO.DataProviders.Models;
 using ALDENO.Pagination;
@@ -8,8 +10,8 @@ using ALDENO.Types;
 
 namespace ALDENO.Venues;
 
-/// <summary>The venue directory, claims and representatives on the application database.</summary>
-public partial class VenueService(AldenoDbContext db, TimeProvider timeProvider) : IVenueService
+/// <summary>The venue directory, claims and representatives on the application database; the booking side is in VenueService.Bookings.cs.</summary>
+public partial class VenueService(AldenoDbContext db, TimeProvider timeProvider, ITelegramBotClient bot, ILogger<VenueService> logger) : IVenueService
 {
     /// <summary>How near a venue of a like name must be to count as a probable duplicate of a new one.</summary>
     private const double DuplicateRadiusMeters = 2000;

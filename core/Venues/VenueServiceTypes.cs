@@ -110,11 +110,11 @@ public record VenueClaimGroupData(VenueModel Venue, IEnumerable<VenueClaimData> 
 
 public record VenueClaimData(VenueClaimModel Claim, VenueClaimNoteModel? LastNote, int NotesCount);
 
-/// <summary>The next hour a venue has free tables in.</summary>
+/// <summary>The next hour a venue has free tables in; <c>WithinWindow</c> when it starts within the soon window from now.</summary>
 public record VenueNextSlotResult(DateTime HourUtc, int Free, bool WithinWindow);
 
-/// <summary>One hour of a venue's day (issue 15).</summary>
+/// <summary>One hour of a venue's day and the tables free to book in it.</summary>
 public record VenueSlot(DateTime HourUtc, int Free);
 
-/// <summary>A player's money at a venue (issue 15).</summary>
+/// <summary>A player's money at a venue: everything paid in less charges, the part open bookings hold, and the rest.</summary>
 public record VenueBalance(decimal Total, decimal Held, decimal Available);

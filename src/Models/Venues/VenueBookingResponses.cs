@@ -24,8 +24,7 @@ public class VenueAnnouncementResponse
     };
 }
 
-// issue 15 (venue bookings) completes these with the booking model.
-
+/// <summary>A booking; the player's and the venue's names only where the view needs them.</summary>
 public class VenueBookingResponse
 {
     public int Id { get; set; }
@@ -37,11 +36,14 @@ public class VenueBookingResponse
     public DateTime StartsAt { get; set; }
     public DateTime EndsAt { get; set; }
     public int Quantity { get; set; }
+    public VenueBookingStatus Status { get; set; }
+    public decimal Amount { get; set; }
     public DateTime CreatedAt { get; set; }
 
     public static VenueBookingResponse From(VenueBooking b) => new()
     {
-        Id = b.Id, VenueId = b.VenueId, PlayerId = b.PlayerId, StartsAt = b.From, EndsAt = b.To, Quantity = b.Quantity, CreatedAt = b.CreatedAt,
+        Id = b.Id, VenueId = b.VenueId, PlayerId = b.PlayerId, StartsAt = b.From, EndsAt = b.To, Quantity = b.Quantity, Status = b.Status,
+        Amount = b.Amount, CreatedAt = b.CreatedAt,
     };
 
     /// <summary>With the player's name and avatar; needs the player loaded.</summary>
@@ -62,7 +64,7 @@ public class VenueBookingResponse
     }
 }
 
-/// <summary>One hour of a venue's day.</summary>
+/// <summary>One hour of a venue's day: its start and the tables free to book in it.</summary>
 public class VenueSlotResponse
 {
     public DateTime HourUtc { get; set; }
@@ -71,6 +73,7 @@ public class VenueSlotResponse
     public static VenueSlotResponse From(VenueSlot s) => new() { HourUtc = s.HourUtc, Free = s.Free };
 }
 
+/// <summary>A venue's day, hour by hour, in the venue's time zone.</summary>
 public class VenueAvailabilityResponse
 {
     public int VenueId { get; set; }
