@@ -15,7 +15,8 @@ public partial class VenueService
     /// <summary>How far ahead a venue's next free hour is looked for.</summary>
     private const int NextSlotHorizonDays = 7;
 
-    private static readonly VenueBookingStatus[] OpenStatuses = [VenueBookingStatus.Pending, VenueBookingStatus.Confirmed];
+    // A list, not an array: EF Core 9 cannot translate the span Contains that C# 14 binds an array to.
+    private static readonly List<VenueBookingStatus> OpenStatuses = [VenueBookingStatus.Pending, VenueBookingStatus.Confirmed];
 
     private static readonly TimeSpan Hour = TimeSpan.FromHours(1);
 
@@ -367,7 +368,7 @@ public partial class VenueService
     /// Moves a booking on to <paramref name="to"/> from one of <paramref name="from"/>; only the venue's managers may, and the
     /// booker too when <paramref name="bookerMay"/>, before the start. Gives the booker's bookings at the venue.
     /// </summary>
-    private async Task<BookingResult> ChangeBookingAsync(int bookingId, int callerId, bool isAdmin, bool bookerMay, VenueBookingStatus[] from,
+    private async Task<BookingResult> ChangeBookingAsync(int bookingId, int callerId, bool isAdmin, bool bookerMay, List<VenueBookingStatus> from,
         VenueBookingStatus to, CancellationToken cancellationToken)
     {
         var venueId = await Bookings.Where(b => b.Id == bookingId).Select(b => (int?)b.VenueId).FirstOrDefaultAsync(cancellationToken);
