@@ -25,6 +25,7 @@ public enum VenueRepresentativePermissions
 /// <summary>How a venue takes bookings.</summary>
 public enum BookingMode
 {
+    /// <summary>Players book free tables themselves; every venue has it, since nothing sets another mode.</summary>
     Auto,
 }
 
