@@ -1,4 +1,8 @@
+using Microsoft.EntityFrameworkCore;
 using ALDENO.DataProviders.Abstractions;
+using ALDENO.DataProviders.Database;
+using ALDENO.DataProviders.Models;
+using ALDENO.Types;
 
 namespace ALDENO.DataProviders;
 
@@ -9,8 +13,14 @@ public class Sitemap
     public IEnumerable<int> VenueIds { get; set; } = [];
 }
 
-public class SitemapRepository : ISitemapRepository
+public class SitemapRepository(AldenoDbContext db) : ISitemapRepository
 {
-    // The tournaments and venues are not in the model yet (issues 10 and 14); their public ids are listed here once they are.
-    public Task<Sitemap> GetSitemapAsync(CancellationToken cancellationToken = default) => Task.FromResult(new Sitemap());
+    /// <summary>The open tournaments past their draft, and every venue, by id.</summary>
+    public async Task<Sitemap> GetSitemapAsync(CancellationToken cancellationToken = default) => new()
+    {
+        TournamentIds = await db.Set<TournamentModel>()
+            .Where(t => t.Status != TournamentStatus.Draft && t.Access == TournamentAccess.Open)
+            .OrderBy(t => t.Id).Select(t => t.Id).ToListAsync(cancellationToken),
+        VenueIds = await db.Set<VenueModel>().OrderBy(v => v.Id).Select(v => v.Id).ToListAsync(cancellationToken),
+    };
 }

@@ -117,11 +117,25 @@ public class TopTests(ApiFixture api)
     }
 
     [Fact]
-    public async Task SitemapIsPublicAndCachedForHalfAnHour()
+    public async Task SitemapListsOpenTournamentsAndVenuesAndIsCachedForHalfAnHour()
     {
-        var response = await api.Client().GetAsync("/sitemap");
+        var organizer = (await GameSeed.Hands(1000, false))[0].PlayerId;
+        var open = new DataProviders.Models.TournamentModel { Name = "Open", OrganizerId = organizer, Status = Types.TournamentStatus.Ready };
+        var draft = new DataProviders.Models.TournamentModel { Name = "Draft", OrganizerId = organizer };
+        var venue = new DataProviders.Models.VenueModel { Name = "Hall" };
+        await using (var db = ApiFixture.Db())
+        {
+            db.AddRange(open, draft, venue);
+            await db.SaveChangesAsync();
+        }
+        using var fresh = new ApiFixture();
+
+        var response = await fresh.Client().GetAsync("/sitemap");
         var body = (await response.Content.ReadFromJsonAsync<JsonObject>())!;
         Assert.Equal((TimeSpan.FromSeconds(1800), true), (response.Headers.CacheControl!.MaxAge, response.Headers.CacheControl.Public));
-        Assert.Equal(2, body.Count(p => p.Value is JsonArray));
+        var tournaments = body["tournaments"]!.AsArray().Select(t => (int)t!["id"]!).ToList();
+        Assert.Contains(open.Id, tournaments);
+        Assert.DoesNotContain(draft.Id, tournaments);
+        Assert.Contains(venue.Id, body["venues"]!.AsArray().Select(v => (int)v!["id"]!));
     }
 }
