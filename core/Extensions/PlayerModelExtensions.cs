@@ -9,6 +9,10 @@ public static class PlayerModelExtensions
         !string.IsNullOrWhiteSpace(player.CustomName) ? player.CustomName : player.Name;
 
     public static bool IsTelegramUser(this PlayerModel player) => player.TelegramUserId.HasValue;
+
+    /// <summary>The display name, else the Telegram login, else "#" and the id.</summary>
+    public static string GetDisplayNameOrLogin(this PlayerModel player) =>
+        player.GetDisplayName() ?? player.TelegramUsername ?? $"#{player.Id}";
 }
 
 public static class HandModelExtensions

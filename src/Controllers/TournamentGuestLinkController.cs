@@ -180,10 +180,10 @@ namespace ALDENO.API.Controllers
                 return GuestLinkError(error.Value, tournamentId, linking: true);
             }
 
-            // isCreator and isStaff are passed as true because the service returns no error only
+            // includeRttfPii and includeContactPhone are passed as true because the service returns no error only
             // when the caller is the organizer or an admin. The current UTC year from the injected
             // TimeProvider keeps the response testable.
-            return Ok(ParticipantResponse.From(participant!, isCreator: true, _timeProvider.GetUtcNow().Year, requesterId, IsAdmin(), isStaff: true));
+            return Ok(ParticipantResponse.From(participant!, includeRttfPii: true, _timeProvider.GetUtcNow().Year, requesterId, IsAdmin(), includeContactPhone: true));
         }
 
         /// <summary>

@@ -9,4 +9,5 @@ public class VenueModel
     public string Name { get; set; } = string.Empty;
     public string? Address { get; set; }
     public Point? Location { get; set; }
+    public int? OwnerUserId { get; set; }
 }
