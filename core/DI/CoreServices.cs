@@ -37,6 +37,7 @@ public static class CoreServices
         services.AddMessageServices(configuration);
         services.AddTournamentServices(configuration);
         services.AddVenueServices(configuration);
+        services.AddTournamentTemplateServices(configuration);
         return services;
     }
 }
