@@ -35,6 +35,7 @@ public static class CoreServices
         services.AddPlayerServices(configuration);
         services.AddMessageServices(configuration);
         services.AddTournamentServices(configuration);
+        services.AddLadderServices(configuration);
         return services;
     }
 }

@@ -63,7 +63,7 @@ public class TournamentLadderController(ITournamentService _tournamentService, T
             Participant = registration.Participant is { } participant
                 ? ParticipantResponse.From(participant, true, _timeProvider.GetUtcNow().Year, playerId, IsAdmin())
                 : null,
-            WaitlistEntry = waitlistEntry is null ? null : WithPair(WaitlistEntryResponse.From(waitlistEntry, registration.Position, playerId)),
+            WaitlistEntry = waitlistEntry is null ? null : WithPair(WaitlistEntryResponse.From(waitlistEntry, registration.Position, playerId, false)),
             PairedWithPlayerId = registration.PairedWith?.PlayerId,
         });
     }
