@@ -14,7 +14,6 @@ namespace ALDENO.Tests.Tournaments;
 public class LadderTests(ApiFixture api)
 {
     private readonly IServiceProvider _started = api.Services;
-
     private static async Task<JsonNode> Json(HttpResponseMessage response) => (await response.Content.ReadFromJsonAsync<JsonNode>())!;
 
     private static async Task<string> Code(HttpResponseMessage response) => (string)(await Json(response))["errorCode"]!;
@@ -33,7 +32,6 @@ public class LadderTests(ApiFixture api)
         return id;
     }
 
-    /// <summary>The participant ids of the players, in the order given.</summary>
     private static async Task<int[]> Seats(int id, params int[] players)
     {
         await using var db = ApiFixture.Db();
@@ -202,6 +200,8 @@ public class LadderTests(ApiFixture api)
         {
             items = new[] { new { opponentParticipantId = s[1], setsMine = 1, setsOpponent = 0 }, new { opponentParticipantId = s[1], setsMine = 0, setsOpponent = 1 } },
         })))["games"]!.AsArray().Select(g => (int)g!["id"]!).ToList();
+        // SelfOnly rates no auto-confirmed record.
+        await api.Client(p[0]).PostAsJsonAsync($"/tournaments/{id}/ladder/finish", new { regMode = "SelfOnly" });
         await using (var db = ApiFixture.Db())
         {
             await db.Set<TournamentLadderGameModel>().Where(g => g.Id == recorded[0]).ExecuteUpdateAsync(x => x.SetProperty(g => g.CreatedAt, DateTime.UtcNow.AddDays(-2)));
@@ -214,8 +214,8 @@ public class LadderTests(ApiFixture api)
 
         await using (var db = ApiFixture.Db())
         {
-            var statuses = await db.Set<TournamentLadderGameModel>().Where(g => recorded.Contains(g.Id)).OrderBy(g => g.Id).Select(g => g.Status).ToListAsync();
-            Assert.Equal([LadderGameStatus.AutoConfirmed, LadderGameStatus.Recorded], statuses);
+            var statuses = await db.Set<TournamentLadderGameModel>().Where(g => recorded.Contains(g.Id)).OrderBy(g => g.Id).Select(g => new { g.Status, g.GameId }).ToListAsync();
+            Assert.Equal("AutoConfirmed:,Recorded:", string.Join(",", statuses.Select(g => $"{g.Status}:{g.GameId}")));
             var ladders = await db.Set<TournamentModel>().Where(t => t.Id == due || t.Id == idle).OrderBy(t => t.Id).Select(t => t.Status).ToListAsync();
             Assert.Equal([TournamentStatus.InProgress, TournamentStatus.Ready], ladders);
         }
