@@ -38,6 +38,7 @@ public static class CoreServices
         services.AddTournamentServices(configuration);
         services.AddVenueServices(configuration);
         services.AddTournamentTemplateServices(configuration);
+        services.AddLadderServices(configuration);
         return services;
     }
 }
