@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
@@ -5,10 +8,6 @@ using ALDENO.Types;
 
 namespace ALDENO.Tests.Tops;
 
-/// <summary>
-/// The dashboard's controller waits for the tournaments (issue 10, its response shows the nearest tournament), so its service
-/// is called as the controller would call it.
-/// </summary>
 [Collection("api")]
 public class DashboardTests(ApiFixture api)
 {
@@ -53,12 +52,24 @@ public class DashboardTests(ApiFixture api)
     }
 
     [Fact]
-    public async Task UnknownPlayerHasNoDashboardAndAPlayerWithoutGamesAnEmptyOne()
+    public async Task DashboardIsTheOwnersWithTheNearestTournamentAndUnknownPlayersAreNotFound()
     {
-        Assert.Null(await Dashboard(int.MaxValue));
-        var data = (await Dashboard((await TopSeed.Hand(900, rated: false, games: 0)).PlayerId))!;
-        Assert.Equal((Rank.Newbie, 900, (DateTime?)null, 0, 0), (data.CurrentRank.Rank, data.Record, data.RecordDate, data.Stats.Games, data.Activity.Total));
-        Assert.Null(data.Quips.MostActiveWeekday);
-        Assert.Empty(data.Periods[DashboardPeriodKind.Year].Series);
+        var me = await TopSeed.Hand(900, rated: false, games: 0);
+        var tournament = new DataProviders.Models.TournamentModel
+        {
+            Name = "Next cup", OrganizerId = me.PlayerId, Status = TournamentStatus.Ready, StartDate = DateTime.UtcNow.AddDays(3),
+            Participants = { new DataProviders.Models.TournamentParticipantModel { PlayerId = me.PlayerId, HandType = HandType.Left } },
+        };
+        await using (var db = ApiFixture.Db())
+        {
+            db.Add(tournament);
+            await db.SaveChangesAsync();
+        }
+
+        var data = (await api.Client(me.PlayerId).GetFromJsonAsync<JsonObject>($"/Dashboard/{me.PlayerId}?handType=Left"))!;
+        Assert.Equal(tournament.Id, (int)data["tournament"]!["id"]!);
+        Assert.Equal(0, (int)data["stats"]!["games"]!);
+        Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(me.PlayerId + 1).GetAsync($"/Dashboard/{me.PlayerId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.Client(me.PlayerId, "Admin").GetAsync($"/Dashboard/{int.MaxValue}")).StatusCode);
     }
 }

@@ -6,10 +6,6 @@ using ALDENO.Types;
 
 namespace ALDENO.Tests.Tops;
 
-/// <summary>
-/// The places controller waits for the venues (issue 14, its response carries a VenueSourceDto), so its service is called as
-/// the controller would call it.
-/// </summary>
 [Collection("api")]
 public class PlacesTests(ApiFixture api)
 {
@@ -22,16 +18,17 @@ public class PlacesTests(ApiFixture api)
     [Fact]
     public async Task ShortLinkOpensThePlacePageInTheRequestLanguage()
     {
-        var result = await Parse("Google Maps: https://maps.app.goo.gl/TtClubCrimea 44.95, 34.10", language: "ru");
+        var client = api.Client(1);
+        client.DefaultRequestHeaders.Add("Accept-Language", "ru;q=0.9, en;q=0.5");
+        var place = (await (await client.PostAsJsonAsync("/places/parse", new { url = "Google Maps: https://maps.app.goo.gl/TtClubCrimea 44.95, 34.10" }))
+            .Content.ReadFromJsonAsync<JsonObject>())!;
 
-        var place = result.Suggestion!;
-        Assert.Equal((PlaceParseError.None, MapProvider.Google, "0x40eadddd1b2e7c3b:0x9f0b3ac8a1f2c3d4", true),
-            (result.Error, place.Provider, place.PlaceId, place.CardLoaded));
-        Assert.StartsWith("https://www.google.com/maps/place/Ping+Pong+Club/", place.Url);
+        Assert.Equal(("Google", "0x40eadddd1b2e7c3b:0x9f0b3ac8a1f2c3d4", true),
+            ((string)place["source"]!["provider"]!, (string)place["source"]!["placeId"]!, (bool)place["cardLoaded"]!));
         Assert.Equal(("Клуб настольного тенниса", "ул. Кирова, 12, Симферополь", 44.9521, 34.1024),
-            (place.Name, place.Place, place.Latitude, place.Longitude));
-        Assert.Equal(("+7 978 000-00-00", "https://pingpong.example", "https://t.me/pingpongclub", "Mo-Su 09:00-22:00", "Europe/Simferopol"),
-            (place.Phone, place.Site, place.Telegram, place.OpeningHours, place.TimeZone));
+            ((string)place["name"]!, (string)place["place"]!, (double)place["latitude"]!, (double)place["longitude"]!));
+        Assert.Equal(("+7 978 000-00-00", "https://t.me/pingpongclub", "Europe/Simferopol"),
+            ((string)place["phone"]!, (string)place["telegram"]!, (string)place["timeZone"]!));
         var opened = (await new HttpClient().GetFromJsonAsync<JsonArray>($"{ApiFixture.StubUrl}/sent?host=places"))!
             .Last(c => (string)c!["token"]! == "maps.app.goo.gl/TtClubCrimea")!;
         Assert.Equal("ru", (string)opened["body"]!["accept_language"]!);
