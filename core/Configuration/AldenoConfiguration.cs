@@ -37,4 +37,9 @@ public class AldenoConfiguration
 
     /// <summary>The public web site, for links to its pages.</summary>
     public string SiteUrl { get; set; } = "https://aldeno.local";
+
+    /// <summary>The web page of the e-mail preferences for a mail's token, in the language (the default one when null).</summary>
+    public string EmailSettingsUrl(string token, Types.NotificationTopic? topic, string? language) =>
+        $"{SiteUrl.TrimEnd('/')}/{language ?? LanguageCode}/settings/email?token={Uri.EscapeDataString(token ?? "")}"
+        + (topic is { } t ? $"&topic={t}" : "");
 }

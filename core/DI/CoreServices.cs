@@ -34,6 +34,7 @@ public static class CoreServices
         services.AddAccountServices(configuration);
         services.AddPlayerServices(configuration);
         services.AddMessageServices(configuration);
+        services.AddModerationServices(configuration);
         services.AddTournamentServices(configuration);
         return services;
     }

@@ -19,11 +19,13 @@ public class NavBadgesRepository(AldenoDbContext db, TimeProvider time) : INavBa
             NewGames = await db.Set<GameModel>().CountAsync(g => g.DiscardedById == null && g.ConfirmDate == null && g.SubmitDate >= since
                 && ((g.PlayerHand1.PlayerId == playerId && !g.IsConfirmed1) || (g.PlayerHand2.PlayerId == playerId && !g.IsConfirmed2)),
                 cancellationToken),
-            // Tournaments, venue claims, the admin queue and reports are not stored in this build yet: their counts are 0.
+            // Tournaments, venue claims and the admin queue are not stored in this build yet: their counts are 0.
             Tournaments = 0,
             Clubs = staff ? 0 : null,
             Admin = isAdmin ? 0 : null,
-            Reports = staff ? 0 : null,
+            // The players with open reports: the items of the moderation queue.
+            Reports = staff ? await db.Set<ReportModel>().Where(r => r.DecisionId == null).Select(r => r.TargetPlayerId).Distinct()
+                .CountAsync(cancellationToken) : null,
         };
     }
 }

@@ -37,7 +37,12 @@ public class GeoChatReaderResolver(IServiceScopeFactory scopes, AldenoConfigurat
         var radius = reader?.RadiusKm ?? GeoChatRules.DefaultRadiusKm;
         // "All" holds only while the player moderates; otherwise the radius is capped at the largest plain value.
         var effective = radius == GeoChatRules.AllRadiusKm && isModerator ? radius : Math.Min(radius, GeoChatRules.RadiiKm[^1]);
-        var state = new GeoChatReaderState(playerId, effective, reader?.LastReadMessageId ?? 0, location, isModerator);
+        var bans = await db.Set<PlayerBanModel>().AsNoTracking().InForce(now).Where(b => b.PlayerId == playerId).ToListAsync(cancellationToken);
+        var ban = PlayerBan.Widest(bans, BanScope.GeoChat);
+        var blocked = await db.Set<PlayerBlockModel>().Where(b => b.BlockerId == playerId || b.BlockedId == playerId)
+            .Select(b => b.BlockerId == playerId ? b.BlockedId : b.BlockerId).ToListAsync(cancellationToken);
+        var state = new GeoChatReaderState(playerId, effective, reader?.LastReadMessageId ?? 0, location, isModerator,
+            ban is null ? null : PlayerBan.From(ban), blocked.ToHashSet());
         _states[playerId] = (state, now + KeepFor);
         return state;
     }
@@ -50,11 +55,12 @@ public class GeoChatReaderResolver(IServiceScopeFactory scopes, AldenoConfigurat
         var autoHidden = message.OpenReporters >= configuration.ReportsAutoHideReporters;
         var inCircle = reader.EffectiveRadiusKm >= GeoChatRules.AllRadiusKm
             || (reader.EffectiveRadiusKm > 0 && distanceKm <= reader.EffectiveRadiusKm);
-        // Removed messages show to nobody; hidden ones by reports still show to their author and to moderators.
-        var visible = message.DeletedAt == null && (own || (inCircle && (!autoHidden || reader.IsModerator)));
+        // Removed messages show to nobody; hidden ones by reports still show to their author and to moderators; those of
+        // a player blocked either way show to neither of the two.
+        var visible = message.DeletedAt == null && (own || (inCircle && (!autoHidden || reader.IsModerator) && !reader.Blocked.Contains(message.SenderId)));
         return new GeoChatMessageView(visible, distanceKm, !own && MentionParser.Parse(message.Content).Contains(playerId),
             own ? message.IsSeen : null,
-            own ? new GeoChatModerationMark(message.OpenReports, autoHidden, null) : null);
+            own ? new GeoChatModerationMark(message.OpenReports, autoHidden, reader.Ban) : null);
     }
 
     public void Forget(int playerId) => _states.TryRemove(playerId, out _);

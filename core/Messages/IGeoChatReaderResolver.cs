@@ -19,8 +19,12 @@ public interface IGeoChatReaderResolver
     void Forget(int playerId);
 }
 
-/// <summary>A reader's geo chat state: the radius in force, the last message read, the position read from.</summary>
-public record GeoChatReaderState(int PlayerId, int EffectiveRadiusKm, int LastReadMessageId, Point? Location, bool IsModerator)
+/// <summary>
+/// A reader's geo chat state: the radius in force, the last message read, the position read from, the geo chat ban in
+/// force and the players blocked either way.
+/// </summary>
+public record GeoChatReaderState(int PlayerId, int EffectiveRadiusKm, int LastReadMessageId, Point? Location, bool IsModerator,
+    PlayerBan? Ban, IReadOnlySet<int> Blocked)
 {
     public bool HasLocation => Location != null;
 }

@@ -45,7 +45,7 @@ public partial class GeoChatService(AldenoDbContext db, IGeoChatReaderResolver r
         }
         var hasMore = items.Count > take;
         var page = items.Take(take).Reverse().ToList();
-        return new GeoChatFeedPage(page, hasMore, reader, null);
+        return new GeoChatFeedPage(page, hasMore, reader, reader.Ban);
     }
 
     public async Task<GeoChatSendResult> SendAsync(int userId, string content, Point? position, CancellationToken cancellationToken = default)
@@ -89,7 +89,7 @@ public partial class GeoChatService(AldenoDbContext db, IGeoChatReaderResolver r
                 break;
             }
         }
-        return new GeoChatStatus(reader.EffectiveRadiusKm, reader.LastReadMessageId, hasMention, hasNew, null);
+        return new GeoChatStatus(reader.EffectiveRadiusKm, reader.LastReadMessageId, hasMention, hasNew, reader.Ban);
     }
 
     public async Task<(GeoChatStatus status, GeoChatError error)> SetRadiusAsync(int userId, int radiusKm, CancellationToken cancellationToken = default)
@@ -179,6 +179,7 @@ public partial class GeoChatService(AldenoDbContext db, IGeoChatReaderResolver r
     /// <summary>The rules a message must pass, in the order they are checked.</summary>
     private async Task<GeoChatError> CheckAsync(int userId, string content, Point? position, CancellationToken cancellationToken)
     {
+        if ((await resolver.GetReaderStateAsync(userId, cancellationToken)).Ban != null) return GeoChatError.Restricted;
         if (content.Length == 0) return GeoChatError.Empty;
         if (content.Length > GeoChatRules.MaxLength) return GeoChatError.TooLong;
         if (MentionParser.Parse(content).Distinct().Count() > GeoChatRules.MaxMentions) return GeoChatError.TooManyMentions;

@@ -7,6 +7,7 @@ using ALDENO.API.Models.Responses;
 using ALDENO.DataProviders.Database;
 using ALDENO.DataProviders.Models;
 using ALDENO.Exceptions;
+using ALDENO.Services.Abstractions;
 
 namespace ALDENO.API.Auth
 {
@@ -14,11 +15,14 @@ namespace ALDENO.API.Auth
     /// Accounts on the application database: password sign-in, refresh-token rotation and revocation, removal requests,
     /// Telegram sign-in tokens and profile changes.
     /// </summary>
-    public sealed class AccountService(string connectionString, ITokenManager tokenManager, TimeProvider timeProvider)
+    public sealed class AccountService(string connectionString, ITokenManager tokenManager, TimeProvider timeProvider, IEmailService emailService)
         : IAccountService, IDisposable
     {
         private readonly AldenoDbContext _db = AldenoDbContext.Create(connectionString);
         private readonly PasswordHasher<PlayerModel> _hasher = new();
+
+        /// <summary>How long the link of a verification mail works.</summary>
+        private static readonly TimeSpan EmailVerificationPeriod = TimeSpan.FromDays(1);
 
         private DateTime Now => timeProvider.GetUtcNow().UtcDateTime;
 
@@ -175,8 +179,18 @@ namespace ALDENO.API.Auth
             }
             return await _db.Set<LoginCodeModel>().Where(c => c.Code == code).Select(c => (int?)c.PlayerId).FirstAsync(cancellationToken);
         }
-        public Task SendEmailVerificationAsync(int userId, Func<string, string> buildLink, string? newEmail, CancellationToken cancellationToken = default) =>
-            throw new NotImplementedException("E-mail verification is not written yet.");
+        public async Task SendEmailVerificationAsync(int userId, Func<string, string> buildLink, string? newEmail, CancellationToken cancellationToken = default)
+        {
+            var email = newEmail ?? await _db.Players.Where(p => p.Id == userId).Select(p => p.Email).FirstOrDefaultAsync(cancellationToken);
+            if (string.IsNullOrEmpty(email))
+            {
+                return;
+            }
+            var token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+            _db.Add(new EmailVerificationTokenModel { PlayerId = userId, Email = email, Token = token, Expires = Now + EmailVerificationPeriod });
+            await _db.SaveChangesAsync(cancellationToken);
+            await emailService.SendEmailVerificationAsync(email, buildLink(token), cancellationToken);
+        }
 
         private Task<PlayerModel?> LoadPlayerAsync(int playerId, CancellationToken cancellationToken) =>
             _db.Players

@@ -36,10 +36,14 @@ public abstract class AldenoControllerBase : ControllerBase
     internal virtual ObjectResult Error(ErrorCode errorCode, string detail, int status = StatusCodes.Status400BadRequest, string? title = null)
         => ErrorResult(errorCode, detail, status, title);
 
-    /// <summary>The e-mail preference errors as API errors: no preferences of the player give 404.</summary>
+    /// <summary>The e-mail preference errors as API errors: no preferences of the player give 404, the others 400.</summary>
     internal ObjectResult MapError(EmailPreferencesError error) => error switch
     {
         EmailPreferencesError.NotFound => Error(ErrorCode.PlayerNotFound, "No e-mail preferences", StatusCodes.Status404NotFound),
+        EmailPreferencesError.InvalidToken => Error(ErrorCode.InvalidToken, "The link is not valid"),
+        EmailPreferencesError.BadRequest => Error(ErrorCode.BadRequest, "Name a known topic"),
+        EmailPreferencesError.EmailNotVerified => Error(ErrorCode.BadRequest, "Confirm the e-mail address before switching topics on"),
+        EmailPreferencesError.TopicLocked => Error(ErrorCode.BadRequest, "This topic cannot be switched off"),
         _ => Error(ErrorCode.BadRequest, error.ToString()),
     };
 

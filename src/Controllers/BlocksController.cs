@@ -1,6 +1,8 @@
 namespace ALDENO.API.Controllers;
 
-
+using System.Net;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
 using ALDENO.API.Models.Responses;
 
 using ALDENO.Services.Abstractions;

@@ -103,7 +103,7 @@ namespace ALDENO.API.Controllers
             // an invalid token, not as not found.
             return preferences == null
                 ? MapError(EmailPreferencesError.InvalidToken)
-                : Ok(EmailPreferencesResponse.From(preferences, includeLanguage: true));
+                : Ok(EmailPreferencesResponse.From(preferences, maskEmail: true));
         }
 
         /// <summary>
@@ -126,6 +126,6 @@ namespace ALDENO.API.Controllers
         /// </summary>
         private IActionResult Respond(EmailPreferencesResult result) => result.Error is { } error
             ? MapError(error)
-            : Ok(EmailPreferencesResponse.From(result.Preferences, includeLanguage: true));
+            : Ok(EmailPreferencesResponse.From(result.Preferences, maskEmail: true));
     }
 }

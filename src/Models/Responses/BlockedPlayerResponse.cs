@@ -7,9 +7,7 @@ public class BlockedPlayerResponse
 {
     public BlockedPlayerResponse(PlayerBlockModel block)
     {
-        // The positional flags decide which fields of the blocked player are exposed; their
-        // meaning is set by the PlayerResponse constructor.
-        Player = new PlayerResponse(block.Blocked, false, false, null, false, true, false, null, null, true, false);
+        Player = new PlayerResponse(block.Blocked);
         // The block's creation time, not the time of the request.
         BlockedAt = block.CreatedAt;
     }

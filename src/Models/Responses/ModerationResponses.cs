@@ -30,6 +30,20 @@ public class ReportSnapshotResponse
 
 public class ReportDetailsResponse
 {
+    public ReportDetailsResponse(ReportModel report, IReadOnlyDictionary<int, PlayerModel> mentioned)
+    {
+        Id = report.Id;
+        Context = report.Context;
+        MessageId = report.MessageId;
+        MessageSnapshot = report.MessageSnapshot == null ? null : new ReportSnapshotResponse(report.MessageSnapshot, mentioned);
+        AttachedMessages = report.AttachedMessages?.Select(m => new ReportSnapshotResponse(m, mentioned)).ToList();
+        Reason = report.Reason;
+        Comment = report.Comment;
+        AlsoBlocked = report.AlsoBlocked;
+        Reporter = new PlayerResponse(report.Reporter);
+        CreatedAt = report.CreatedAt;
+    }
+
     public int Id { get; set; }
     public ReportContext Context { get; set; }
     public int? MessageId { get; set; }
@@ -69,7 +83,7 @@ public class ModerationChatMessageResponse
 
 public class ModerationDecisionResponse
 {
-    public ModerationDecisionResponse(ModerationDecisionModel decision, int reportsCount)
+    public ModerationDecisionResponse(ModerationDecisionModel decision, int reportsCount = 0)
     {
         Id = decision.Id;
         At = decision.CreatedAt;
