@@ -19,6 +19,9 @@ public sealed class BearerApi : IDisposable
 {
     private readonly ApiFixture _api = new(null, "Development");
 
+    /// <summary>Where the program writes its mails.</summary>
+    public string MailDirectory => _api.MailDirectory;
+
     private static string Token(int playerId, params string[] roles) => new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken("ALDENO.API", "ALDENO.Clients",
         [new Claim("PlayerId", playerId.ToString()), .. roles.Select(r => new Claim(ClaimTypes.Role, r))], expires: DateTime.UtcNow.AddMinutes(10),
         signingCredentials: new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes("change-this-secret-key-of-at-least-32-bytes")), SecurityAlgorithms.HmacSha256)));
