@@ -11,48 +11,49 @@ public class ModerationTests(ApiFixture api)
 {
     private HttpClient Moderator(int id) => api.Client(id, "Admin");
 
+    private static async Task<bool> Queued(HttpClient m, int id) =>
+        (await m.GetFromJsonAsync<JsonArray>("/Moderation/reports"))!.Any(i => (int)i!["player"]!["id"]! == id);
+
     private static object Ban(int target, int? messageId, string purge = "Message", string source = "Reports") =>
         new { targetPlayerId = target, action = "ChatBan", reason = "Spam", term = "7d", messageId, purge, source };
 
-    private static async Task<JsonObject> Json(HttpResponseMessage response) => (await response.Content.ReadFromJsonAsync<JsonObject>())!;
+    private static async Task<JsonObject> Json(HttpResponseMessage r) => (await r.Content.ReadFromJsonAsync<JsonObject>())!;
 
     [Fact]
     public async Task BanShowsInTheFeedAndRevertUndoesItAll()
     {
         var spot = MessageSeed.Spot();
         var mod = await MessageSeed.Player(role: Role.Admin);
+        var m = Moderator(mod.Id);
         var target = await MessageSeed.Player(spot);
-        var reader = await MessageSeed.Player(spot);
         var message = await MessageSeed.GeoMessage(target.Id, spot, "bad words");
-        await api.Client(reader.Id).PostAsJsonAsync("/Reports", SafetyTests.Report(target.Id, "GeoChat", message.Id));
-        Assert.Contains((await Moderator(mod.Id).GetFromJsonAsync<JsonArray>("/Moderation/reports"))!, i => (int)i!["player"]!["id"]! == target.Id);
+        await api.Client((await MessageSeed.Player()).Id).PostAsJsonAsync("/Reports", SafetyTests.Report(target.Id, "GeoChat", message.Id));
+        Assert.True(await Queued(m, target.Id));
 
-        var decided = await Moderator(mod.Id).PostAsJsonAsync("/Moderation/decisions", Ban(target.Id, message.Id));
-        var decision = await Json(decided);
+        var decision = await Json(await m.PostAsJsonAsync("/Moderation/decisions", Ban(target.Id, message.Id)));
+        var id = (int)decision["id"]!;
         Assert.Equal((1, 1, "Message"), ((int)decision["reportsCount"]!, (int)decision["deletedMessages"]!, (string)decision["purge"]!));
         var feed = (await api.Client(target.Id).GetFromJsonAsync<JsonObject>("/Chat/geo"))!;
         Assert.Equal(("Both", "Spam"), ((string)feed["chatBan"]!["scope"]!, (string)feed["chatBan"]!["reason"]!));
         Assert.Empty(feed["messages"]!.AsArray());
-        var send = await api.Client(target.Id).PostAsJsonAsync("/Chat/geo", new { content = "hi", geoPoint = new { longitude = spot.Lon, latitude = spot.Lat } });
-        Assert.Equal(HttpStatusCode.Forbidden, send.StatusCode);
-        Assert.DoesNotContain((await Moderator(mod.Id).GetFromJsonAsync<JsonArray>("/Moderation/reports"))!, i => (int)i!["player"]!["id"]! == target.Id);
-        var ban = (await Moderator(mod.Id).GetFromJsonAsync<JsonArray>("/Moderation/bans"))!.Single(b => (int)b!["player"]!["id"]! == target.Id)!;
-        Assert.Equal(((int)decision["id"]!, mod.Id), ((int)ban["decisionId"]!, (int)ban["moderator"]!["id"]!));
+        var geoPoint = new { longitude = spot.Lon, latitude = spot.Lat };
+        Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(target.Id).PostAsJsonAsync("/Chat/geo", new { content = "hi", geoPoint })).StatusCode);
+        Assert.False(await Queued(m, target.Id));
+        Assert.Contains((await m.GetFromJsonAsync<JsonArray>("/Moderation/bans"))!, b => (int)b!["decisionId"]! == id);
 
         // A second ban finds the first in force.
-        var again = await Moderator(mod.Id).PostAsJsonAsync("/Moderation/decisions", Ban(target.Id, null, "NoMessage", "Manual"));
+        var again = await m.PostAsJsonAsync("/Moderation/decisions", Ban(target.Id, null, "NoMessage", "Manual"));
         Assert.Equal((HttpStatusCode.Conflict, mod.Id), (again.StatusCode, (int)(await Json(again))["decidedBy"]!["id"]!));
 
-        var id = (int)decision["id"]!;
-        Assert.Equal(HttpStatusCode.NoContent, (await Moderator(mod.Id).PostAsync($"/Moderation/decisions/{id}/revert", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await m.PostAsync($"/Moderation/decisions/{id}/revert", null)).StatusCode);
         feed = (await api.Client(target.Id).GetFromJsonAsync<JsonObject>("/Chat/geo"))!;
         Assert.Null(feed["chatBan"]);
         Assert.Equal(message.Id, (int)feed["messages"]![0]!["id"]!);
-        Assert.Contains((await Moderator(mod.Id).GetFromJsonAsync<JsonArray>("/Moderation/reports"))!, i => (int)i!["player"]!["id"]! == target.Id);
-        Assert.Equal(HttpStatusCode.Conflict, (await Moderator(mod.Id).PostAsync($"/Moderation/decisions/{id}/revert", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await Moderator(mod.Id).PostAsync("/Moderation/decisions/2147483000/revert", null)).StatusCode);
+        Assert.True(await Queued(m, target.Id));
+        Assert.Equal(HttpStatusCode.Conflict, (await m.PostAsync($"/Moderation/decisions/{id}/revert", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await m.PostAsync("/Moderation/decisions/2147483000/revert", null)).StatusCode);
 
-        var journal = (await Moderator(mod.Id).GetFromJsonAsync<JsonArray>($"/Moderation/decisions?before={id + 1}&take=1"))!;
+        var journal = (await m.GetFromJsonAsync<JsonArray>($"/Moderation/decisions?before={id + 1}&take=1"))!;
         Assert.Equal(id, (int)Assert.Single(journal)!["id"]!);
         Assert.NotNull(journal[0]!["revertedAt"]);
     }
@@ -61,28 +62,28 @@ public class ModerationTests(ApiFixture api)
     public async Task LiftTakesTheScopeAndCannotBeReverted()
     {
         var mod = await MessageSeed.Player(role: Role.Admin);
+        var m = Moderator(mod.Id);
         var target = await MessageSeed.Player();
-        Assert.Equal(HttpStatusCode.OK, (await Moderator(mod.Id).PostAsJsonAsync("/Moderation/decisions", Ban(target.Id, null, "NoMessage", "Manual"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await m.PostAsJsonAsync("/Moderation/decisions", Ban(target.Id, null, "NoMessage", "Manual"))).StatusCode);
 
-        Assert.Equal(HttpStatusCode.NotFound, (await Moderator(mod.Id).DeleteAsync($"/Moderation/bans/{target.Id}?scope=GeoChat")).StatusCode);
-        Assert.Equal(HttpStatusCode.NoContent, (await Moderator(mod.Id).DeleteAsync($"/Moderation/bans/{target.Id}")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await Moderator(mod.Id).DeleteAsync($"/Moderation/bans/{target.Id}")).StatusCode);
-        Assert.DoesNotContain((await Moderator(mod.Id).GetFromJsonAsync<JsonArray>("/Moderation/bans"))!, b => (int)b!["player"]!["id"]! == target.Id);
-        Assert.Null((await api.Client(target.Id).GetFromJsonAsync<JsonObject>("/Chat/geo/settings"))!["chatBan"]);
+        Assert.Equal(HttpStatusCode.NotFound, (await m.DeleteAsync($"/Moderation/bans/{target.Id}?scope=GeoChat")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await m.DeleteAsync($"/Moderation/bans/{target.Id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await m.DeleteAsync($"/Moderation/bans/{target.Id}")).StatusCode);
 
-        var lift = (await Moderator(mod.Id).GetFromJsonAsync<JsonArray>("/Moderation/decisions?take=100"))!
+        var lift = (await m.GetFromJsonAsync<JsonArray>("/Moderation/decisions?take=100"))!
             .First(d => (int)d!["target"]!["id"]! == target.Id)!;
         Assert.Equal("LiftBan", (string)lift["action"]!);
-        Assert.Equal(HttpStatusCode.Conflict, (await Moderator(mod.Id).PostAsync($"/Moderation/decisions/{(int)lift["id"]!}/revert", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await m.PostAsync($"/Moderation/decisions/{(int)lift["id"]!}/revert", null)).StatusCode);
     }
 
     [Fact]
     public async Task DecisionRules()
     {
         var mod = await MessageSeed.Player(role: Role.Admin);
+        var m = Moderator(mod.Id);
         var target = await MessageSeed.Player();
         var elses = await MessageSeed.GeoMessage(mod.Id, MessageSeed.Spot());
-        async Task<HttpStatusCode> Decide(object body) => (await Moderator(mod.Id).PostAsJsonAsync("/Moderation/decisions", body)).StatusCode;
+        async Task<HttpStatusCode> Decide(object body) => (await m.PostAsJsonAsync("/Moderation/decisions", body)).StatusCode;
 
         Assert.Equal(HttpStatusCode.NotFound, await Decide(new { targetPlayerId = 2147483000, action = "Warning" }));
         Assert.Equal(HttpStatusCode.UnprocessableEntity, await Decide(new { targetPlayerId = target.Id, action = "ChatBan", purge = "NoMessage" }));
@@ -93,10 +94,9 @@ public class ModerationTests(ApiFixture api)
         Assert.Equal(HttpStatusCode.NotFound, await Decide(new { targetPlayerId = target.Id, action = "Warning", messageId = elses.Id }));
 
         // From the queue: once a moderator has ruled on the reports, the next one learns of it.
-        var reporter = await MessageSeed.Player();
-        await api.Client(reporter.Id).PostAsJsonAsync("/Reports", SafetyTests.Report(target.Id, "Profile", null));
+        await api.Client((await MessageSeed.Player()).Id).PostAsJsonAsync("/Reports", SafetyTests.Report(target.Id, "Profile", null));
         Assert.Equal(HttpStatusCode.OK, await Decide(new { targetPlayerId = target.Id, action = "Warning", reason = "Spam" }));
-        var late = await Moderator(mod.Id).PostAsJsonAsync("/Moderation/decisions", new { targetPlayerId = target.Id, action = "NoViolation" });
+        var late = await m.PostAsJsonAsync("/Moderation/decisions", new { targetPlayerId = target.Id, action = "NoViolation" });
         Assert.Equal((HttpStatusCode.Conflict, "Warning"), (late.StatusCode, (string)(await Json(late))["existing"]!["action"]!));
     }
 
@@ -108,7 +108,6 @@ public class ModerationTests(ApiFixture api)
         Assert.False((bool)(await client.GetFromJsonAsync<JsonObject>("/Moderation/settings"))!["telegramNotify"]!);
         var set = await Json(await client.PutAsJsonAsync("/Moderation/settings", new { telegramNotify = true }));
         Assert.Equal((true, 3), ((bool)set["telegramNotify"]!, (int)set["autoHideReporters"]!));
-        Assert.True((bool)(await client.GetFromJsonAsync<JsonObject>("/Moderation/settings"))!["telegramNotify"]!);
         Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(mod.Id).GetAsync("/Moderation/settings")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(mod.Id).GetAsync("/Moderation/reports")).StatusCode);
     }

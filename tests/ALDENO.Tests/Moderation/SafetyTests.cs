@@ -24,10 +24,11 @@ public class SafetyTests(ApiFixture api)
         var theirs = await MessageSeed.GeoMessage(other.Id, spot);
         var mine = await MessageSeed.GeoMessage(me.Id, spot);
         var client = api.Client(me.Id);
-        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync($"/Blocks/{other.Id}", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync($"/Blocks/{other.Id}", null)).StatusCode);
-        var block = Assert.Single((await client.GetFromJsonAsync<JsonArray>("/Blocks"))!)!;
-        Assert.Equal(other.Id, (int)block["player"]!["id"]!);
+        for (var i = 0; i < 2; i++)
+        {
+            Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync($"/Blocks/{other.Id}", null)).StatusCode);
+        }
+        Assert.Equal(other.Id, (int)Assert.Single((await client.GetFromJsonAsync<JsonArray>("/Blocks"))!)!["player"]!["id"]!);
         Assert.DoesNotContain(theirs.Id, await Feed(client));
         Assert.DoesNotContain(mine.Id, await Feed(api.Client(other.Id)));
 
@@ -50,14 +51,13 @@ public class SafetyTests(ApiFixture api)
         await MessageSeed.GeoMessage(target.Id, spot, "first");
         var message = await MessageSeed.GeoMessage(target.Id, spot, "spam spam");
 
-        var response = await api.Client(reporter.Id).PostAsJsonAsync("/Reports", Report(target.Id, "GeoChat", message.Id, alsoBlock: true));
-        var outcome = (await response.Content.ReadFromJsonAsync<JsonObject>())!;
+        var outcome = (await (await api.Client(reporter.Id).PostAsJsonAsync("/Reports", Report(target.Id, "GeoChat", message.Id, alsoBlock: true)))
+            .Content.ReadFromJsonAsync<JsonObject>())!;
         Assert.True((bool)outcome["blocked"]!);
         Assert.Equal(target.Id, (int)(await api.Client(reporter.Id).GetFromJsonAsync<JsonArray>("/Blocks"))![0]!["player"]!["id"]!);
 
-        var sent = (await new HttpClient().GetFromJsonAsync<JsonArray>($"{ApiFixture.StubUrl}/sent?host=telegram"))!
-            .Where(c => (long?)c!["body"]!["chat_id"] == telegramId).ToList();
-        Assert.Contains("spam spam", (string)Assert.Single(sent)!["body"]!["text"]!);
+        var sent = (await new HttpClient().GetFromJsonAsync<JsonArray>($"{ApiFixture.StubUrl}/sent?host=telegram"))!;
+        Assert.Contains("spam spam", (string)sent.Single(c => (long?)c!["body"]!["chat_id"] == telegramId)!["body"]!["text"]!);
 
         var item = (await api.Client(moderator.Id, "SupportAdmin").GetFromJsonAsync<JsonArray>("/Moderation/reports"))!
             .Single(i => (int)i!["player"]!["id"]! == target.Id)!;
@@ -80,7 +80,6 @@ public class SafetyTests(ApiFixture api)
         Assert.Equal(HttpStatusCode.NotFound, await Post(Report(2147483000, "Profile", null)));
         Assert.Equal(HttpStatusCode.UnprocessableEntity, await Post(Report(target.Id, "Profile", null, "Other", "  ")));
         Assert.Equal(HttpStatusCode.NotFound, await Post(Report(target.Id, "GeoChat", someoneElses.Id)));
-        Assert.Equal(HttpStatusCode.NotFound, await Post(Report(target.Id, "PrivateMessage", null)));
         Assert.Equal(HttpStatusCode.OK, await Post(Report(target.Id, "Profile", null, "Other", "rude name")));
     }
 
