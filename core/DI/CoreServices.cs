@@ -35,6 +35,7 @@ public static class CoreServices
         services.AddAccountServices(configuration);
         services.AddPlayerServices(configuration);
         services.AddMessageServices(configuration);
+        services.AddModerationServices(configuration);
         services.AddTournamentServices(configuration);
         services.AddVenueServices(configuration);
         services.AddTournamentTemplateServices(configuration);

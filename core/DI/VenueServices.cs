@@ -18,7 +18,6 @@ public static class VenueServices
         services.TryAddScoped<IPlayerService, PlayerService>();
         services.TryAddScoped<IDbService, DbService>();
         services.TryAddScoped<ITournamentRepository, TournamentRepository>();
-        services.TryAddScoped<IEmailService, EmailService>();
         services.TryAddSingleton<IEmailCooldownService, EmailCooldownService>();
         return services;
     }

@@ -5,17 +5,31 @@ using ALDENO.Types;
 
 namespace ALDENO.Services;
 
-/// <summary>Sends the mails through the SMTP client of the "Smtp" settings, from "Smtp:From".</summary>
+/// <summary>Sends through the registered SmtpClient (a pickup directory in Development and tests), one mail at a time, from "Smtp:From".</summary>
 public class EmailService(SmtpClient smtp, IConfiguration configuration) : IEmailService
 {
-    public async Task InformVenueClaimSubmittedAsync(string venueName, int venueId, string claimantName, string role, string? contact)
+    private readonly SemaphoreSlim _one = new(1, 1);
+
+    public Task InformVenueClaimSubmittedAsync(string venueName, int venueId, string claimantName, string role, string? contact) =>
+        SendAsync(configuration["Smtp:AdminEmail"]!, $"Venue claim: {venueName}",
+            $"Venue: {venueName} (#{venueId})\nClaimant: {claimantName}\nRole: {role}\nContact: {contact ?? "N/A"}", CancellationToken.None);
+
+    public Task SendEmailVerificationAsync(string email, string link, CancellationToken cancellationToken = default) =>
+        SendAsync(email, "Confirm your e-mail address", $"Open this link to confirm your address:\n{link}", cancellationToken);
+
+    private async Task SendAsync(string to, string subject, string body, CancellationToken cancellationToken)
     {
-        using var mail = new MailMessage(configuration["Smtp:From"]!, configuration["Smtp:AdminEmail"]!)
+        using var mail = new MailMessage(configuration["Smtp:From"]!, to, subject, body);
+        // One SmtpClient sends one mail at a time.
+        await _one.WaitAsync(cancellationToken);
+        try
         {
-            Subject = $"Venue claim: {venueName}",
-            Body = $"Venue: {venueName} (#{venueId})\nClaimant: {claimantName}\nRole: {role}\nContact: {contact ?? "N/A"}",
-        };
-        await smtp.SendMailAsync(mail);
+            await smtp.SendMailAsync(mail, cancellationToken);
+        }
+        finally
+        {
+            _one.Release();
+        }
     }
 }
 

@@ -7,6 +7,9 @@ public interface IEmailService
 {
     /// <summary>Tells the administrator ("Smtp:AdminEmail") of a claim on a venue.</summary>
     Task InformVenueClaimSubmittedAsync(string venueName, int venueId, string claimantName, string role, string? contact);
+
+    /// <summary>The link that verifies the address.</summary>
+    Task SendEmailVerificationAsync(string email, string link, CancellationToken cancellationToken = default);
 }
 
 /// <summary>Keeps related e-mails apart: at most one per cooldown for a purpose and key.</summary>
