@@ -24,6 +24,7 @@ public static class TournamentServices
         services.AddScoped<ITournamentParticipationTokenService, TournamentParticipationTokenService>();
         services.AddSingleton<IRttfExportService, RttfExportService>();
         services.AddHttpClient<HttpTournamentLiveBroadcaster>(c => c.Timeout = TimeSpan.FromSeconds(5));
+        services.AddHostedService<Tournaments.Schedulers.ScoreAutoConfirmService>();
         return services;
     }
 }

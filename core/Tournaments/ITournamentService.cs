@@ -35,7 +35,8 @@ public partial interface ITournamentService
 
     Task<TournamentServiceError?> DeclineParticipationAsync(int tournamentId, int participantId, int requesterId, CancellationToken cancellationToken);
 
-    Task<TournamentServiceError?> RemoveParticipantAsync(int tournamentId, int participantId, int requesterId, bool asOrganizer, CancellationToken cancellationToken);
+    Task<(RemoveParticipantOutcome? Outcome, TournamentServiceError? Error)> RemoveParticipantAsync(int tournamentId, int participantId, int requesterId,
+        bool asOrganizer, CancellationToken cancellationToken);
 
     Task<(TournamentModel? Started, TournamentServiceError? Error, int ParticipantCount, int MinParticipants)> StartTournamentAsync(int tournamentId,
         int playerId, byte tablesCount, TournamentType tournamentType, TournamentSchema? schema, bool? autoCallEnabled, CancellationToken cancellationToken);

@@ -61,6 +61,8 @@ public class TournamentCalculator : ITournamentCalculator
 
     public SchemaEstimate EstimateBySchema(int participantCount, int tablesCount, int targetDurationMinutes, TournamentSchema schema, DateTime? startTime = null)
     {
+        // Without stages the schema is a swiss of its layout.
+        if (schema.Stages.Count == 0) schema = SchemaCalculator.Normalize(TournamentType.Swiss, schema, 3);
         int n = Math.Max(participantCount, 2), tables = Math.Max(tablesCount, 1);
         var estimate = new SchemaEstimate { CapMaxTables = n / 2 };
         int players = n, perMin = 0, perMax = 0, firstParallel = 0;

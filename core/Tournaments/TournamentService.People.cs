@@ -108,15 +108,16 @@ public partial class TournamentService
     /// Before the start the entry is deleted; once running the participant is marked removed and their open matches go to
     /// the opponents as walkovers. Managers remove anyone, a player only himself.
     /// </summary>
-    public async Task<TournamentServiceError?> RemoveParticipantAsync(int tournamentId, int participantId, int requesterId, bool asOrganizer,
-        CancellationToken cancellationToken)
+    public async Task<(RemoveParticipantOutcome? Outcome, TournamentServiceError? Error)> RemoveParticipantAsync(int tournamentId, int participantId,
+        int requesterId, bool asOrganizer, CancellationToken cancellationToken)
     {
         var t = await LoadAsync(tournamentId, cancellationToken);
-        if (t is null) return TournamentServiceError.NotFound;
+        if (t is null) return (null, TournamentServiceError.NotFound);
         var participant = t.Participants.FirstOrDefault(p => p.Id == participantId && p.IsActive);
-        if (participant is null) return TournamentServiceError.ParticipantNotFound;
-        if (!asOrganizer && participant.PlayerId != requesterId) return TournamentServiceError.Forbidden;
-        if (IsOver(t)) return TournamentServiceError.Finished;
+        if (participant is null) return (null, TournamentServiceError.ParticipantNotFound);
+        if (!asOrganizer && participant.PlayerId != requesterId) return (null, TournamentServiceError.Forbidden);
+        if (IsOver(t)) return (null, TournamentServiceError.Finished);
+        var affected = new List<int>();
         if (BeforeStart(t))
         {
             t.Participants.Remove(participant);
@@ -131,10 +132,14 @@ public partial class TournamentService
                 var opponent = m.Participant1Id == participantId ? m.Participant2Id : m.Participant1Id;
                 if (opponent is null) continue;
                 (m.Status, m.IsWalkover, m.WalkoverWinnerId, m.EndedAt, m.TableNumber) = (Types.TournamentMatchStatus.Completed, true, opponent, Now, null);
+                affected.Add(m.Id);
             }
             await RescheduleAsync(t, cancellationToken);
         }
         await SaveAsync(t, TournamentChange.Participants, cancellationToken);
-        return null;
+        return (new RemoveParticipantOutcome(BeforeStart(t), affected, t.Participants), null);
     }
 }
+
+/// <summary>A removal: the entry deleted (hard, before the start) or marked removed, the matches it gave away, the participants after it.</summary>
+public record RemoveParticipantOutcome(bool Hard, IReadOnlyList<int> AffectedMatchIds, IReadOnlyList<TournamentParticipantModel> Participants);

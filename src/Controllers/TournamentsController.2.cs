@@ -80,7 +80,7 @@ public partial class TournamentsController : AldenoControllerBase
             TournamentServiceError.RatingOutOfBounds => Error(ErrorCode.RatingOutOfBounds, "Your rating is outside this tournament's allowed range."),
             TournamentServiceError.WrongSignupChannel => Error(ErrorCode.WrongSignupChannel, "An even-only ladder signs up via POST /tournaments/{id}/ladder/register."),
             _ when error != null => StatusCode(500),
-            _ => Ok(ParticipantResponse.From(participant!, includeBirthYear: true, acu.GetUtcNow().Year, playerId, IsAdmin(), maskForEveryone: false))
+            _ => Ok(ParticipantResponse.From(participant!, includeRttfPii: true, acu.GetUtcNow().Year, playerId, IsAdmin(), includeContactPhone: true))
         };
     }
 
@@ -232,7 +232,7 @@ public partial class TournamentsController : AldenoControllerBase
             {
                 Overflow = preview.Overflow,
                 Players = [.. preview.Players.Select(p =>
-                    ParticipantResponse.From(p, includeBirthYear: true, currentYear, requesterId, IsAdmin(), maskForEveryone: true))]
+                    ParticipantResponse.From(p, includeRttfPii: true, currentYear, requesterId, IsAdmin(), includeContactPhone: false))]
             })
         };
     }
@@ -269,7 +269,7 @@ public partial class TournamentsController : AldenoControllerBase
             TournamentServiceError.WaitlistEntryNotFound => Error(ErrorCode.WaitlistEntryNotFound, $"Player {playerId} is not in the waitlist.", 404),
             TournamentServiceError.RosterFull => Error(ErrorCode.RosterFull, "The roster is full. Repeat with overLimit: true to add the player over the limit.", 409),
             _ when error != null => StatusCode(500),
-            _ => Ok(ParticipantResponse.From(participant!, includeBirthYear: true, currentYear, requesterId, IsAdmin(), maskForEveryone: true))
+            _ => Ok(ParticipantResponse.From(participant!, includeRttfPii: true, currentYear, requesterId, IsAdmin(), includeContactPhone: false))
         };
     }
 

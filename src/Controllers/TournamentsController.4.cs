@@ -74,13 +74,13 @@ public partial class TournamentsController
         // a refused user would end in the 500 fallback.
         var requesterId = GetUserId();
         // Matches, players and results are not needed for a permission check, so all includes are
-        // off. There is no caller position here, so userLocation is null.
+        // off. There is no caller position here, so searchFrom is null.
         var tournament = await acm.GetTournamentAsync(
             tournamentId,
             includeMatches: false,
-            includePlayers: false,
-            includeResults: false,
-            userLocation: null,
+            includeParticipants: false,
+            includeSchema: false,
+            searchFrom: null,
             cancellationToken: cancellationToken
         );
 
@@ -168,9 +168,9 @@ public partial class TournamentsController
         var tournament = await acm.GetTournamentAsync(
             tournamentId,
             includeMatches: false,
-            includePlayers: false,
-            includeResults: false,
-            userLocation: null,
+            includeParticipants: false,
+            includeSchema: false,
+            searchFrom: null,
             cancellationToken: cancellationToken
         );
 
@@ -236,9 +236,9 @@ public partial class TournamentsController
         var tournament = await acm.GetTournamentAsync(
             tournamentId,
             includeMatches: false,
-            includePlayers: false,
-            includeResults: false,
-            userLocation: null,
+            includeParticipants: false,
+            includeSchema: false,
+            searchFrom: null,
             cancellationToken: cancellationToken
         );
 
@@ -295,9 +295,9 @@ public partial class TournamentsController
         var tournament = await acm.GetTournamentAsync(
             tournamentId,
             includeMatches: false,
-            includePlayers: false,
-            includeResults: false,
-            userLocation: null,
+            includeParticipants: false,
+            includeSchema: false,
+            searchFrom: null,
             cancellationToken: cancellationToken
         );
 
@@ -359,9 +359,9 @@ public partial class TournamentsController
         var tournament = await acm.GetTournamentAsync(
             tournamentId,
             includeMatches: false,
-            includePlayers: false,
-            includeResults: false,
-            userLocation: null,
+            includeParticipants: false,
+            includeSchema: false,
+            searchFrom: null,
             cancellationToken: cancellationToken
         );
 
@@ -408,9 +408,9 @@ public partial class TournamentsController
         var tournament = await acm.GetTournamentAsync(
             tournamentId,
             includeMatches: false,
-            includePlayers: false,
-            includeResults: false,
-            userLocation: null,
+            includeParticipants: false,
+            includeSchema: false,
+            searchFrom: null,
             cancellationToken: cancellationToken
         );
 
@@ -480,9 +480,9 @@ public partial class TournamentsController
         var tournament = await acm.GetTournamentAsync(
             tournamentId,
             includeMatches: false,
-            includePlayers: false,
-            includeResults: false,
-            userLocation: null,
+            includeParticipants: false,
+            includeSchema: false,
+            searchFrom: null,
             cancellationToken: cancellationToken
         );
 

@@ -38,7 +38,7 @@ public partial class TournamentsController : AldenoControllerBase
         return error switch
         {
             null => Ok(ParticipantResponse.From(updated!, true, acu.GetUtcNow().Year,
-                callerId: playerId, callerIsAdmin: IsAdmin())),
+                callerId: playerId, isAdmin: IsAdmin())),
             TournamentServiceError.TournamentNotFound => Error(ErrorCode.TournamentNotFound,
                 $"Tournament {tournamentId} not found.", 404),
             TournamentServiceError.ParticipantNotFound => Error(ErrorCode.TournamentParticipantNotFound,
@@ -77,7 +77,7 @@ public partial class TournamentsController : AldenoControllerBase
         return error switch
         {
             null => Ok(ParticipantResponse.From(updated!, true, acu.GetUtcNow().Year,
-                callerId: playerId, callerIsAdmin: IsAdmin())),
+                callerId: playerId, isAdmin: IsAdmin())),
             TournamentServiceError.TournamentNotFound => Error(ErrorCode.TournamentNotFound,
                 $"Tournament {tournamentId} not found.", 404),
             TournamentServiceError.ParticipantNotFound => Error(ErrorCode.TournamentParticipantNotFound,
@@ -88,62 +88,6 @@ public partial class TournamentsController : AldenoControllerBase
             _ => StatusCode(500),
         };
     }
-
-    /// <summary>
-    /// Organizer/admin removes a participant from a tournament.
-    /// </summary>
-    [HttpDelete("{tournamentId}/participants/{participantId}",
-        Name = nameof(RemoveParticipant))]
-    [ProducesResponseType(typeof(RemoveParticipantResponse), 200)]
-    [ProducesResponseType(204)]
-    [ProducesResponseType(403)]
-    [ProducesResponseType(404)]
-    public async Task<IActionResult> RemoveParticipant(
-        int tournamentId,
-        int participantId,
-        CancellationToken cancellationToken = default)
-    {
-        var callerId = GetUserId();
-        // The tournament is loaded only to compute the manage flag; if it is null, CanManage
-        // receives null through the null-forgiving operator before the service can report
-        // TournamentNotFound.
-        var tournament = await acm.GetTournamentAsync(
-            tournamentId, includeParticipants: false, cancellationToken: cancellationToken);
-
-        // Authorisation here is decided by CanManage rather than IsAdmin alone, so organizers and
-        // co-organizers pass the same flag as admins.
-        var (outcome, error) = await acp.RemoveParticipantAsync(
-            tournamentId, participantId, callerId, CanManage(tournament!, callerId), cancellationToken);
-
-        // Only active participants are returned, so a soft removal (Hard false) drops the removed
-        // row from the list the client sees.
-        return error switch
-        {
-            null => Ok(new RemoveParticipantResponse
-            {
-                Hard = outcome!.Hard,
-                AffectedMatchIds = outcome.AffectedMatchIds,
-                Participants = outcome.Participants
-                    .Where(p => p.IsActive)
-                    .Select(p => ParticipantResponse.From(p, true))
-                    .ToList(),
-            }),
-            TournamentServiceError.TournamentNotFound => Error(ErrorCode.TournamentNotFound,
-                $"Tournament {tournamentId} not found.", 404),
-            TournamentServiceError.NotAuthorized => Error(ErrorCode.TournamentOrganizerRequired,
-                "Only the organizer can manage participants.", 403),
-            TournamentServiceError.AlreadyStartedOrDone => Error(ErrorCode.TournamentStateConflict,
-                "The tournament already ended; the signup list can't change.", 400),
-            TournamentServiceError.ParticipantNotFound => Error(ErrorCode.TournamentParticipantNotFound,
-                $"Participant {participantId} not found in tournament {tournamentId}.", 404),
-            _ => StatusCode(500),
-        };
-    }
-
-    /// <summary>
-    /// The text speaks of leaving a ladder; no endpoint in this file calls this helper.
-    /// </summary>
-    // LadderOverError is in TournamentsController.Aliases.cs (part .7 uses it as well).
 
     /// <summary>
     /// Organizer/admin deletes a declined-list row (before the tournament starts only).
@@ -224,39 +168,5 @@ public partial class TournamentsController : AldenoControllerBase
                 "Match already completed.", 409),
             _ => StatusCode(500),
         };
-    }
-
-    /// <summary>
-    /// Download this tournament as an iCalendar (.ics) file. <c>alarms</c> adds reminders
-    /// (up to 3 comma-separated minute values before start, 0–1440, e.g. <c>60,1440</c>);
-    /// <c>lang</c> selects the language the event is rendered in.
-    /// </summary>
-    [HttpGet("{tournamentId}/calendar.ics")]
-    public async System.Threading.Tasks.Task<IActionResult> Calendar(
-        int tournamentId,
-        [FromQuery] string? alarms = null,
-        [FromQuery] string? lang = null,
-        CancellationToken cancellationToken = default)
-    {
-        IReadOnlyList<int> alarmMinutes;
-        // Parsing runs before any lookup so a malformed alarms value is rejected with 400 without
-        // touching the tournament; a null alarms value reaches TryParseAlarms unchanged.
-        if (!Tournaments.Calendar.IcsCalendarWriter.TryParseAlarms(alarms, out alarmMinutes))
-            return Error(ErrorCode.ValidationFieldInvalid,
-                $"alarms: up to {3} comma-separated minute values, 0–{1440}.", 400);
-
-        var (eventData, error) =
-            await BuildCalendarEventAsync(tournamentId, lang, cancellationToken, userOnly: false);
-        // A lookup failure is returned as the ready-made result from the helper, so eventData is
-        // non-null past this line.
-        if (error != null) return error;
-
-        // The current UTC time is passed in from the clock abstraction rather than read inside the
-        // writer, so output depends only on its inputs.
-        var content = Tournaments.Calendar.IcsCalendarWriter.Write(
-            eventData!, alarmMinutes, acu.GetUtcNow().UtcDateTime);
-        // The text is encoded as UTF-8 to match the charset declared in the content type.
-        return File(Encoding.UTF8.GetBytes(content), "text/calendar; charset=utf-8",
-            IcsFileName(eventData!.Title, tournamentId));
     }
 }

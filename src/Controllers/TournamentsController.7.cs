@@ -92,7 +92,10 @@ public partial class TournamentsController
         return new TournamentsPageResponse(items, info);
     }
 
-    [HttpDelete("{tournamentId:int}/participants/{participantId:int}")]
+    [HttpDelete("{tournamentId:int}/participants/{participantId:int}", Name = "RemoveParticipant")]
+    [ProducesResponseType(typeof(RemoveParticipantResponse), 200)]
+    [ProducesResponseType(403)]
+    [ProducesResponseType(404)]
     public async Task<IActionResult> RemoveParticipantAsync(
         int tournamentId, int participantId,
         CancellationToken cancellationToken = default)
@@ -117,8 +120,8 @@ public partial class TournamentsController
         // is the exception and falls through to the removal path below.
         if (selfWithdraw)
         {
-            // Declining answers 200 with Declined set, while the organizer path answers 204, so
-            // clients can tell which of the two happened.
+            // Declining answers 200 with Declined set, while the organizer path answers 200 with the
+            // removal's outcome and Declined false, so clients can tell which of the two happened.
             var declineError = await TournamentManager.DeclineParticipationAsync(
                 tournamentId, participantId, requesterId, cancellationToken);
 
@@ -145,9 +148,20 @@ public partial class TournamentsController
         // This path covers organizer removals and any request that was not a self-withdraw. The
         // manager decides Forbidden from the asOrganizer flag, so a non-organizer removing someone
         // else ends up here.
-        var error = await TournamentManager.RemoveParticipantAsync(
+        var (outcome, error) = await TournamentManager.RemoveParticipantAsync(
             tournamentId, participantId, requesterId, asOrganizer, cancellationToken);
-        if (error is null) return NoContent();
+        // Only active participants are returned, so a soft removal (Hard false) drops the removed
+        // row from the list the client sees. (Merged from part .6, which mapped the same route.)
+        if (error is null)
+            return Ok(new RemoveParticipantResponse
+            {
+                Hard = outcome!.Hard,
+                AffectedMatchIds = outcome.AffectedMatchIds,
+                Participants = outcome.Participants
+                    .Where(p => p.IsActive)
+                    .Select(p => ParticipantResponse.From(p, asOrganizer))
+                    .ToList(),
+            });
 
         return error switch
         {

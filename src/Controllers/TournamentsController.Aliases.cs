@@ -36,7 +36,10 @@ public partial class TournamentsController
         return result;
     }
 
-    // Moved here from part .6 (not in the build yet), since part .7 uses it too.
+    // From part .6; part .7 uses it.
+    /// <summary>
+    /// The text speaks of leaving a ladder; no endpoint in part .6 calls this helper.
+    /// </summary>
     private IActionResult LadderOverError() =>
         Error(ErrorCode.TournamentStateConflict, "Nobody can leave a ladder that is over.", 400);
 }

@@ -282,7 +282,8 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
     }
 
     /// <summary>
-    /// The tournament as an iCalendar download; 'alarms' picks display or audio reminders (default: display).
+    /// The tournament as an iCalendar download; 'alarms' picks display or audio reminders (default: display), or gives up to 3
+    /// comma-separated reminder times in minutes before the start, 0–1440 (e.g. 60,1440).
     /// </summary>
     [HttpGet( "{tournamentId}/calendar.ics", Name = "GetTournamentCalendarIcs" )]
     [ProducesResponseType( typeof( FileContentResult ), 200 )]
@@ -292,13 +293,14 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
     public async Task<IActionResult> GetTournamentCalendarIcs(int tournamentId, [FromQuery] string alarms = null, [FromQuery] string lang = null, CancellationToken cancellationToken = default )
     {
         AlarmStyle style;
+        IReadOnlyList<int> alarmMinutes = null;
 
         // A missing or blank alarms value means display reminders; any other value must parse to a
-        // known style, else 400.
+        // known style or to minute values, else 400.
         if ( string.IsNullOrWhiteSpace( alarms ) )
             style = AlarmStyle.Display;
-        else if ( ( style = IcsCalendarWriter.ParseStyle( alarms.Trim() ) ) == AlarmStyle.Unset )
-            return Error( ErrorCode.MalformedRequestModel, "Parameter 'alarms' may be 'display' or 'audio' (default: display).", StatusCodes.Status400BadRequest );
+        else if ( ( style = IcsCalendarWriter.ParseStyle( alarms.Trim() ) ) == AlarmStyle.Unset && !IcsCalendarWriter.TryParseAlarms( alarms, out alarmMinutes ) )
+            return Error( ErrorCode.MalformedRequestModel, "Parameter 'alarms' may be 'display', 'audio' (default: display) or up to 3 comma-separated minute values, 0–1440.", StatusCodes.Status400BadRequest );
 
         var (calendarEvent, error) = await BuildCalendarEventAsync( tournamentId, lang, cancellationToken );
 
@@ -307,7 +309,9 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
 
         // The writer is given the system clock, while the cancellation below uses the injected
         // time provider.
-        string calendar = IcsCalendarWriter.Write( calendarEvent, DateTime.UtcNow, style );
+        string calendar = alarmMinutes is null
+                              ? IcsCalendarWriter.Write( calendarEvent, DateTime.UtcNow, style )
+                              : IcsCalendarWriter.Write( calendarEvent, alarmMinutes, _timeProvider.GetUtcNow().UtcDateTime );
 
         return File( Encoding.UTF8.GetBytes( calendar ), "text/calendar; charset=utf-8", IcsFileName( calendarEvent.Title, tournamentId ) );
     }

@@ -108,12 +108,27 @@ public static class IcsCalendarWriter
 
     /// <summary>"display" or "audio" (any case); Unset otherwise.</summary>
     public static AlarmStyle ParseStyle(string value) =>
-        Enum.TryParse<AlarmStyle>(value, true, out var style) && style != AlarmStyle.Unset && Enum.IsDefined(style) ? style : AlarmStyle.Unset;
+        value.All(char.IsLetter) && Enum.TryParse<AlarmStyle>(value, true, out var style) && style != AlarmStyle.Unset && Enum.IsDefined(style) ? style : AlarmStyle.Unset;
 
-    public static string Write(TournamentCalendarEvent e, DateTime nowUtc, AlarmStyle style)
+    public static string Write(TournamentCalendarEvent e, DateTime nowUtc, AlarmStyle style) => Write(e, nowUtc, style, AlarmTriggers);
+
+    /// <summary>Up to 3 comma-separated reminder times in minutes before the start, each 0 to 1440.</summary>
+    public static bool TryParseAlarms(string? value, out IReadOnlyList<int> minutes)
+    {
+        var parts = (value ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        var list = parts.Select(p => int.TryParse(p, NumberStyles.None, CultureInfo.InvariantCulture, out var m) && m <= 1440 ? m : -1).Distinct().ToList();
+        minutes = list;
+        return list.Count <= 3 && !list.Contains(-1);
+    }
+
+    /// <summary>The event with display reminders the given minutes before the start.</summary>
+    public static string Write(TournamentCalendarEvent e, IReadOnlyList<int> alarmMinutes, DateTime nowUtc) =>
+        Write(e, nowUtc, AlarmStyle.Display, alarmMinutes.Select(m => $"-PT{m}M"));
+
+    private static string Write(TournamentCalendarEvent e, DateTime nowUtc, AlarmStyle style, IEnumerable<string> triggers)
     {
         var alarms = new StringBuilder();
-        foreach (var trigger in AlarmTriggers)
+        foreach (var trigger in triggers)
         {
             alarms.Append("BEGIN:VALARM\r\n").Append($"ACTION:{(style == AlarmStyle.Audio ? "AUDIO" : "DISPLAY")}\r\n")
                 .Append($"TRIGGER:{trigger}\r\n");

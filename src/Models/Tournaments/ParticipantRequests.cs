@@ -49,6 +49,15 @@ public class LimitCutResponse
 public class RemoveParticipantResponse
 {
     public bool Declined { get; set; }
+
+    /// <summary>A removal: the entry was deleted (before the start) rather than marked removed.</summary>
+    public bool? Hard { get; set; }
+
+    /// <summary>A removal: the matches given to the opponents as walkovers.</summary>
+    public IReadOnlyList<int>? AffectedMatchIds { get; set; }
+
+    /// <summary>A removal: the active participants after it.</summary>
+    public List<ParticipantResponse>? Participants { get; set; }
 }
 
 public class SetCoOrganizerCanFinishRequest
