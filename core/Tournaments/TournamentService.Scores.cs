@@ -116,9 +116,9 @@ public partial class TournamentService
             return (null, none, TournamentServiceError.GuestResultNotEditable);
         if (m.Game is { } game)
         {
-            int[] hands = [game.PlayerHand1Id, game.PlayerHand2Id];
-            if (await db.Set<GameModel>().AnyAsync(g => g.Id > game.Id && g.DiscardedById == null
-                    && (hands.Contains(g.PlayerHand1Id) || hands.Contains(g.PlayerHand2Id)), cancellationToken))
+            var (hand1, hand2) = (game.PlayerHand1Id, game.PlayerHand2Id);
+            if (await db.Set<GameModel>().AnyAsync(g => g.Id > game.Id && g.DiscardedById == null && (g.PlayerHand1Id == hand1
+                    || g.PlayerHand2Id == hand1 || g.PlayerHand1Id == hand2 || g.PlayerHand2Id == hand2), cancellationToken))
                 return (null, none, TournamentServiceError.RatingDependsOnLaterMatches);
         }
 
