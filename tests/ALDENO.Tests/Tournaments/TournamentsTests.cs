@@ -111,7 +111,7 @@ public class TournamentsTests(ApiFixture api)
         var withdrawn = await api.Client(p[2]).DeleteAsync($"/tournaments/{id}/participants/{third["id"]}");
         Assert.True((bool)(await Json(withdrawn))["declined"]!);
         Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(p[3]).DeleteAsync($"/tournaments/{id}/participants/{pid}")).StatusCode);
-        Assert.Equal(HttpStatusCode.NoContent, (await organizer.DeleteAsync($"/tournaments/{id}/participants/{guest["id"]}")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await organizer.DeleteAsync($"/tournaments/{id}/participants/{guest["id"]}")).StatusCode);
         var list = (await api.Client().GetFromJsonAsync<JsonArray>($"/tournaments/{id}/participants"))!;
         Assert.Equal(["Fifth", added["playerName"]!.ToString()], list.Select(x => (string)x!["playerName"]!).Order().ToArray());
         Assert.Empty((await api.Client().GetFromJsonAsync<JsonArray>("/tournaments/99999999/participants"))!);
