@@ -46,12 +46,12 @@ public partial class TournamentService
             await SaveAsync(t, TournamentChange.Participants, cancellationToken);
             return (new(LadderRegistrationStatus.Waitlisted, null, entry, TournamentWaitlistOrder.PositionOf(t.Waitlist, playerId) ?? 0, null), null);
         }
-        var participant = Seat(t, player, hand, contactPhone);
+        var participant = SeatOnLadder(t, player, hand, contactPhone);
         TournamentParticipantModel? paired = null;
         if (partner is not null)
         {
             t.Waitlist.Remove(partner);
-            paired = Seat(t, partner.Player!, partner.HandType, partner.ContactPhone);
+            paired = SeatOnLadder(t, partner.Player!, partner.HandType, partner.ContactPhone);
         }
         await SaveAsync(t, TournamentChange.Participants, cancellationToken);
         return (new(LadderRegistrationStatus.Registered, participant, null, 0, paired), null);
@@ -61,7 +61,7 @@ public partial class TournamentService
     /// The player's seat (a row left earlier is taken again). A running ladder cannot ask for a confirmation, and before the start
     /// it is awaited only where a registration deadline asks for one.
     /// </summary>
-    private TournamentParticipantModel Seat(TournamentModel t, PlayerModel player, HandType hand, string? phone)
+    private TournamentParticipantModel SeatOnLadder(TournamentModel t, PlayerModel player, HandType hand, string? phone)
     {
         var p = t.Participants.FirstOrDefault(x => x.PlayerId == player.Id);
         if (p is null) t.Participants.Add(p = new TournamentParticipantModel { PlayerId = player.Id, Player = player });
