@@ -4,7 +4,8 @@ using System.Text.Json.Nodes;
 
 namespace ALDENO.Tests.Tops;
 
-[Collection("api")]
+/// <summary>Counts over all players: run alone, while no other test adds players.</summary>
+[Collection("serial")]
 public class StatsTests(ApiFixture api)
 {
     private async Task<JsonObject> Get(string path) =>
@@ -44,4 +45,9 @@ public class StatsTests(ApiFixture api)
         Assert.Equal(HttpStatusCode.OK, (await api.Client(1, "Admin").GetAsync("/admin/stats/registrations")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(1, "SupportAdmin").PostAsync("/admin/stats/recalculate", null)).StatusCode);
     }
+}
+
+[CollectionDefinition("serial", DisableParallelization = true)]
+public class SerialCollection : ICollectionFixture<ApiFixture>
+{
 }
