@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using ALDENO.Configuration;
 using ALDENO.DataProviders;
 using ALDENO.DataProviders.Abstractions;
@@ -9,7 +8,6 @@ using ALDENO.ExternalRatings.Abstractions;
 using ALDENO.Notifications;
 using ALDENO.Services;
 using ALDENO.Services.Abstractions;
-using ALDENO.Tournaments;
 
 namespace ALDENO.DI;
 
@@ -24,9 +22,6 @@ public static class PlayerServices
         services.AddSingleton<IRttfThrottle, RttfThrottle>();
         services.AddHttpClient<IExternalProfileProvider, RttfProfileProvider>();
         services.AddSingleton<INotificationService, PushNotificationService>();
-        // Issue 10 brings the rest of the tournaments; these only answer the RTTF questions until then.
-        services.TryAddScoped<ITournamentRepository, TournamentRepository>();
-        services.TryAddScoped<ITournamentService, TournamentService>();
         return services;
     }
 }

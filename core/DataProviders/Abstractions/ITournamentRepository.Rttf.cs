@@ -1,6 +1,6 @@
 namespace ALDENO.DataProviders.Abstractions;
 
-// The RTTF part of the tournament repository; the tournaments themselves (issue 10) add the rest of this partial interface.
+// The RTTF part of the tournament repository.
 public partial interface ITournamentRepository
 {
     /// <summary>Whether the organizer (or a co-organizer) runs a tournament the player takes part in; with
