@@ -68,8 +68,6 @@ internal class Program
             .AddScoped<IGameRegistrationService, GameRegistrationService>()
             .AddScoped<ICachedTopService, CachedTopService>()
             .ConfigureAuthentication(config)
-            // Venue claims are moderated by administrators and support administrators.
-            .AddAuthorization(o => o.AddPolicy("VenueModeration", p => p.RequireRole(nameof(Role.Admin), nameof(Role.SupportAdmin))))
             .ConfigureSwagger();
 
         services.ConfigureApiBehavior()
