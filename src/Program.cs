@@ -77,7 +77,7 @@ internal class Program
             .ConfigureOpenIddict(config, builder.Environment)
             .AddScoped<ILanguageRequestService, LanguageRequestService>()
             .AddDonations(config)
-            .AddSingleton(_ => CreateSmtpClient(config))
+            .AddTransient(_ => CreateSmtpClient(config))
             .AddMemoryCache()
             .TryAddSingleton(TimeProvider.System);
         services.AddSignalR();
@@ -133,7 +133,8 @@ internal class Program
         app.Run();
     }
 
-    /// <summary>The SMTP client of the "Smtp" settings; with a PickupDirectory, mails are written there as files.</summary>
+    /// <summary>The SMTP client of the "Smtp" settings, one per user, since a client sends one mail at a time; with a
+    /// PickupDirectory, mails are written there as files.</summary>
     private static SmtpClient CreateSmtpClient(IConfiguration config)
     {
         var smtp = config.GetSection("Smtp");

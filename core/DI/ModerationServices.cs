@@ -12,7 +12,7 @@ public static class ModerationServices
     {
         services.AddScoped<IPlayerSafetyService, PlayerSafetyService>();
         services.AddScoped<IModerationService, ModerationService>();
-        services.AddSingleton<IEmailService, EmailService>();
+        services.AddScoped<IEmailService, EmailService>();
         return services;
     }
 }

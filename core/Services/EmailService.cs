@@ -5,11 +5,9 @@ using ALDENO.Types;
 
 namespace ALDENO.Services;
 
-/// <summary>Sends through the registered SmtpClient (a pickup directory in Development and tests), one mail at a time, from "Smtp:From".</summary>
+/// <summary>Sends through an SmtpClient of its own (a pickup directory in Development and tests), from "Smtp:From".</summary>
 public class EmailService(SmtpClient smtp, IConfiguration configuration) : IEmailService
 {
-    private readonly SemaphoreSlim _one = new(1, 1);
-
     public Task InformVenueClaimSubmittedAsync(string venueName, int venueId, string claimantName, string role, string? contact) =>
         SendAsync(configuration["Smtp:AdminEmail"]!, $"Venue claim: {venueName}",
             $"Venue: {venueName} (#{venueId})\nClaimant: {claimantName}\nRole: {role}\nContact: {contact ?? "N/A"}", CancellationToken.None);
@@ -20,16 +18,7 @@ public class EmailService(SmtpClient smtp, IConfiguration configuration) : IEmai
     private async Task SendAsync(string to, string subject, string body, CancellationToken cancellationToken)
     {
         using var mail = new MailMessage(configuration["Smtp:From"]!, to, subject, body);
-        // One SmtpClient sends one mail at a time.
-        await _one.WaitAsync(cancellationToken);
-        try
-        {
-            await smtp.SendMailAsync(mail, cancellationToken);
-        }
-        finally
-        {
-            _one.Release();
-        }
+        await smtp.SendMailAsync(mail, cancellationToken);
     }
 }
 
