@@ -18,6 +18,9 @@ public sealed class ApiFixture : IDisposable
 
     public string MailDirectory { get; } = Path.Combine(Path.GetTempPath(), "aldeno-mail-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>Hosts start one at a time, since each makes the missing tables and seeds the OpenIddict data at start.</summary>
+    private static readonly object StartLock = new();
+
     private readonly WebApplicationFactory<Program> _factory;
 
     public ApiFixture() : this(null)
@@ -55,7 +58,10 @@ public sealed class ApiFixture : IDisposable
             configure?.Invoke(builder);
         });
         // Starting the host creates the tables before a test seeds them.
-        _ = _factory.Server;
+        lock (StartLock)
+        {
+            _ = _factory.Server;
+        }
     }
 
     public IServiceProvider Services => _factory.Services;
