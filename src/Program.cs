@@ -80,7 +80,8 @@ internal class Program
             .AddTransient(_ => CreateSmtpClient(config))
             .AddMemoryCache()
             .TryAddSingleton(TimeProvider.System);
-        services.AddSignalR();
+        // Hub events carry enums as names, as the controllers write them.
+        services.AddSignalR().AddJsonProtocol(options => options.PayloadSerializerOptions.Converters.Add(new JsonStringEnumConverter()));
         services.AddSingleton<Microsoft.AspNetCore.SignalR.IUserIdProvider, PlayerIdUserIdProvider>()
             .AddSingleton<IGeoChatWatchers, GeoChatWatchers>()
             .AddSingleton<IChatLiveBroadcaster, SignalRChatLiveBroadcaster>();

@@ -5,6 +5,7 @@ using ALDENO.Actions.Abstractions;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Database;
 using ALDENO.DataProviders.Models;
+using ALDENO.RatingSystems;
 using ALDENO.Types;
 
 namespace ALDENO.Actions;
@@ -46,9 +47,12 @@ public class DiscardAction(AldenoDbContext db, IGameRepository games, ITelegramB
             {
                 continue;
             }
-            // A confirmed game gives back what it added to the hands.
-            Revert(game.PlayerHand1, game.RatingNotApplied1 ? 0 : game.RatingDelta1);
-            Revert(game.PlayerHand2, game.RatingNotApplied2 ? 0 : game.RatingDelta2);
+            // A confirmed game gives back what it added to the hands: a qualifying game gave each unrated side its points,
+            // multiplied when the other side was rated.
+            var points = game.IsQualifying ? RatingCalculator.QualificationPointsPerGame
+                * (game.IsQualifyingMultiplierApplied ? RatingCalculator.RatedOpponentMultiplier : 1) : 0;
+            Revert(game.PlayerHand1, game.RatingNotApplied1 ? 0 : game.RatingDelta1, points);
+            Revert(game.PlayerHand2, game.RatingNotApplied2 ? 0 : game.RatingDelta2, points);
         }
         await db.SaveChangesAsync(cancellationToken);
 
@@ -63,9 +67,14 @@ public class DiscardAction(AldenoDbContext db, IGameRepository games, ITelegramB
         return result;
     }
 
-    private static void Revert(HandModel hand, int delta)
+    private static void Revert(HandModel hand, int delta, int qualificationPoints)
     {
         hand.Rating -= delta;
         hand.Games = Math.Max(hand.Games - 1, 0);
+        // Only a hand that is still unrated holds the points; a rated hand got none, or spent them on its promotion.
+        if (!hand.IsRated)
+        {
+            hand.QualificationPoints = Math.Max(hand.QualificationPoints - qualificationPoints, 0);
+        }
     }
 }

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Database;
 using ALDENO.DataProviders.Models;
+using ALDENO.Types;
 
 namespace ALDENO.DataProviders;
 
@@ -19,9 +20,10 @@ public class NavBadgesRepository(AldenoDbContext db, TimeProvider time) : INavBa
             NewGames = await db.Set<GameModel>().CountAsync(g => g.DiscardedById == null && g.ConfirmDate == null && g.SubmitDate >= since
                 && ((g.PlayerHand1.PlayerId == playerId && !g.IsConfirmed1) || (g.PlayerHand2.PlayerId == playerId && !g.IsConfirmed2)),
                 cancellationToken),
-            // Tournaments, venue claims and the admin queue are not stored in this build yet: their counts are 0.
+            // Nothing in the program says what the tournaments and admin badges count: they stay 0.
             Tournaments = 0,
-            Clubs = staff ? 0 : null,
+            // The venue claims waiting in the claim queue (GET /venue-claims).
+            Clubs = staff ? await db.Set<VenueClaimModel>().CountAsync(c => c.Status == VenueClaimStatus.Pending, cancellationToken) : null,
             Admin = isAdmin ? 0 : null,
             // The players with open reports: the items of the moderation queue.
             Reports = staff ? await db.Set<ReportModel>().Where(r => r.DecisionId == null).Select(r => r.TargetPlayerId).Distinct()

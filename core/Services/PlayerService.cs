@@ -55,6 +55,7 @@ public class PlayerService(AldenoDbContext db) : IPlayerService
                 var existing = destination.Hands.FirstOrDefault(h => h.HandType == hand.HandType);
                 if (existing != null && hand.Games == 0)
                 {
+                    await MoveGamesAsync(hand, existing);
                     db.Remove(hand);
                     continue;
                 }
@@ -64,6 +65,7 @@ public class PlayerService(AldenoDbContext db) : IPlayerService
                 }
                 if (existing != null)
                 {
+                    await MoveGamesAsync(existing, hand);
                     db.Remove(existing);
                 }
                 hand.PlayerId = destination.Id;
@@ -90,6 +92,14 @@ public class PlayerService(AldenoDbContext db) : IPlayerService
             await db.SaveChangesAsync(cancellationToken);
         }
         return (await GetPlayerAsync(destination.Id, cancellationToken: cancellationToken))!;
+
+        // Games counts confirmed games only: the unconfirmed and discarded games of a dropped hand go with the kept hand.
+        Task MoveGamesAsync(HandModel dropped, HandModel kept) =>
+            db.Set<GameModel>().Where(g => g.PlayerHand1Id == dropped.Id || g.PlayerHand2Id == dropped.Id).ForEachAsync(g =>
+            {
+                g.PlayerHand1Id = g.PlayerHand1Id == dropped.Id ? kept.Id : g.PlayerHand1Id;
+                g.PlayerHand2Id = g.PlayerHand2Id == dropped.Id ? kept.Id : g.PlayerHand2Id;
+            }, cancellationToken);
     }
 
     public async Task<bool> AddFcmTokenAsync(int playerId, string token, CancellationToken cancellationToken)

@@ -83,7 +83,10 @@ namespace ALDENO.API.Controllers
                 return UnprocessableEntity(ex.Message);
             }
             
-            await _accountService.UpdateLocationAsync(userId, location, cancellationToken);
+            if (location is not null)
+            {
+                await _accountService.UpdateLocationAsync(userId, location, cancellationToken);
+            }
             return Ok();
         }
     }

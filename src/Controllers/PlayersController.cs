@@ -205,9 +205,16 @@ namespace ALDENO.API.Controllers
         {
             if (!IsAdmin() && GetUserId() != playerId)
                 return Problem("Only admins can change someone else's profile", statusCode: (int)HttpStatusCode.Forbidden);
-            var player = await _userService.ChangeProfileAsync(playerId, request.Name, request.Email, request.Password,
-                request.ShouldCopyPmToTelegram, cancellationToken);
-            return player != null;
+            try
+            {
+                var player = await _userService.ChangeProfileAsync(playerId, request.Name, request.Email, request.Password,
+                    request.ShouldCopyPmToTelegram, cancellationToken);
+                return player != null;
+            }
+            catch (PlayerNotFoundException)
+            {
+                return NotFound($"Player id {playerId} not found");
+            }
         }
         
         /// <summary>

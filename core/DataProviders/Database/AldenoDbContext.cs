@@ -33,6 +33,9 @@ public class AldenoDbContext(DbContextOptions<AldenoDbContext> options) : DbCont
     protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
     {
         configurationBuilder.Properties<Point>().HaveConversion<PointConverter>().HaveMaxLength(64);
+        // Times are stored in UTC, so they are read back as UTC.
+        configurationBuilder.Properties<DateTime>().HaveConversion<UtcDateTimeConverter>();
+        configurationBuilder.Properties<DateTime?>().HaveConversion<UtcDateTimeConverter>();
     }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
@@ -72,3 +75,6 @@ public class PointConverter() : ValueConverter<Point, string>(
     s => Geocoding.CreatePoint(
         double.Parse(s.Substring(0, s.IndexOf(' ')), CultureInfo.InvariantCulture),
         double.Parse(s.Substring(s.IndexOf(' ') + 1), CultureInfo.InvariantCulture)));
+
+/// <summary>Marks a stored time as UTC when it is read.</summary>
+public class UtcDateTimeConverter() : ValueConverter<DateTime, DateTime>(v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));

@@ -55,7 +55,6 @@ public class DonationConfiguration : IEntityTypeConfiguration<DonationModel>, IE
     {
         donation.ToTable("Donations");
         donation.Property(d => d.Amount).HasPrecision(7, 2);
-        donation.Property(d => d.ReceivedAt).HasConversion(v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
         donation.HasOne(d => d.CreatedBy).WithMany().HasForeignKey(d => d.CreatedById);
         donation.HasIndex(d => d.ReceivedAt);
     }

@@ -1,8 +1,11 @@
+using System.Text.Json.Serialization;
+
 namespace ALDENO.Types.ApiResponses;
 
 /// <summary>
 /// Error codes sent to clients; the numbers are part of the client contract (redirect fragments carry them).
 /// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ErrorCode
 {
     None = 0,

@@ -193,4 +193,23 @@ public class GamesTests(ApiFixture api)
         var hands = await db.Hands.Where(x => x.Id == h[0].Id || x.Id == h[1].Id).ToListAsync();
         Assert.All(hands, x => Assert.Equal((1000, 20), (x.Rating, x.Games)));
     }
+
+    [Fact]
+    public async Task DiscardGivesBackTheQualificationPointsOfTheGame()
+    {
+        var chat = await GameSeed.Chat();
+        var h = await GameSeed.Hands(1000, true, true);
+        await using var db = ApiFixture.Db();
+        await db.Hands.Where(x => x.Id == h[0].Id).ExecuteUpdateAsync(s => s.SetProperty(x => x.IsRated, false).SetProperty(x => x.Games, 0));
+        var games = new[] { await GameSeed.Game(h[0], h[1], chat: chat), await GameSeed.Game(h[0], h[1], chat: chat) };
+        foreach (var game in games)
+        {
+            await api.Client(h[1].PlayerId).PatchAsync($"/Games/confirm?gameId={game.Id}&playerId={h[1].PlayerId}", null);
+        }
+
+        // Each game against the rated hand gave the unrated one 2 points; the discarded one takes its 2 back.
+        Assert.Equal(HttpStatusCode.OK, (await api.Client(h[0].PlayerId).DeleteAsync($"/Games/discard?gameId={games[1].Id}")).StatusCode);
+        var hand = await db.Hands.AsNoTracking().SingleAsync(x => x.Id == h[0].Id);
+        Assert.Equal((2, 1), (hand.QualificationPoints, hand.Games));
+    }
 }

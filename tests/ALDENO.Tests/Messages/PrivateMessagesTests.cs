@@ -71,9 +71,13 @@ public class PrivateMessagesTests(BearerApi api)
         var spot = MessageSeed.Spot();
         var reader = await MessageSeed.Player(spot);
         await MessageSeed.GeoMessage(h[0].PlayerId, spot);
+        // A claim waiting in the venue-claim queue counts on the staff's clubs badge.
+        var venue = await Venues.VenueFixture.CreateAsync(api.Client(h[0].PlayerId), Venues.VenueFixture.Unique("Badge hall"), 24.1, 56.9);
+        await api.Client(h[1].PlayerId).PostAsJsonAsync($"/venues/{venue}/claim", new { role = "Owner", contact = "@me" });
         var staff = (await api.Client(reader.Id, "Admin").GetFromJsonAsync<JsonObject>("/me/badges"))!;
         Assert.True((bool)staff["messagesNew"]!);
         Assert.Equal(0, (int?)staff["admin"]);
         Assert.NotNull(staff["reports"]);
+        Assert.True((int)staff["clubs"]! > 0);
     }
 }

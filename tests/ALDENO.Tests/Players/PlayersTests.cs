@@ -102,6 +102,28 @@ public class PlayersTests(ApiFixture api)
     }
 
     [Fact]
+    public async Task MergeTakesTheUnconfirmedGamesOfADroppedHandAlong()
+    {
+        var opponent = (await PlayerSeed.AddAsync(null, (HandType.Left, 1000, 0))).Hands.Single();
+        var source = await PlayerSeed.AddAsync(p => p.TelegramUserId = Random.Shared.NextInt64(1, long.MaxValue), (HandType.Left, 1100, 2), (HandType.Right, 1000, 0));
+        var destination = await PlayerSeed.AddAsync(null, (HandType.Left, 1000, 0), (HandType.Right, 1000, 3));
+        HandModel Hand(PlayerModel player, HandType type) => player.Hands.Single(h => h.HandType == type);
+        // The merge drops the destination's empty Left hand and the source's empty Right hand.
+        var games = new[] { await Games.GameSeed.Game(Hand(destination, HandType.Left), opponent), await Games.GameSeed.Game(Hand(source, HandType.Right), opponent) };
+        var token = Guid.NewGuid();
+        await using (var db = ApiFixture.Db())
+        {
+            db.TelegramLoginTokens.Add(new TelegramLoginTokenModel { Token = token, PlayerId = source.Id, CreatedAt = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+        }
+
+        Assert.Equal(HttpStatusCode.OK, (await api.Client(destination.Id).PutAsync($"/Players/merge?token={token}", null)).StatusCode);
+        await using var check = ApiFixture.Db();
+        var hands = await check.Set<GameModel>().Where(g => g.Id == games[0].Id || g.Id == games[1].Id).OrderBy(g => g.Id).Select(g => g.PlayerHand1Id).ToListAsync();
+        Assert.Equal([Hand(source, HandType.Left).Id, Hand(destination, HandType.Right).Id], hands);
+    }
+
+    [Fact]
     public async Task MergeOfTwoPlayersWithGamesOnOneHandIsRefused()
     {
         var source = await PlayerSeed.AddAsync(p => p.TelegramUserId = Random.Shared.NextInt64(1, long.MaxValue), (HandType.Left, 1100, 2));
