@@ -83,7 +83,7 @@ public class StatsService(AldenoDbContext db) : IStatsService
             await RecalculateAsync(cancellationToken);
             rows = await Rows(range, kind).ToListAsync(cancellationToken);
         }
-        return (DateTime.SpecifyKind(rows[0].CalculatedAt, DateTimeKind.Utc), rows.Single(r => r.Key == null).Count, rows.Where(r => r.Key != null).ToList());
+        return (rows[0].CalculatedAt, rows.Single(r => r.Key == null).Count, rows.Where(r => r.Key != null).ToList());
     }
 
     private IQueryable<StatsSnapshotModel> Rows(StatsRange range, string kind) =>
