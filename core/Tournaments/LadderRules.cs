@@ -4,9 +4,10 @@ using ALDENO.Types;
 
 namespace ALDENO.Tournaments;
 
-/// <summary>The end of a ladder self-registration: the seat or the waitlist entry (with its 1-based place), and the player seated with the caller.</summary>
+/// <summary>The end of a ladder self-registration: the seat or the waitlist entry (with its 1-based place), the player seated with the caller,
+/// and the waitlist seats a played pair needs (<see cref="TournamentService.LadderPairSeats" />).</summary>
 public record LadderRegistration(LadderRegistrationStatus Status, TournamentParticipantModel? Participant, TournamentWaitlistEntryModel? WaitlistEntry,
-    int Position, TournamentParticipantModel? PairedWith);
+    int Position, TournamentParticipantModel? PairedWith, int? PairSeats = null);
 
 public static class LadderRules
 {

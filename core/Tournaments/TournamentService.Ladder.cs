@@ -44,7 +44,7 @@ public partial class TournamentService
             var entry = new TournamentWaitlistEntryModel { PlayerId = playerId, Player = player, HandType = hand, JoinedAt = Now, ContactPhone = contactPhone };
             t.Waitlist.Add(entry);
             await SaveAsync(t, TournamentChange.Participants, cancellationToken);
-            return (new(LadderRegistrationStatus.Waitlisted, null, entry, TournamentWaitlistOrder.PositionOf(t.Waitlist, playerId) ?? 0, null), null);
+            return (new(LadderRegistrationStatus.Waitlisted, null, entry, TournamentWaitlistOrder.PositionOf(t.Waitlist, playerId) ?? 0, null, LadderPairSeats(t)), null);
         }
         var participant = SeatOnLadder(t, player, hand, contactPhone);
         TournamentParticipantModel? paired = null;

@@ -262,7 +262,7 @@ namespace ALDENO.API.Controllers
                 var response = await accountService.AuthenticateOrCreateAsync(authResult["email"], authResult["name"], cancellationToken);
 
                 var redirectUrl = CreateAuthRedirectUrl(response, null);
-                Redirect(redirectUrl);
+                Response.Redirect(redirectUrl);
             }
         }
 

@@ -32,7 +32,6 @@ namespace ALDENO.API.Controllers
         /// <response code="200">Result Ok</response>
         [HttpPost("send", Name = nameof(SendPushNotification))]
         [ProducesResponseType( typeof(string), (int)HttpStatusCode.OK)]
-        [AllowAnonymous]
         public async Task<ActionResult<string>> SendPushNotification(string title, string body, PushType pushType,
             string? token = null)
         {

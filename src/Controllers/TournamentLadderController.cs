@@ -54,8 +54,8 @@ public class TournamentLadderController(ITournamentService _tournamentService, T
         if (error is { } registerError)
             return LadderError(registerError, tournamentId);
 
-        // A registration fills either Participant or WaitlistEntry; the other stays null. Every
-        // waitlist entry returned from this endpoint is marked as a pair entry by WithPair.
+        // A registration fills either Participant or WaitlistEntry; the other stays null. As in the
+        // tournament's waitlist, WithPair marks the entry only among the first seats a played pair needs.
         var waitlistEntry = registration.WaitlistEntry;
         return Ok(new LadderRegisterResponse
         {
@@ -63,7 +63,9 @@ public class TournamentLadderController(ITournamentService _tournamentService, T
             Participant = registration.Participant is { } participant
                 ? ParticipantResponse.From(participant, true, _timeProvider.GetUtcNow().Year, playerId, IsAdmin())
                 : null,
-            WaitlistEntry = waitlistEntry is null ? null : WithPair(WaitlistEntryResponse.From(waitlistEntry, registration.Position, playerId, false)),
+            WaitlistEntry = waitlistEntry is null ? null
+                : registration.Position <= registration.PairSeats ? WithPair(WaitlistEntryResponse.From(waitlistEntry, registration.Position, playerId, false))
+                : WaitlistEntryResponse.From(waitlistEntry, registration.Position, playerId, false),
             PairedWithPlayerId = registration.PairedWith?.PlayerId,
         });
     }

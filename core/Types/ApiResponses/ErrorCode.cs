@@ -190,6 +190,7 @@ public enum ErrorCode
     WaitlistEntryNotFound = 182,
     WalkoverScoreNotEditable = 183,
     WrongSignupChannel = 184,
+    VenueClaimInvalidReason = 185,
     VALIDATION_ERROR = 19,
     DONATION_MONTH_NOT_CURRENT = 116,
     DONATION_NOT_FOUND = 117,

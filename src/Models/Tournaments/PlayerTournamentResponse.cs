@@ -47,7 +47,7 @@ public class PlayerTournamentResponse
                 Name = e.Name,
                 Date = e.Date,
                 Axis = e.Axis,
-                Status = e.IsLive ? PlayerTournamentStatus.Live : PlayerTournamentStatus.Done,
+                Status = e.IsLive ? PlayerTournamentStatus.Active : PlayerTournamentStatus.Finished,
                 Rank = e.Rank,
                 Size = e.Size,
                 Place = e.Place,

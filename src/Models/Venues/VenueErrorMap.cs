@@ -36,7 +36,7 @@ public static class VenueErrorMap
         VenueServiceError.NoteNotFound => (ErrorCode.VenueClaimNotFound, "Venue claim not found.", StatusCodes.Status404NotFound),
         VenueServiceError.ClaimAlreadyResolved => (ErrorCode.VenueClaimAlreadyResolved, "This claim was already resolved.", StatusCodes.Status409Conflict),
         VenueServiceError.ClaimReasonRequired => (ErrorCode.VenueClaimReasonRequired, "A reason code is required to reject a claim.", StatusCodes.Status400BadRequest),
-        VenueServiceError.ClaimInvalidReason => (ErrorCode.VenueInvalidAmount, "The reason code is not valid for this claim.", StatusCodes.Status400BadRequest),
+        VenueServiceError.ClaimInvalidReason => (ErrorCode.VenueClaimInvalidReason, "The reason code is not valid for this claim.", StatusCodes.Status400BadRequest),
         VenueServiceError.ClaimMessageRequired => (ErrorCode.VenueInvalidAmount, "A message to the claimant is required for the 'other' reason.", StatusCodes.Status400BadRequest),
         VenueServiceError.RepresentativeRequestNotOwner => (
             ErrorCode.VenueRepresentativeRequestNotOwner, "This representative request is decided by the venue's owner.",

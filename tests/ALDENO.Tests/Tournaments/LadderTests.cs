@@ -61,6 +61,11 @@ public class LadderTests(ApiFixture api)
         await using (var db = ApiFixture.Db())
             Assert.Equal("+79123456789", (await db.Set<PlayerModel>().FindAsync(p[1]))!.ContactPhone);
 
+        // Without even-only, a player waiting for a free seat is in no pair.
+        int full = await Ladder(p[0], new { maxParticipants = 2 }, p[1], p[2]);
+        var waiting = await Json(await api.Client(p[3]).PostAsJsonAsync($"/tournaments/{full}/ladder/register", new { handType = "Left" }));
+        Assert.False((bool)waiting["waitlistEntry"]!["pair"]!);
+
         // Rating bounds, closed access and a non-ladder refuse the sign-up.
         int bounded = await Ladder(p[0], new { maxRating = 1250 });
         Assert.Equal("RatingOutOfRange", await Code(await api.Client(p[4]).PostAsJsonAsync($"/tournaments/{bounded}/ladder/register", new { handType = "Left" })));
