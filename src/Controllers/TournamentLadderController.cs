@@ -56,16 +56,16 @@ public class TournamentLadderController(ITournamentService _tournamentService, T
 
         // A registration fills either Participant or WaitlistEntry; the other stays null. As in the
         // tournament's waitlist, WithPair marks the entry only among the first seats a played pair needs.
-        var waitlistEntry = registration.WaitlistEntry;
+        var waitlistEntry = registration.WaitlistEntry is { } entry
+            ? WaitlistEntryResponse.From(entry, registration.Position, playerId, false)
+            : null;
         return Ok(new LadderRegisterResponse
         {
             Status = registration.Status,
             Participant = registration.Participant is { } participant
                 ? ParticipantResponse.From(participant, true, _timeProvider.GetUtcNow().Year, playerId, IsAdmin())
                 : null,
-            WaitlistEntry = waitlistEntry is null ? null
-                : registration.Position <= registration.PairSeats ? WithPair(WaitlistEntryResponse.From(waitlistEntry, registration.Position, playerId, false))
-                : WaitlistEntryResponse.From(waitlistEntry, registration.Position, playerId, false),
+            WaitlistEntry = waitlistEntry is not null && registration.Position <= registration.PairSeats ? WithPair(waitlistEntry) : waitlistEntry,
             PairedWithPlayerId = registration.PairedWith?.PlayerId,
         });
     }
