@@ -38,16 +38,16 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
         => callerId != 0 && tournament is not null && ( CanManage( tournament, callerId ) || tournament.Participants.Any( p => p.PlayerId == callerId && p.Confirmed && p.IsActive ) );
 
     /// <summary>
-    /// True when the filter could match an open tournament: no status filter, or open among the listed ones.
+    /// True when the filter could match a running tournament: no status filter, or InProgress among the listed ones.
     /// </summary>
     private static bool MayContainActive( ALDENO.Types.TournamentStatus? status, ALDENO.Types.TournamentStatus[] statuses )
     {
         // A null array and an empty array both mean the caller did not filter by status.
         bool filtersByStatus = status.HasValue || ( statuses is not null && statuses.Length > 0 );
 
-        // With no status filter every status can match, including Open; otherwise Open must be the
+        // With no status filter every status can match, including InProgress; otherwise InProgress must be the
         // single status or one of the listed ones. An empty statuses array counts as no filter.
-        return !filtersByStatus || status == ALDENO.Types.TournamentStatus.Open || ( statuses is not null && statuses.Contains( ALDENO.Types.TournamentStatus.Open ) );
+        return !filtersByStatus || status == ALDENO.Types.TournamentStatus.InProgress || ( statuses is not null && statuses.Contains( ALDENO.Types.TournamentStatus.InProgress ) );
     }
 
     /// <summary>
@@ -56,7 +56,7 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
     [HttpGet( Name = "GetTournaments" )]
     [AllowAnonymous]
     [ProducesResponseType( typeof( TournamentsPageResponse ), 200 )]
-    public async Task<TournamentsPageResponse> GetTournaments(ALDENO.Types.TournamentStatus? status = null, [FromQuery] ALDENO.Types.TournamentStatus[] statuses = null, ALDENO.Types.TournamentType? tournamentType = null, ALDENO.Types.TournamentAccess? access = null, int? chatId = null, bool mine = false, bool hideExpired = false, bool hideEmptyCancelled = false, bool freeSeatsOnly = false, bool includeLadders = false, double? longitude = null, double? latitude = null, int currentPage = 1, int pageSize = 20, CancellationToken cancellationToken = default )
+    public async Task<TournamentsPageResponse> GetTournaments(ALDENO.Types.TournamentStatus? status = null, [FromQuery] ALDENO.Types.TournamentStatus[] statuses = null, ALDENO.Types.TournamentType? tournamentType = null, ALDENO.Types.TournamentAccess? access = null, int? chatId = null, bool mine = false, bool hideExpired = false, bool hideEmptyCancelled = false, bool freeSeatsOnly = false, bool includeLadders = false, double? longitude = null, double? latitude = null, int currentPage = 1, int pageSize = DefaultPageSize, CancellationToken cancellationToken = default )
     => await _readCache.GetOrBuildListPageAsync(
         // The caller is part of the key: drafts, "mine" and the list cards depend on who asks.
         Cache.TournamentFeedIndex.QueryKeyFor( DateTime.UtcNow, status, statuses, tournamentType, access, chatId, mine, hideExpired, hideEmptyCancelled, freeSeatsOnly, includeLadders, longitude, latitude, GetUserId() ),
@@ -67,7 +67,7 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
                {
                    // The page and size the cache hands to the builder are passed on, not the raw
                    // query values, so the cache decides paging and any clamping. The filter, the
-                   // search point and the list cards are built by GetAsync (part .7).
+                   // search point and the list cards are built by GetAsync.
                    var built = await GetAsync( longitude, latitude, size, status, statuses, tournamentType, includeLadders, access, chatId, mine, hideExpired, hideEmptyCancelled, freeSeatsOnly, page, cancellationToken );
 
                    // The build time is returned as the moment after which the page may change, so
@@ -77,7 +77,7 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
 
     /// <summary>
     /// A single tournament (matches, participants, schema), read through the tournament read cache; on request also the distance
-    /// from the given point, the queue of an open tournament and the standings.
+    /// from the given point, the queue of a running tournament and the standings.
     /// </summary>
     [HttpGet("{tournamentId}", Name = "GetTournament" )]
     [AllowAnonymous]
@@ -106,15 +106,15 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
         // details.
         bool seeRttfPii = MaySeeParticipantRttfPii( tournament, callerId );
 
-        // A queue is only built for an open tournament; for any other status it is null even when
+        // A queue is only built for a running tournament; for any other status it is null even when
         // requested.
-        TournamentQueueResponse queue = includeQueue && tournament.Status == ALDENO.Types.TournamentStatus.Open
+        TournamentQueueResponse queue = includeQueue && tournament.Status == ALDENO.Types.TournamentStatus.InProgress
             ? TournamentQueueResponse.From( tournament, _timeProvider.GetUtcNow().UtcDateTime )
             : null;
 
-        // Standings are shown for open and ended tournaments, and for a cancelled one only if at
+        // Standings are shown for running and finished tournaments, and for a cancelled one only if at
         // least one match exists; otherwise the calculator would have nothing to rank.
-        bool standingsReady = tournament.Status is ALDENO.Types.TournamentStatus.Open or ALDENO.Types.TournamentStatus.Ended
+        bool standingsReady = tournament.Status is ALDENO.Types.TournamentStatus.InProgress or ALDENO.Types.TournamentStatus.Finished
             || ( tournament.Status == ALDENO.Types.TournamentStatus.Cancelled && tournament.Matches.Count > 0 );
 
         List<TournamentStandingEntry> standings = null;
@@ -244,9 +244,9 @@ public partial class TournamentsController( ITournamentRepository _tournamentRep
         if ( tournament.TournamentType == ALDENO.Types.TournamentType.Ladder )
             return Error( ErrorCode.IncorrectOperation, "A ladder has no protocol to export to RTTF.", StatusCodes.Status400BadRequest );
 
-        // Only an ended tournament is exported; an open or cancelled one gets 409 since its record
+        // Only a finished tournament is exported; a running or cancelled one gets 409 since its record
         // is not final.
-        if ( tournament.Status != ALDENO.Types.TournamentStatus.Ended )
+        if ( tournament.Status != ALDENO.Types.TournamentStatus.Finished )
             return Error( ErrorCode.TournamentNotReadyToStart, "Only a finished tournament can be exported to RTTF.", StatusCodes.Status409Conflict );
 
         if ( tournament.Schema is null )
