@@ -62,7 +62,7 @@ namespace ALDENO.API.Controllers
 
                 return Ok(result);
             }
-            catch (AccountRemovedException _)
+            catch (AccountRemovedException)
             {
                 logger.LogWarning("Authentication failed: account for '{Email}' has been removed", request.Email);
                 return Error(ErrorCode.AccountRemoved, "Your account has been deleted and cannot be used for authentication.", StatusCodes.Status403Forbidden);
@@ -104,7 +104,7 @@ namespace ALDENO.API.Controllers
                 }
                 return Ok(response);
             }
-            catch (AccountRemovedException _)
+            catch (AccountRemovedException)
             {
                 logger.LogWarning("Refresh token failed: account has been removed");
                 return Error(ErrorCode.AccountRemoved, "Your account has been deleted and cannot be used for authentication.", StatusCodes.Status403Forbidden);
@@ -141,8 +141,7 @@ namespace ALDENO.API.Controllers
                 return Error(ErrorCode.MissingEmail, "The authentication did not return an email address.", StatusCodes.Status401Unauthorized);
             }
 
-            var result = await accountService.RequestRemoval(email, reason, cancellationToken);
-            return result;
+            return await accountService.RequestRemoval(email, reason, cancellationToken);
         }
         
         [AllowAnonymous]
@@ -194,7 +193,7 @@ namespace ALDENO.API.Controllers
                 string redirectUrl = CreateAuthRedirectUrl(response, redirectUri);
                 return showData ? Ok(response) : Redirect(redirectUrl);
             }
-            catch (AccountRemovedException _)
+            catch (AccountRemovedException)
             {
                 logger.LogWarning("Google authentication failed: account for '{Email}' has been removed", email);
                 return showData
@@ -281,11 +280,10 @@ namespace ALDENO.API.Controllers
             // Values go in the URL fragment after "#", so tokens are not sent to a server when the
             // client follows the redirect. Empty values and "-1" are dropped; for example PlayerId
             // -1 and an empty Name give only Email, Token and RefreshToken.
-            string redirectUrl = $"{redirectUri}#" +
+            return $"{redirectUri}#" +
                 string.Join("&", queryString
                 .Where(kvp => !string.IsNullOrEmpty(kvp.Value) && kvp.Value != "-1")
                 .Select(kvp => WebUtility.UrlEncode(kvp.Key) + "=" + WebUtility.UrlEncode(kvp.Value)));
-            return redirectUrl;
         }
 
         private string CreateFailedAuthRedirectUrl(ErrorCode errorCode, string? redirectUri)
@@ -294,8 +292,7 @@ namespace ALDENO.API.Controllers
 
             // Every field is listed empty so clients can parse success and failure fragments the
             // same way; the error code is sent as its integer value.
-            string redirectUrl = $"{redirectUri}#ErrorCode={(int)errorCode}&PlayerId=&Name=&Email=&Token=&RefreshToken=";
-            return redirectUrl;
+            return $"{redirectUri}#ErrorCode={(int)errorCode}&PlayerId=&Name=&Email=&Token=&RefreshToken=";
         }
 
         private string ResolveRedirectUri(string? redirectUri)

@@ -108,7 +108,7 @@ public partial class AuthorizationController(
 
       // Without a configured login page the cookie scheme's own challenge takes the user to sign
       // in.
-      return Challenge(new AuthenticationProperties { RedirectUri = returnUrl }, ["Cookies"]);
+      return Challenge(new AuthenticationProperties { RedirectUri = returnUrl }, [CookieAuthenticationDefaults.AuthenticationScheme]);
     }
 
     var player = await _playerRepository.GetPlayerAsync(

@@ -28,9 +28,9 @@ public class BookingsController : AldenoControllerBase
     {
         // Only the caller's bookings are returned, across every venue; FromWithVenue keeps each
         // row's venue so the client can tell them apart.
-        var busy = await _venueService.GetPlayerBookingsAllVenuesAsync(GetUserId(), cancellationToken);
+        var bookings = await _venueService.GetPlayerBookingsAllVenuesAsync(GetUserId(), cancellationToken);
 
-        return busy.Select(VenueBookingResponse.FromWithVenue).ToList();
+        return bookings.Select(VenueBookingResponse.FromWithVenue).ToList();
     }
 
     [HttpDelete("{bookingId}", Name = "CancelBooking")]

@@ -23,7 +23,7 @@ public class DashboardController : AldenoControllerBase
     [ProducesResponseType((int)HttpStatusCode.Forbidden)]
     [ProducesResponseType((int)HttpStatusCode.NotFound)]
     [ProducesErrorResponseType(typeof(ErrorResponse))]
-    public async Task<ActionResult<DashboardResponse>> GetDashboard(int playerId, HandType handType = HandType.Backhand, bool includeLadders = false, CancellationToken cancellationToken = default)
+    public async Task<ActionResult<DashboardResponse>> GetDashboard(int playerId, HandType handType = HandType.Left, bool includeLadders = false, CancellationToken cancellationToken = default)
     {
         // Ownership is checked before any lookup, so a non-admin asking for another player gets
         // 403 even when that player does not exist.

@@ -37,7 +37,7 @@ namespace ALDENO.API.Controllers
         [AllowAnonymous]
         [ProducesResponseType(200)]
         [ProducesResponseType(404)]
-        public async Task<ActionResult<GamesPageResponse>> GetGames(int playerId, HandType handType = HandType.Subjective,
+        public async Task<ActionResult<GamesPageResponse>> GetGames(int playerId, HandType handType = HandType.Left,
             int currentPage = 1, int? pageSize = null, CancellationToken cancellationToken = default)
         {
             pageSize ??= AldenoConfiguration.PageSize;
@@ -58,9 +58,7 @@ namespace ALDENO.API.Controllers
             }
             var (gamesList, _) = await _gameRepository
                 .GetLatestGamesAsync(playerHand.Id, pageInfo, computeTotalCount: true, cancellationToken);
-            var response = new GamesPageResponse(gamesList.ToGameList(), pageInfo);
-            
-            return response;
+            return new GamesPageResponse(gamesList.ToGameList(), pageInfo);
         }
         
         [HttpPost("create", Name = "CreateNewGames")]
@@ -69,9 +67,7 @@ namespace ALDENO.API.Controllers
             CancellationToken cancellationToken = default)
         {
             var userId = GetUserId(HttpContext.User);
-            var response = await _gameRegistrationService.RegisterGamesAsync(userId, request, cancellationToken);
-            
-            return response;
+            return await _gameRegistrationService.RegisterGamesAsync(userId, request, cancellationToken);
         }
         
         [HttpGet("unconfirmed", Name = "GetUnconfirmedGames")]
@@ -132,7 +128,7 @@ namespace ALDENO.API.Controllers
                 catch (Exception ex)
                 {
                     _logger.LogInformation("Game {game} has NOT been confirmed: {error}", game, ex.Message);
-                    var result = ex switch {
+                    return ex switch {
                         GameDiscardedException => Error(ErrorCode.GameDiscarded, "The game was already discarded",
                             StatusCodes.Status409Conflict),
                         GameAlreadyConfirmedException => Error(ErrorCode.GameAlreadyConfirmed, "The game was already confirmed",
@@ -141,8 +137,6 @@ namespace ALDENO.API.Controllers
                             StatusCodes.Status409Conflict),
                         _ => Error(ErrorCode.BadRequest, ex.Message, StatusCodes.Status409Conflict),
                     };
-
-                    return result;
                 }
                 
                 return game is not null ? new GameResponse(game) : UnprocessableEntity("Unable to register a game.");

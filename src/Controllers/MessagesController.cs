@@ -26,12 +26,10 @@ namespace ALDENO.API.Controllers
         {
             var userId = GetUserId();
             var conversations = await _messagesService.GetConversationsAsync(userId, cancellationToken);
-            var response = conversations
+            return conversations
                 .Select(c => new ConversationInfoResponse(new PlayerResponse(c.Sender), 
                     new PrivateMessageResponse(c.LatestMessage)))
                 .ToList();
-            
-            return response;
         }
 
         [HttpGet("private/{fromId}", Name = "GetPrivateMessages")]

@@ -23,16 +23,16 @@ namespace ALDENO.API.Controllers
     {
         private readonly ILogger<PlayersController> _logger;
         private readonly IPlayerService _playerService;
-        private readonly IAccountService _userService;
+        private readonly IAccountService _accountService;
 
         ///<inheritdoc cref="PlayersController"/>
         public PlayersController(ILogger<PlayersController> _logger,
             IPlayerService _playerService,
-            IAccountService _userService)
+            IAccountService _accountService)
         {
             this._logger = _logger;
             this._playerService = _playerService;
-            this._userService = _userService;
+            this._accountService = _accountService;
         }
 
         /// <summary>
@@ -175,9 +175,8 @@ namespace ALDENO.API.Controllers
                 return Error(ErrorCode.MethodNotImplemented, ex.Message, (int)HttpStatusCode.NotImplemented);
             }
 
-            await _userService.RevokeAllAuthTokensAsync(destinationPlayer, cancellationToken);
-            var result = await _userService.CreateAuthenticateResponseAsync(destinationPlayer, cancellationToken);
-            return result;
+            await _accountService.RevokeAllAuthTokensAsync(destinationPlayer, cancellationToken);
+            return await _accountService.CreateAuthenticateResponseAsync(destinationPlayer, cancellationToken);
         }
 
         /// <summary>
@@ -207,7 +206,7 @@ namespace ALDENO.API.Controllers
                 return Problem("Only admins can change someone else's profile", statusCode: (int)HttpStatusCode.Forbidden);
             try
             {
-                var player = await _userService.ChangeProfileAsync(playerId, request.Name, request.Email, request.Password,
+                var player = await _accountService.ChangeProfileAsync(playerId, request.Name, request.Email, request.Password,
                     request.ShouldCopyPmToTelegram, cancellationToken);
                 return player != null;
             }
@@ -249,7 +248,7 @@ namespace ALDENO.API.Controllers
 
             try
             {
-                var player = await _userService.ChangeProfileAsync(playerId, request.Name, request.Email, request.Password,
+                var player = await _accountService.ChangeProfileAsync(playerId, request.Name, request.Email, request.Password,
                     request.ShouldCopyPmToTelegram, cancellationToken);
                 return new PlayerProfileResponse(player);
             }

@@ -36,8 +36,7 @@ namespace ALDENO.API.Controllers
             string? token = null)
         {
             token ??= "<fcm-device-token>";
-            var result = await _notificationService.SendNotificationAsync(token, title, body, pushType);
-            return result;
+            return await _notificationService.SendNotificationAsync(token, title, body, pushType);
         }
     }
 }

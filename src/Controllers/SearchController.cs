@@ -63,8 +63,7 @@ namespace ALDENO.API.Controllers
         public async Task<SearchPlayerPageResponse> SearchPlayerObsolete(
             [FromQuery] SearchPlayerRequest request, CancellationToken cancellationToken)
         {
-            var response = await SearchPlayer(request, cancellationToken);
-            return response;
+            return await SearchPlayer(request, cancellationToken);
         }
         
         /// <summary>

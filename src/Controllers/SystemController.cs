@@ -36,8 +36,7 @@ namespace ALDENO.API.Controllers
         [AllowAnonymous]
         public async Task<SystemStatusResponse> GetSystemStatusAsync()
         {
-            var response = await _systemService.GetSystemStatusAsync();
-            return response;
+            return await _systemService.GetSystemStatusAsync();
         }
 
         /// <summary>
@@ -66,12 +65,11 @@ namespace ALDENO.API.Controllers
         [AllowAnonymous]
         public IEnumerable<RankMappingModel> GetRankMapping([FromServices] BotSettings botSettings)
         {
-            var response = botSettings.RankRatingMap.Select(pair => new RankMappingModel
+            return botSettings.RankRatingMap.Select(pair => new RankMappingModel
             {
                 Rank = pair.Key,
                 Rating = pair.Value
             });
-            return response;
         }
     }
 }

@@ -38,8 +38,7 @@ namespace ALDENO.API.Controllers
         [ProducesResponseType((int)HttpStatusCode.OK)]
         public string GetCurrentAddress()
         {
-            var currentUrl = Request.GetDisplayUrl();
-            return currentUrl;
+            return Request.GetDisplayUrl();
         }
 
 

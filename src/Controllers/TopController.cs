@@ -61,7 +61,7 @@ public class TopController : AldenoControllerBase
         var pageSize = request.PageSize ?? AldenoConfiguration.PageSize;
         var pageInfo = new PageInfo
         {
-            PageSize = (int)pageSize,
+            PageSize = pageSize,
             CurrentPage = request.CurrentPage
         };
 

@@ -200,14 +200,14 @@ namespace ALDENO.API.Controllers
             TournamentServiceError.TournamentGuestTooOld => Error(
                 ErrorCode.LinkGuestTournamentTooOld,
                 "The guest can no longer be linked: the tournament finished over 7 days ago or was cancelled.",
-                Conflict(linking)),
+                NotLinkableStatus(linking)),
             TournamentServiceError.LinkGuestNotLinkable => Error(
                 ErrorCode.LinkGuestNotLinkable,
                 "The participant is not an active guest of this tournament, or was already linked.",
-                Conflict(linking)),
+                NotLinkableStatus(linking)),
             TournamentServiceError.LinkGuestAlreadyParticipant => Error(
                 ErrorCode.LinkGuestAlreadyParticipant,
-                "The player takes part in this tournament under their own profile.", Conflict(linking)),
+                "The player takes part in this tournament under their own profile.", NotLinkableStatus(linking)),
             TournamentServiceError.LinkGuestDuplicateRequest => Error(
                 ErrorCode.LinkGuestDuplicateRequest, "You already have a pending link request in this tournament.", 400),
             TournamentServiceError.LinkGuestRequestDeclined => Error(
@@ -223,10 +223,10 @@ namespace ALDENO.API.Controllers
         };
 
         /// <summary>
-        /// Shadows ControllerBase.Conflict inside this class; here it only chooses a status code.
-        /// Example: Conflict(false) gives 400, Conflict(true) gives 409.
+        /// The status of a guest that cannot be linked. Example: NotLinkableStatus(false) gives 400,
+        /// NotLinkableStatus(true) gives 409.
         /// </summary>
-        private static int Conflict(bool linking)
+        private static int NotLinkableStatus(bool linking)
         {
             if (!linking)
             {

@@ -152,10 +152,10 @@ public class VenueClaimsController : AldenoControllerBase
             var claimantPlayer = claim.User;
             // Each recipient gets text in their own language, so the claimant and the previous
             // owner may receive different translations.
-            var t = claimantPlayer.GetTranslation();
+            var claimantTranslation = claimantPlayer.GetTranslation();
             var message = request.Approve
-                ? string.Format(t.Telegram_VenueClaim_Approved, venueName)
-                : string.Format(t.Telegram_VenueClaim_Rejected, venueName);
+                ? string.Format(claimantTranslation.Telegram_VenueClaim_Approved, venueName)
+                : string.Format(claimantTranslation.Telegram_VenueClaim_Rejected, venueName);
             // A blank or whitespace-only moderator message is dropped entirely; otherwise it is
             // trimmed, encoded and appended after a blank line.
             var userMessage = string.IsNullOrWhiteSpace(request.UserMessage) ? null : WebUtility.HtmlEncode(request.UserMessage.Trim());

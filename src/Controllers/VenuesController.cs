@@ -479,7 +479,7 @@ public class VenuesController : AldenoControllerBase
         var latitude = request.Latitude;
         // Coordinates change only when both are given. A lone latitude or longitude leaves the
         // location as it is, because the point passed is null.
-        var coordinates = latitude.HasValue && longitude.HasValue ? Geocoding.CreatePoint(longitude.Value, latitude.Value) : (Point?)null;
+        var coordinates = latitude.HasValue && longitude.HasValue ? Geocoding.CreatePoint(longitude.Value, latitude.Value) : null;
 
         var input = new UpdateVenueInput(request.Name, request.ShortName, coordinates, request.Place, request.OpeningHours, request.Phone, request.Telegram,
             request.Site, request.Description, request.TablesCount, request.PricePerHour, request.ReservedRemainder, request.AutoConfirmBookings, request.TimeZone);
