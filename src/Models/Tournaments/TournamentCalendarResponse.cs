@@ -2,7 +2,7 @@ using ALDENO.Tournaments.Calendar;
 
 namespace ALDENO.API.Models.Tournaments;
 
-/// <summary>The tournament's synthetic ICS event (spec §17): the date, the duration
+/// <summary>The tournament's synthetic ICS event: the date, the duration
 /// estimate, and the venue location.</summary>
 public class TournamentCalendarResponse
 {
@@ -38,7 +38,7 @@ public class TournamentCalendarResponse
         Title = e.Title,
         StartUtc = e.StartUtc,
         EndUtc = e.EndUtc,
-        UtcOffsetMinutes = e.UtcOffsetMinutes is { } o ? o : null,
+        UtcOffsetMinutes = e.UtcOffsetMinutes,
         TimeZoneId = e.TimeZoneId,
         DurationMinutes = e.DurationMinutes,
         DurationCalculated = e.DurationCalculated,

@@ -62,7 +62,7 @@ public class TournamentMatchResponse
     public int? SubmittedByParticipantId { get; set; }
     public DateTime? SubmitDate { get; set; }
     /// <summary>
-    /// Deadline for the opponent to accept the submitted score (#228); null when
+    /// Deadline for the opponent to accept the submitted score; null when
     /// there is no pending submission.
     /// </summary>
     public DateTime? ConfirmDeadline { get; set; }
@@ -96,7 +96,9 @@ public class TournamentMatchResponse
 
         // Group fields are filled only when the round code passes GroupRoundCoding.IsGroupRound,
         // so the Round! unwrap inside never sees null.
-        var response = new TournamentMatchResponse
+        // AffectsPlacement and IsCarryOver are not set here, so they keep their defaults of null
+        // and false.
+        return new TournamentMatchResponse
         {
             Id = m.Id,
             TournamentId = m.TournamentId,
@@ -111,7 +113,7 @@ public class TournamentMatchResponse
             Participant2Name = m.Participant2?.Player?.CustomName ?? m.Participant2?.Player?.Name ?? string.Empty,
             Participant2AvatarPath = PlayerResponse.GetAvatarPath(m.Participant2?.Player?.Images ?? []),
             Round = m.Round,
-            // #181 / #176: split the engine's synthetic per-group round codes back into
+            // Split the engine's synthetic per-group round codes back into
             // (group index, in-group round) so the client doesn't have to re-derive them
             // from a heuristic. Null for grand-final / single-elim rounds because they're
             // plain 1..N codes, not multi-group synthetic codes.
@@ -138,18 +140,18 @@ public class TournamentMatchResponse
             Participant2RatingBefore = p2.Before,
             Participant2RatingDelta = p2.Delta,
             Participant2RatingNotApplied = p2.NotApplied,
-            // Recorded at submit time (#186) so the receipt can show the
+            // Recorded at submit time so the receipt can show the
             // "должен подтвердить" label inline from any screen that renders
             // the match — no separate status introduced.
             SubmittedByParticipantId = (m.SubmittedById.HasValue && (m.Participant1?.PlayerId == m.SubmittedById || m.Participant2?.PlayerId == m.SubmittedById))
                 ? (m.Participant1?.PlayerId == m.SubmittedById ? m.Participant1Id : m.Participant2Id)
                 : null,
             SubmitDate = m.SubmitDate,
-            // Confirm deadline (#228): the opponent has until SubmitDate + the confirmation
+            // Confirm deadline: the opponent has until SubmitDate + the confirmation
             // timeout to confirm a submitted score. Only meaningful for a pending
-            // (AwaitingConfirmation) match — null otherwise — so the client can show the timer
+            // (ResultPendingConfirmation) match — null otherwise — so the client can show the timer
             // from any screen that renders the match.
-            ConfirmDeadline = m.Status == TournamentMatchStatus.AwaitingConfirmation && m.SubmitDate.HasValue
+            ConfirmDeadline = m.Status == TournamentMatchStatus.ResultPendingConfirmation && m.SubmitDate.HasValue
                 ? m.SubmitDate.Value + TournamentService.ScoreConfirmationTimeout
                 : null,
             ConfirmedBySystem = m.ConfirmedBySystem,
@@ -160,9 +162,6 @@ public class TournamentMatchResponse
             CallAttempts = m.CallAttempts,
             ConfirmDate = m.ConfirmDate
         };
-        // AffectsPlacement and IsCarryOver are not set here, so they keep their defaults of null
-        // and false.
-        return response;
     }
 
     /// <summary>
@@ -184,16 +183,16 @@ public class TournamentMatchResponse
         // Game player 1 maps to slot 1 unless the game's first player is participant 2; a game
         // with no player 1 hand, or no participant 2, keeps the game order as is.
         var gameP1IsSlot1 = game.PlayerHand1?.PlayerId == null || m.Participant2?.PlayerId != game.PlayerHand1?.PlayerId;
-        var fromGame = (
+        var gamePlayer1 = (
             Before: (int?)game.StartRatingPlayer1,
             Delta: (int?)game.RatingDelta1,
             NotApplied: game.RatingNotApplied1);
-        var toGame = (
+        var gamePlayer2 = (
             Before: (int?)game.StartRatingPlayer2,
             Delta: (int?)game.RatingDelta2,
             NotApplied: game.RatingNotApplied2);
         // Swapping the tuples keeps before, delta and not-applied together, so one participant's
         // three facts never mix with the other's.
-        return gameP1IsSlot1 ? (fromGame, toGame) : (toGame, fromGame);
+        return gameP1IsSlot1 ? (gamePlayer1, gamePlayer2) : (gamePlayer2, gamePlayer1);
     }
 }

@@ -1,14 +1,7 @@
 using ALDENO.Types;
 using ALDENO.DataProviders.Models;
 using ALDENO.Extensions;
-using FormatChange = ALDENO.Tournaments.TournamentFormatChange;
-using GuestLinkWindows = ALDENO.Tournaments.GuestLinkRules;
-using ParticipationStatus = ALDENO.Tournaments.ParticipationConfirmation;
-using TournamentSchemaModel = ALDENO.Tournaments.TournamentSchema;
-using TournamentService = ALDENO.Tournaments.TournamentService;
-using PodiumLock = ALDENO.Tournaments.PodiumLock;
-using ScheduleOrder = ALDENO.Tournaments.TournamentScheduleOrder;
-using WaitlistOrder = ALDENO.Tournaments.TournamentWaitlistOrder;
+using ALDENO.Tournaments;
 
 namespace ALDENO.API.Models.Tournaments;
 
@@ -22,8 +15,8 @@ public class TournamentResponse
     public string? Description { get; set; }
     public TournamentStatus Status { get; set; }
     public TournamentType? TournamentType { get; set; }
-    public TournamentSchemaModel? Plan { get; set; }
-    public TournamentSchemaModel? Schema { get; set; }
+    public TournamentSchema? Plan { get; set; }
+    public TournamentSchema? Schema { get; set; }
     public byte? LongRounds { get; set; }
     public bool IsOneDayFormat { get; set; }
     public byte SetsInMatch { get; set; }
@@ -113,7 +106,7 @@ public class TournamentResponse
         // If the podium is locked but no open match can move a placement, no match is flagged.
         // CanFinishEarly is still passed down as true, because it depends only on podiumLocked.
         bool badgeActive = podiumLocked && affectingIds.Count > 0;
-        var matches = ScheduleOrder.OrderForSchedule(m.Matches).Select(mm =>
+        var matches = TournamentScheduleOrder.OrderForSchedule(m.Matches).Select(mm =>
         {
             var mr = TournamentMatchResponse.From(mm);
             // Only open matches receive the flag. Closed matches keep the default from
@@ -146,7 +139,7 @@ public class TournamentResponse
     /// </summary>
     internal static bool IsOpen(TournamentMatchStatus s) =>
         s is TournamentMatchStatus.Scheduled
-            or TournamentMatchStatus.Confirmed
+            or TournamentMatchStatus.Called
             or TournamentMatchStatus.Playing
             or TournamentMatchStatus.ResultPendingConfirmation;
 
@@ -165,7 +158,7 @@ public class TournamentResponse
         bool canManage,
         DateTime now)
     {
-        var response = new TournamentResponse
+        return new TournamentResponse
         {
             Id = m.Id,
             Name = m.Name,
@@ -211,7 +204,7 @@ public class TournamentResponse
             ResultsPublishedAt = m.ResultsPublishedAt,
             Version = m.Version,
             CanFinishEarly = canFinishEarly,
-            FormatEditScope = FormatChange.ScopeOf(m),
+            FormatEditScope = TournamentFormatChange.ScopeOf(m),
             CoOrganizers = m.CoOrganizers.Select(CoOrganizerResponse.From).ToList(),
             // Declined participants stay on the record (their score rows back the history) but
             // are not standings / match material — keep them off the registered list entirely.
@@ -223,18 +216,16 @@ public class TournamentResponse
                     .Select(p => ParticipantResponse.From(p, includeRttfPii, currentYear, callerId, isAdmin, canManage)).ToList()
                 : [],
             Waitlist = WaitlistEntryResponse.ListFrom(m.Waitlist, callerId, canManage, TournamentService.LadderPairSeats(m)),
-            YourWaitlistPosition = WaitlistOrder.PositionOf(m.Waitlist, callerId),
-            GuestLinkWindow = GuestLinkWindowResponse.From(GuestLinkWindows.Window(m, now)),
+            YourWaitlistPosition = TournamentWaitlistOrder.PositionOf(m.Waitlist, callerId),
+            GuestLinkWindow = GuestLinkWindowResponse.From(GuestLinkRules.Window(m, now)),
             GuestLinkRequests = GuestLinkRequestsFor(m, callerId, isAdmin),
             Matches = matches,
             Ladder = LadderSettingsResponse.From(m),
             LadderGames = m.LadderGames.OrderByDescending(g => g.Id).Select(LadderGameResponse.From).ToList(),
-            LadderPairs = LadderPairResponse.ListFrom(m.LadderGames, m.Status == TournamentStatus.Completed),
+            LadderPairs = LadderPairResponse.ListFrom(m.LadderGames, m.Status == TournamentStatus.Finished),
             Queue = queue,
             Standings = standings,
         };
-
-        return response;
     }
 
     private static List<GuestLinkRequestResponse> GuestLinkRequestsFor(TournamentModel m, int callerId, bool isAdmin)
@@ -337,7 +328,7 @@ public class TournamentListItem
 
     public static TournamentListItem From(TournamentModel m, int requesterId = 0, int geoPrecision = 500)
     {
-        var item = new TournamentListItem
+        return new TournamentListItem
         {
             Id = m.Id,
             Name = m.Name,
@@ -357,13 +348,13 @@ public class TournamentListItem
             AmIRegistered = requesterId <= 0
                 ? null
                 : m.Participants.Any(p => p.PlayerId == requesterId && p.IsActive),
-            MyParticipationUnconfirmed = ParticipationStatus.IsAwaited(m, requesterId),
+            MyParticipationUnconfirmed = ParticipationConfirmation.IsAwaited(m, requesterId),
             AmICoOrganizer = requesterId <= 0
                 ? null
                 : m.CoOrganizers.Any(c => c.PlayerId == requesterId),
             CoOrganizerCount = m.CoOrganizers.Count,
             WaitlistCount = m.Waitlist.Count,
-            YourWaitlistPosition = WaitlistOrder.PositionOf(m.Waitlist, requesterId),
+            YourWaitlistPosition = TournamentWaitlistOrder.PositionOf(m.Waitlist, requesterId),
             MyNextMatch = BuildMyNextMatch(m, requesterId),
             DistanceMeters = TournamentResponse.BlurDistance(m.DistanceMeters, geoPrecision),
             MinRating = m.MinRating,
@@ -376,7 +367,6 @@ public class TournamentListItem
                 : 0,
             PendingScoreConfirmations = CountPendingScoreConfirmations(m, requesterId),
         };
-        return item;
     }
 
     /// <summary>
@@ -435,11 +425,11 @@ public class TournamentListItem
     private static bool IsSubmittedBy(TournamentMatchModel match, int playerId) =>
         match.Status == TournamentMatchStatus.ResultPendingConfirmation && match.SubmittedById == playerId;
 
-    /// <summary>Lower sorts first: a score awaiting the caller's confirmation → confirmed → playing → the caller's score awaiting the opponent → scheduled → the rest.</summary>
+    /// <summary>Lower sorts first: a score awaiting the caller's confirmation → called → playing → the caller's score awaiting the opponent → scheduled → the rest.</summary>
     private static int MatchPriority(TournamentMatchModel match, int requesterId) => match.Status switch
     {
         TournamentMatchStatus.ResultPendingConfirmation => IsSubmittedBy(match, requesterId) ? 3 : 0,
-        TournamentMatchStatus.Confirmed => 1,
+        TournamentMatchStatus.Called => 1,
         TournamentMatchStatus.Playing => 2,
         TournamentMatchStatus.Scheduled => 4,
         _ => 5,

@@ -41,12 +41,12 @@ public class VenueRepresentativeResponse : VenueRepresentativeItem
     /// </summary>
     public static new VenueRepresentativeResponse From(VenueRepresentativeModel r)
     {
-        var i = VenueRepresentativeItem.From(r);
+        var item = VenueRepresentativeItem.From(r);
         return new VenueRepresentativeResponse
         {
-            PlayerId = i.PlayerId,
-            Name = i.Name,
-            AvatarPath = i.AvatarPath,
+            PlayerId = item.PlayerId,
+            Name = item.Name,
+            AvatarPath = item.AvatarPath,
             Permissions = VenueRepresentativePermissionList.ToList(r.Permissions),
             CreatedAt = r.CreatedAt
         };
@@ -78,9 +78,9 @@ public class VenueRepresentativeClaimItem
     public static VenueRepresentativeClaimItem From(VenueClaimModel claim)
     {
         var user = claim.User;
-        // Rating and game count come only from the FourPool hand. A claimant without one gets null
+        // Rating and game count come only from the Left hand. A claimant without one gets null
         // for both.
-        var hand = user.Hands.FirstOrDefault(h => h.HandType == HandType.FourPool);
+        var hand = user.Hands.FirstOrDefault(h => h.HandType == HandType.Left);
         return new VenueRepresentativeClaimItem
         {
             Id = claim.Id,
