@@ -30,10 +30,10 @@ public class DashboardResponse
     /// <summary>The nearest future tournament (not finished) to the hand's tab; null — no tournaments.</summary>
     public TournamentListItem? Tournament { get; set; }
 
-    /// <summary>Achievements over the full game history; an empty collection for now.</summary>
+    /// <summary>Achievements over the full game history; an empty collection.</summary>
     public IReadOnlyList<object> Achievements { get; set; } = [];
 
-    /// <summary>Soft hints for the Dashboard (the favorite weekday over the whole history); fields are added later.</summary>
+    /// <summary>Soft hints for the Dashboard (the favorite weekday over the whole history).</summary>
     public DashboardQuipsResponse Quips { get; set; }
 
     /// <summary>Factory: the service DTOs → the API ones (the UI needs no derived quantities — it just substitutes the numbers).</summary>
@@ -54,7 +54,7 @@ public class DashboardResponse
     }
 }
 
-/// <summary>Soft hints for the Dashboard — italic one-liners next to the matching cards; the fields are added in separate commits.</summary>
+/// <summary>Soft hints for the Dashboard — italic one-liners next to the matching cards.</summary>
 public class DashboardQuipsResponse
 {
     /// <summary>The weekday with the largest game total across all time for the hand (null — no games at all yet); the Dashboard adds a quip

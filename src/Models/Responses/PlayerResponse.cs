@@ -19,10 +19,10 @@ public class PlayerResponse
         LastTokenDate = player.LastTokenDate;
         AvatarPath = GetAvatarPath(player.Images);
 
-        // Only Defensive and Attacking hands are exposed. The query is deferred, so it runs again
+        // Only Left and Right hands are exposed. The query is deferred, so it runs again
         // on each enumeration, including serialization.
         Hands = player.Hands
-            .Where(hand => hand.HandType is HandType.Defensive or HandType.Attacking)
+            .Where(hand => hand.HandType is HandType.Left or HandType.Right)
             .Select(hand => new Hand(hand));
     }
 

@@ -29,7 +29,7 @@ public class GuestLinkPlayerResponse
             Id = p.Id,
             Name = p.CustomName ?? p.Name ?? p.TelegramUsername ?? string.Empty,
             AvatarPath = PlayerResponse.GetAvatarPath(p.Images ?? new List<ImageModel>()),
-            Rating = p.Hands.FirstOrDefault(h => h.HandType == HandType.LeftHand)?.Rating ?? new HandModel().Rating,
+            Rating = p.Hands.FirstOrDefault(h => h.HandType == HandType.Left)?.Rating ?? new HandModel().Rating,
             Games = p.Hands.Sum(h => h.Games),
             CreatedAt = p.CreatedAt,
             IsNew = GuestLinkRules.IsNewProfile(p),

@@ -49,7 +49,7 @@ public class LadderPairResponse
             Participant2 = key.Item2,
             Sets1 = sets1,
             Sets2 = sets2,
-            PendingCount = records.Count(r => r.Status == LadderGameStatus.Pending),
+            PendingCount = records.Count(r => r.Status == LadderGameStatus.Recorded),
             Registered = finished && !records.Any(LadderPairing.AwaitsRegistration),
             RatingDelta1 = deltas.Count > 0 ? deltas.Sum(d => d.Item1) : null,
             RatingDelta2 = deltas.Count > 0 ? deltas.Sum(d => d.Item2) : null,

@@ -5,8 +5,8 @@ using ALDENO.Types;
 
 namespace ALDENO.API.Models.Tournaments;
 
-/// <summary>Response of a Ladder self-serve registration — by state, not error
-/// (spec §6.2, §7.2). <c>Registered</c> → <c>Participant</c> is set;
+/// <summary>Response of a Ladder self-serve registration — by state, not error.
+/// <c>Registered</c> → <c>Participant</c> is set;
 /// <c>Waitlisted</c> → <c>WaitlistEntry</c> is set.</summary>
 public class LadderRegisterResponse
 {

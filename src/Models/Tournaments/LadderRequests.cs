@@ -8,14 +8,14 @@ namespace ALDENO.API.Models.Tournaments;
 
 /// <summary>
 /// A ladder game's list meta, built only when <c>TournamentType == Ladder</c>.
-/// The counts drive the list screen's avatar-stack + Mine chip + banner (spec §2.1, §5.3, §10).
+/// The counts drive the list screen's avatar-stack + Mine chip + banner.
 /// </summary>
 public class LadderListSummary
 {
     /// <summary>Total recorded games = <c>ladderGames.length</c>.</summary>
     public int GamesCount { get; set; }
 
-    /// <summary>Distinct <b>valuable</b> games (spec §11.1).</summary>
+    /// <summary>Distinct <b>valuable</b> games.</summary>
     public int RatedCount { get; set; }
 
     /// <summary>Games that drive the rating table.</summary>
@@ -24,11 +24,11 @@ public class LadderListSummary
     /// <summary>Games awaiting confirmation (<c>Recorded</c>).</summary>
     public int PendingCount { get; set; }
 
-    /// <summary>Games awaiting <i>my</i> confirmation — only while live
-    /// (spec §7, §12.2). 0 otherwise, and 0 for an unauthenticated caller (no id).</summary>
+    /// <summary>Games awaiting <i>my</i> confirmation — only while live.
+    /// 0 otherwise, and 0 for an unauthenticated caller (no id).</summary>
     public int AwaitingMeCount { get; set; }
 
-    /// <summary>Games I recorded or play — drives the "My" chip (spec §9.2/§10). 0 unauthenticated.</summary>
+    /// <summary>Games I recorded or play — drives the "My" chip. 0 unauthenticated.</summary>
     public int MyGamesCount { get; set; }
 
     /// <summary>
@@ -130,7 +130,7 @@ public class RejectLadderGameRequest
 
 public class LadderAutoConfirmRequest
 {
-    /// <summary>null | 1 | 3 — light-player mode (spec §7.2).</summary>
+    /// <summary>null | 1 | 3 — light-player mode.</summary>
     [AllowedValues(null, 1, 3)]
     public int? AutoConfirmDays { get; set; }
 }
@@ -147,13 +147,13 @@ public class LadderFinishRequest
 {
     /// <summary>
     /// The match's single <c>AutoConfirmDays</c> (null | 1 | 3) — applies to
-    /// ALL matches (spec §1).
+    /// ALL matches.
     /// </summary>
     [AllowedValues(null, 1, 3)]
     public int? AutoConfirmDays { get; set; }
 
     /// <summary>
-    /// Registration scope: Open (default) / Locked / SelfOnly / Off (spec §7.4).
+    /// Registration scope: Open (default) / Locked / SelfOnly / Off.
     /// </summary>
     [EnumDataType(typeof(LadderRegMode))]
     public LadderRegMode RegMode { get; set; }

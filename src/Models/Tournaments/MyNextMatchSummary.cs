@@ -24,7 +24,7 @@ public class MyNextMatchSummary
     public byte? TableNumber { get; set; }
     /// <summary>
     /// True when the match is awaiting confirmation AND the calling user is the
-    /// side that submitted the score (#186). The frontend uses this to flip the
+    /// side that submitted the score. The frontend uses this to flip the
     /// inline badge from "ждёт вашего подтверждения" to "должен подтвердить"
     /// so the submitter sees the flow move on after their tap.
     /// </summary>

@@ -78,7 +78,7 @@ public class SetParticipantPaidRequest
 public class SetParticipantSeedRatingRequest
 {
     /// <summary>
-    /// 100..3000 = per-participant seed rating at tournament build (spec §4.5 table).
+    /// 100..3000 = per-participant seed rating at tournament build.
     /// null = clear back to the profile-mirrored fallback / 600 default.
     /// </summary>
     [Range(100, 3000)]

@@ -15,7 +15,7 @@ public class MoveMatchRequest
 
 public class SetRecapRequest
 {
-    /// <summary>Recap body, ≤ 5000 chars (spec §2i). Omit/null clears it.</summary>
+    /// <summary>Recap body, ≤ 5000 chars. Omit/null clears it.</summary>
     [MaxLength(5000)]
     public string? Text { get; set; }
 }

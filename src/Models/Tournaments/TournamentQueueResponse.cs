@@ -7,7 +7,7 @@ using ALDENO.Types;
 namespace ALDENO.API.Models.Tournaments;
 
 /// <summary>
-/// Live table queue (#64): per-table "now playing" plus the global FIFO wait list,
+/// Live table queue: per-table "now playing" plus the global FIFO wait list,
 /// both computed server-side from the same ALDENO.Tournaments.TableQueuePlanner so web and
 /// Android cannot diverge, versioned by Tournament.Version for polling-cursor compatibility.
 /// </summary>
@@ -114,7 +114,7 @@ public class QueueMatch
     public TournamentMatchStatus Status { get; set; }
     public byte? TableNumber { get; set; }
     public int? Round { get; set; }
-    // #181: group/round split derived from the synthetic round code.
+    // Group/round split derived from the synthetic round code.
     public int? GroupNumber { get; set; }
     public int? RoundWithinGroup { get; set; }
     public byte CallAttempts { get; set; }
@@ -122,7 +122,7 @@ public class QueueMatch
     public string Participant1Name { get; set; } = string.Empty;
     public string? Participant1AvatarPath { get; set; }
     /// <summary>
-    /// #148: weaker-hand designation of the participant, so the queue card can show
+    /// Weaker-hand designation of the participant, so the queue card can show
     /// the same marker as the match card. False when there is no participant.
     /// </summary>
     public bool Participant1WeakHand { get; set; }
@@ -147,10 +147,10 @@ public class QueueMatch
         Participant1Id = m.Participant1Id,
         Participant1Name = m.Participant1?.Player?.CustomName ?? m.Participant1?.Player?.Name ?? string.Empty,
         Participant1AvatarPath = PlayerResponse.GetAvatarPath(m.Participant1?.Player?.Images ?? []),
-        Participant1WeakHand = m.Participant1?.HandType == HandType.Weak,
+        Participant1WeakHand = m.Participant1?.HandType == HandType.Right,
         Participant2Id = m.Participant2Id,
         Participant2Name = m.Participant2?.Player?.CustomName ?? m.Participant2?.Player?.Name ?? string.Empty,
         Participant2AvatarPath = PlayerResponse.GetAvatarPath(m.Participant2?.Player?.Images ?? []),
-        Participant2WeakHand = m.Participant2?.HandType == HandType.Weak
+        Participant2WeakHand = m.Participant2?.HandType == HandType.Right
     };
 }

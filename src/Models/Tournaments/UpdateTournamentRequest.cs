@@ -72,6 +72,6 @@ public class UpdateTournamentRequest
     public List<CoOrganizerEntry>? CoOrganizers { get; set; }
 
     /// <summary>Ladder-only settings. Applies only while the tournament is still a ladder; null — unchanged. The API layer does not validate them —
-    /// <see cref="LadderSettings.ToDomainSettings" /> and <see cref="TournamentSettings.Validate" /> do.</summary>
+    /// <see cref="LadderSettingsRequest.ToSettings" /> and the tournament service do.</summary>
     public LadderSettingsRequest? Ladder { get; set; }
 }

@@ -80,9 +80,9 @@ public class VenueClaimItem
         // claim.User and claim.Venue are dereferenced without null checks, so both must be loaded
         // before this call.
         var u = claim.User;
-        // Only the Pingpong hand supplies rating and games; a user without one gets null for both
+        // Only the Left hand supplies rating and games; a user without one gets null for both
         // rather than zeros, and if several exist the first one found is used.
-        var hand = u.Hands.FirstOrDefault(h => h.HandType == Types.HandType.Pingpong);
+        var hand = u.Hands.FirstOrDefault(h => h.HandType == Types.HandType.Left);
         return new VenueClaimItem
         {
             Id = claim.Id,
