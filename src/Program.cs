@@ -86,7 +86,7 @@ internal class Program
             .AddSingleton<IGeoChatWatchers, GeoChatWatchers>()
             .AddSingleton<IChatLiveBroadcaster, SignalRChatLiveBroadcaster>();
         // Live pushes to this instance's clients; the tournament service also fans them out to the peers.
-        services.AddSingleton<ITournamentLiveBroadcaster, ALDENO.API.Hubs.SignalRTournamentLiveBroadcaster>();
+        services.AddSingleton<ITournamentLiveBroadcaster, SignalRTournamentLiveBroadcaster>();
 
         builder.Services.AddCors(options =>
         {
@@ -101,16 +101,16 @@ internal class Program
 
         var app = builder.Build();
 
-        // The handler is resolved and registered before the pipeline is set up, and the same
+        // The reporter is resolved and registered before the pipeline is set up, and the same
         // instance is handed to the error endpoints below.
-        IErrorReporting exceptionHandler = app.Services.GetRequiredService<IErrorReporting>();
-        exceptionHandler.Register();
+        IErrorReporting errorReporting = app.Services.GetRequiredService<IErrorReporting>();
+        errorReporting.Register();
 
         // With these headers, the client address and scheme come from the proxy headers, so later
         // middleware sees the original request values. The options, with the known proxies, come
         // from ConfigureForwardedHeaders.
         app.UseForwardedHeaders();
-        app.UseExceptionHandler(exceptionHandlerApp => exceptionHandlerApp.MapErrorEndpoints(exceptionHandler));
+        app.UseExceptionHandler(exceptionHandlerApp => exceptionHandlerApp.MapErrorEndpoints(errorReporting));
         app.UseMiddleware<ClientLogScopeMiddleware>();
         app.UseNoIndexOutsideProduction();
 
@@ -130,7 +130,7 @@ internal class Program
         app.UseIdempotency();
         app.MapControllers();
         app.MapHub<ChatHub>("/hubs/chat");
-        app.MapHub<ALDENO.API.Hubs.TournamentHub>("/hubs/tournament");
+        app.MapHub<TournamentHub>("/hubs/tournament");
         app.Run();
     }
 

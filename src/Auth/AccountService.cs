@@ -95,7 +95,7 @@ namespace ALDENO.API.Auth
                 .ExecuteUpdateAsync(s => s.SetProperty(t => t.Revoked, now), cancellationToken);
         }
 
-        public async Task<AccountRemovalStatus> RequestRemoval(string email, string? reason, CancellationToken cancellationToken)
+        public async Task<AccountRemovalStatus> RequestRemovalAsync(string email, string? reason, CancellationToken cancellationToken)
         {
             if (await _db.AccountRemovalRequests.AnyAsync(r => r.Email == email, cancellationToken))
             {

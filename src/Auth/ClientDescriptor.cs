@@ -205,14 +205,14 @@ public sealed record ClientDescriptor
         try
         {
             // A payload with duplicate keys is not treated as JSON.
-            if (JsonNode.Parse(value, null, new JsonDocumentOptions { AllowDuplicateProperties = false }) is not JsonObject object_)
+            if (JsonNode.Parse(value, null, new JsonDocumentOptions { AllowDuplicateProperties = false }) is not JsonObject device)
             {
                 // Valid JSON that is an array or scalar counts as not device JSON.
                 return null;
             }
             // Removed here so every caller gets the object without the name.
-            object_.Remove("Name");
-            return object_;
+            device.Remove("Name");
+            return device;
         }
         catch (JsonException)
         {

@@ -32,7 +32,7 @@ namespace ALDENO.API.Auth
         /// <summary>
         /// Unlike the other members, cancellationToken has no default here and must be passed.
         /// </summary>
-        Task<AccountRemovalStatus> RequestRemoval(string email, string? reason, CancellationToken cancellationToken);
+        Task<AccountRemovalStatus> RequestRemovalAsync(string email, string? reason, CancellationToken cancellationToken);
         Task<PlayerModel> ChangeProfileAsync(int userId, string? name = null, string? email = null, string? password = null, bool? shouldCopyPmToTelegram = null, CancellationToken cancellationToken = default);
         Task<AuthenticateResponse> AuthenticateByTelegramTokenAsync(Guid token, CancellationToken cancellationToken = default);
         Task<PlayerModel> UpdateVersionInformationAsync(int userId, Version version, CancellationToken cancellationToken = default);

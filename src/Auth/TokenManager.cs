@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Google;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.Tokens;
@@ -48,7 +49,7 @@ namespace ALDENO.API.Auth
             {
                 // The challenge starts the Google sign-in flow on this response, so no result is
                 // produced.
-                await request.HttpContext.ChallengeAsync("Google");
+                await request.HttpContext.ChallengeAsync(GoogleDefaults.AuthenticationScheme);
             }
             else
             {
@@ -71,7 +72,7 @@ namespace ALDENO.API.Auth
             var audience = _authOptions.Audience;
             // With TokenExpirationMinutes = 15, the token expires 15 minutes after this UTC
             // moment.
-            var tokenDescriptor = new JwtSecurityToken(
+            var token = new JwtSecurityToken(
                 issuer: issuer,
                 audience: audience,
                 claims: claims,
@@ -79,7 +80,7 @@ namespace ALDENO.API.Auth
                 signingCredentials: new SigningCredentials(_authOptions.GetSymmetricSecurityKey(), SecurityAlgorithms.HmacSha256));
             var tokenHandler = new JwtSecurityTokenHandler();
 
-            return tokenHandler.WriteToken(tokenDescriptor);
+            return tokenHandler.WriteToken(token);
         }
 
         public string GetBearerToken(PlayerModel user)
@@ -101,8 +102,8 @@ namespace ALDENO.API.Auth
         public RefreshTokenModel GenerateRefreshToken()
         {
             // 64 random bytes encode to 88 Base64 characters, ending in two padding characters.
-            var claims = RandomNumberGenerator.GetBytes(64);
-            var token = Convert.ToBase64String(claims);
+            var bytes = RandomNumberGenerator.GetBytes(64);
+            var token = Convert.ToBase64String(bytes);
             return new()
             {
                 Token = token,

@@ -141,7 +141,7 @@ namespace ALDENO.API.Controllers
                 return Error(ErrorCode.MissingEmail, "The authentication did not return an email address.", StatusCodes.Status401Unauthorized);
             }
 
-            return await accountService.RequestRemoval(email, reason, cancellationToken);
+            return await accountService.RequestRemovalAsync(email, reason, cancellationToken);
         }
         
         [AllowAnonymous]

@@ -48,9 +48,9 @@ namespace ALDENO.API.Services
 
             // This must run before grouping, because grouping skips every TempGameId already in
             // results, including any other request that shares a rejected TempGameId.
-            var checkCheatResult = FilterCheaters(requests, playerHands);
+            var rejected = FilterCheaters(requests, playerHands);
 
-            var results = new List<GameBatchEntityResponse>(checkCheatResult);
+            var results = new List<GameBatchEntityResponse>(rejected);
 
             //We must register games in chats one by one (or all at once by chat)
             //because we must register historical scores for each game sequentionally.
@@ -127,12 +127,12 @@ namespace ALDENO.API.Services
         /// [A, C], [B].
         /// </summary>
         internal static List<List<NewGameRequest>> GroupByChats(
-            List<NewGameRequest> request,
+            List<NewGameRequest> requests,
             Dictionary<(int playerId, HandType handType), HandModel> playerHands,
             List<GameBatchEntityResponse> results)
         {
             var processedIds = results.Select(r => r.TempGameId).ToHashSet();
-            var groupedRequests = request
+            return requests
                 .Select((item, idx) => new { item, idx })
                 .Where(x => !processedIds.Contains(x.item.TempGameId))
                 .GroupBy(x =>
@@ -149,14 +149,13 @@ namespace ALDENO.API.Services
                     }
                     return $"chat_{x.item.ChatId}";
                 }).Select(g => g.Select(x => x.item).ToList()).ToList();
-            return groupedRequests;
         }
 
-        private List<GameBatchEntityResponse> FilterCheaters(List<NewGameRequest> request, Dictionary<(int playerId, HandType handType), HandModel> playerHands)
+        private List<GameBatchEntityResponse> FilterCheaters(List<NewGameRequest> requests, Dictionary<(int playerId, HandType handType), HandModel> playerHands)
         {
-            var results = new List<GameBatchEntityResponse>(request.Count);
+            var results = new List<GameBatchEntityResponse>(requests.Count);
 
-            foreach (var gameRequest in request)
+            foreach (var gameRequest in requests)
             {
                 var hand1 = playerHands[(gameRequest.Player1Id, gameRequest.Player1HandType)];
                 var hand2 = playerHands[(gameRequest.Player2Id, gameRequest.Player2HandType)];
@@ -171,11 +170,11 @@ namespace ALDENO.API.Services
             return results;
         }
 
-        private async Task<Dictionary<(int playerId, HandType handType), HandModel>> ResolvePlayerHands(List<NewGameRequest> request, CancellationToken cancellationToken)
+        private async Task<Dictionary<(int playerId, HandType handType), HandModel>> ResolvePlayerHands(List<NewGameRequest> requests, CancellationToken cancellationToken)
         {
             // Distinct ensures each player and hand pair is fetched only once, even when it
             // appears in several games.
-            var playerIdPairs = request
+            var handKeys = requests
                 .SelectMany(r => new[]
                 {
                     (r.Player1Id, r.Player1HandType),
@@ -186,7 +185,7 @@ namespace ALDENO.API.Services
 
             // Lookups run concurrently. A missing player becomes a null entry instead of failing
             // the whole batch.
-            var tasks = playerIdPairs.Select(async pair =>
+            var tasks = handKeys.Select(async pair =>
             {
                 try
                 {
