@@ -43,7 +43,7 @@ internal sealed class ExternalSignInFailureFilter(
         // Re-authenticates against the provider's scheme only to recover the flow id for logging;
         // the properties may be null.
         var properties = (await httpContext.AuthenticateAsync(_scheme)).Properties;
-        var flowId = properties?.GetString("aldeno.flow_id");
+        var flowId = properties?.GetString(TelegramOidcDefaults.FlowIdItem);
         _logger.LogError(context.Exception, "{Scheme} sign-in {FlowId} failed after the provider returned", _scheme, flowId);
         // Not awaited, so a slow or failing report does not delay the response.
         _errorReporting.ReportErrorToAdminAsync(

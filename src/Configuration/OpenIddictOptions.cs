@@ -4,7 +4,7 @@ namespace ALDENO.API.Configuration;
 
 /// <summary>
 /// Configuration for the embedded OpenIddict authorization server. The API issues its own access tokens;
-/// everything under ALDENO:OpenIddict configures the OAuth clients, the issuer, token lifetimes and the
+/// everything under OpenIddict configures the OAuth clients, the issuer, token lifetimes and the
 /// signing/encryption certificates. Values come from configuration (appsettings / env) rather than being
 /// hard-coded.
 /// </summary>

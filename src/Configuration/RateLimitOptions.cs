@@ -3,7 +3,7 @@ namespace ALDENO.API.Configuration;
 /// <summary>
 /// Tunable rate-limiting policies (global per-IP ceiling + named axis policies). Every value
 /// is operator-overridable via configuration (appsettings.json) or, in production, the
-/// ALDENO__RateLimit__* environment variables; never hardcode a deployment value into the
+/// RateLimit__* environment variables; never hardcode a deployment value into the
 /// policies. All limits are scoped by caller identity when present and fall back to remote IP
 /// otherwise; a separate stricter limit applies to anonymous traffic.
 /// </summary>

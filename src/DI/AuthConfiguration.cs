@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.Google;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
@@ -60,10 +61,10 @@ namespace ALDENO.API.DI
             {
                 // Bearer is the default, so [Authorize] without a scheme validates JWTs; the
                 // cookie and Google schemes are used only when named.
-                o.DefaultScheme = "Bearer";
+                o.DefaultScheme = JwtBearerDefaults.AuthenticationScheme;
             })
                 .AddCookie()
-                .AddGoogle("Google", googleOptions =>
+                .AddGoogle(GoogleDefaults.AuthenticationScheme, googleOptions =>
                 {
                     // The colon form is tried first, then the underscore form, so the ID can come
                     // from flat environment-style keys.
@@ -76,7 +77,7 @@ namespace ALDENO.API.DI
                     googleOptions.SaveTokens = true;
                     // The Google result is written to the cookie scheme, which lets a later
                     // request to the callback action be authorized with the "Google" scheme.
-                    googleOptions.SignInScheme = "Cookies";
+                    googleOptions.SignInScheme = CookieAuthenticationDefaults.AuthenticationScheme;
                     googleOptions.CallbackPath = "/signin-google";
                     googleOptions.Scope.Add("profile");
                     googleOptions.Events.OnCreatingTicket = context =>

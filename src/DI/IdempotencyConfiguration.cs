@@ -46,7 +46,7 @@ public static class IdempotencyConfiguration
                 // static lambda receives the response as state and captures nothing.
                 context.Response.OnStarting(static state =>
                 {
-                    ((HttpResponse)state).Headers["Idempotency-Supported"] = "1";
+                    ((HttpResponse)state).Headers[IdempotencyHeaders.Supported] = "1";
                     return Task.CompletedTask;
                 }, context.Response);
             }

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using OpenIddict.Abstractions;
+using ALDENO.API.Auth.OpenId;
 using ALDENO.API.Configuration;
 
 namespace ALDENO.API.DI;
@@ -16,10 +17,6 @@ namespace ALDENO.API.DI;
 /// </remarks>
 public sealed class OpenIddictClientSeeder : IHostedService
 {
-    private const string RatingScope = "aldeno:rating";
-    private const string GamesScope = "aldeno:games";
-    private const string WebClientId = "aldeno-web";
-
     private readonly IServiceProvider _serviceProvider;
     private readonly OpenIddictOptions _options;
     private readonly ILogger<OpenIddictClientSeeder> _logger;
@@ -57,7 +54,7 @@ public sealed class OpenIddictClientSeeder : IHostedService
     private async Task SeedScopesAsync(IServiceProvider provider, CancellationToken cancellationToken)
     {
         var manager = provider.GetRequiredService<IOpenIddictScopeManager>();
-        foreach (var scopeName in new[] { RatingScope, GamesScope })
+        foreach (var scopeName in new[] { AldenoScopes.Rating, AldenoScopes.Games })
         {
             // Existing scopes are left as they are; only missing ones are created.
             if (await manager.FindByNameAsync(scopeName, cancellationToken) is null)
@@ -105,8 +102,8 @@ public sealed class OpenIddictClientSeeder : IHostedService
                     OpenIddictConstants.Permissions.ResponseTypes.Code,
                     OpenIddictConstants.Permissions.Prefixes.Scope + OpenIddictConstants.Scopes.Profile,
                     OpenIddictConstants.Permissions.Prefixes.Scope + OpenIddictConstants.Scopes.Email,
-                    OpenIddictConstants.Permissions.Prefixes.Scope + RatingScope,
-                    OpenIddictConstants.Permissions.Prefixes.Scope + GamesScope,
+                    OpenIddictConstants.Permissions.Prefixes.Scope + AldenoScopes.Rating,
+                    OpenIddictConstants.Permissions.Prefixes.Scope + AldenoScopes.Games,
                 },
                 Requirements =
                 {
@@ -144,7 +141,7 @@ public sealed class OpenIddictClientSeeder : IHostedService
     private async Task SeedWebClientAsync(IServiceProvider provider, CancellationToken cancellationToken)
     {
         var manager = provider.GetRequiredService<IOpenIddictApplicationManager>();
-        var existing = await manager.FindByClientIdAsync(WebClientId, cancellationToken);
+        var existing = await manager.FindByClientIdAsync(OpenIddictOptions.WebClientId, cancellationToken);
 
         // An empty list means the web client should not exist; a record from an earlier run is
         // deleted.
@@ -153,7 +150,7 @@ public sealed class OpenIddictClientSeeder : IHostedService
             if (existing is not null)
             {
                 await manager.DeleteAsync(existing, cancellationToken);
-                _logger.LogInformation("Removed OpenIddict client '{ClientId}'.", WebClientId);
+                _logger.LogInformation("Removed OpenIddict client '{ClientId}'.", OpenIddictOptions.WebClientId);
             }
             return;
         }
@@ -164,12 +161,12 @@ public sealed class OpenIddictClientSeeder : IHostedService
         if (existing is null)
         {
             await manager.CreateAsync(descriptor, cancellationToken);
-            _logger.LogInformation("Seeded OpenIddict client '{ClientId}'.", WebClientId);
+            _logger.LogInformation("Seeded OpenIddict client '{ClientId}'.", OpenIddictOptions.WebClientId);
         }
         else
         {
             await manager.UpdateAsync(existing, descriptor, cancellationToken);
-            _logger.LogInformation("Updated OpenIddict client '{ClientId}'.", WebClientId);
+            _logger.LogInformation("Updated OpenIddict client '{ClientId}'.", OpenIddictOptions.WebClientId);
         }
     }
 
@@ -181,7 +178,7 @@ public sealed class OpenIddictClientSeeder : IHostedService
     {
         var descriptor = new OpenIddictApplicationDescriptor
         {
-            ClientId = WebClientId,
+            ClientId = OpenIddictOptions.WebClientId,
             ClientType = OpenIddictConstants.ClientTypes.Public,
             DisplayName = "ALDENO web",
             Permissions =

@@ -125,8 +125,8 @@ public static class OpenIddictConfiguration
                     OpenIddictConstants.Scopes.Profile,
                     OpenIddictConstants.Scopes.Email,
                     OpenIddictConstants.Scopes.OfflineAccess,
-                    "aldeno:rating",
-                    "aldeno:games"
+                    AldenoScopes.Rating,
+                    AldenoScopes.Games
                 );
 
                 // Configure token lifetimes

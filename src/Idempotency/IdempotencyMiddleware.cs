@@ -49,10 +49,10 @@ namespace ALDENO.API.Idempotency
 	/// </summary>
 	public class IdempotencyMiddleware
 	{
+		private readonly RequestDelegate _next;
 		/// <summary>
 		/// Options are read on each request, not captured at construction.
 		/// </summary>
-		private readonly RequestDelegate _next;
 		private readonly IOptions<IdempotencyOptions> _options;
 		private readonly TimeProvider _timeProvider;
 		private readonly ILogger<IdempotencyMiddleware> _logger;
@@ -88,7 +88,7 @@ namespace ALDENO.API.Idempotency
 			StringValues headerValue = default;
 			var covered = options.Enabled &&
 				IsCovered(context) &&
-				context.Request.Headers.TryGetValue("Idempotency-Key", out headerValue);
+				context.Request.Headers.TryGetValue(IdempotencyHeaders.Key, out headerValue);
 			if (!covered)
 			{
 				await _next(context);
@@ -96,7 +96,7 @@ namespace ALDENO.API.Idempotency
 			}
 
 			// A repeated header gives several values and is rejected like an empty one.
-			var key = headerValue.Count == 1 ? (string)headerValue[0] : null;
+			var key = headerValue.Count == 1 ? headerValue[0] : null;
 			if (string.IsNullOrEmpty(key) ||
 				key.Length > MaxKeyLength ||
 				key.AsSpan().ContainsAnyExcept(KeyChars))
@@ -151,7 +151,7 @@ namespace ALDENO.API.Idempotency
 				// Any other status means the same key came with a different request hash.
 				default:
 					_logger.LogWarning("{Header} reused for a different request: {Method} {Path}",
-						"Idempotency-Key", context.Request.Method, context.Request.Path.Value);
+						IdempotencyHeaders.Key, context.Request.Method, context.Request.Path.Value);
 					await WriteErrorAsync(context, ErrorCode.InvalidInput,
 						"This Idempotency-Key was already used for a different request.",
 						StatusCodes.Status422UnprocessableEntity);
@@ -323,7 +323,7 @@ namespace ALDENO.API.Idempotency
 			{
 				response.Headers.Location = row.Location;
 			}
-			response.Headers["Idempotency-Replayed"] = "true";
+			response.Headers[IdempotencyHeaders.Replayed] = "true";
 			if (row.ResponseBody is { Length: > 0 } body)
 			{
 				// Headers other than status, content type and Location are not replayed.
@@ -340,7 +340,7 @@ namespace ALDENO.API.Idempotency
 			// suggests 5.
 			int retryAfterSeconds = age < TimeSpan.FromSeconds(5) ? 1 : 5;
 
-			context.Response.Headers["Idempotency-Status"] = "in-progress";
+			context.Response.Headers[IdempotencyHeaders.Status] = IdempotencyHeaders.InProgress;
 			context.Response.SetRetryAfter(TimeSpan.FromSeconds(retryAfterSeconds));
 			return WriteErrorAsync(context, ErrorCode.IdempotencyRequestInProgress,
 				"A request with this Idempotency-Key is still being processed. Retry later.",

@@ -18,8 +18,8 @@ public class ClientLogScopeMiddleware(RequestDelegate _next, ILogger<ClientLogSc
 {
     public async Task InvokeAsync(HttpContext context)
     {
-        var app = ClientDescriptor.ParseApp((string?)context.Request.Headers["X-Client-App"]);
-        var version = ClientDescriptor.ParseVersion((string?)context.Request.Headers["X-Client-Version"]);
+        var app = ClientDescriptor.ParseApp(context.Request.Headers[ClientDescriptor.AppHeader]);
+        var version = ClientDescriptor.ParseVersion(context.Request.Headers[ClientDescriptor.VersionHeader]);
 
         // Only requests carrying at least one of the two headers open a scope, so log lines stay
         // free of null client fields otherwise.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Security.Claims;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using OpenIddict.Abstractions;
 using static OpenIddict.Abstractions.OpenIddictConstants;
 
@@ -15,7 +16,7 @@ internal static class IdpSession
 {
     public static ClaimsPrincipal CreatePrincipal(int playerId, DateTimeOffset authenticatedAt, params IEnumerable<Claim> extraClaims)
     {
-        var identity = new ClaimsIdentity("Cookies");
+        var identity = new ClaimsIdentity(CookieAuthenticationDefaults.AuthenticationScheme);
         // Written with the invariant culture so GetAuthTime and other readers parse it the same
         // way everywhere.
         identity.AddClaim(new Claim("PlayerId", playerId.ToString(CultureInfo.InvariantCulture)));
