@@ -20,7 +20,7 @@ public class NavBadgesRepository(AldenoDbContext db, TimeProvider time) : INavBa
             NewGames = await db.Set<GameModel>().CountAsync(g => g.DiscardedById == null && g.ConfirmDate == null && g.SubmitDate >= since
                 && ((g.PlayerHand1.PlayerId == playerId && !g.IsConfirmed1) || (g.PlayerHand2.PlayerId == playerId && !g.IsConfirmed2)),
                 cancellationToken),
-            // Nothing in the program says what the tournaments and admin badges count: they stay 0.
+            // The tournaments and admin badges count nothing: they stay 0.
             Tournaments = 0,
             // The venue claims waiting in the claim queue (GET /venue-claims).
             Clubs = staff ? await db.Set<VenueClaimModel>().CountAsync(c => c.Status == VenueClaimStatus.Pending, cancellationToken) : null,

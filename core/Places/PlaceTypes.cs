@@ -42,7 +42,7 @@ public class PlaceSuggestion
     public double? Longitude { get; set; }
 }
 
-/// <summary>The "Places" settings: when BaseUrl is set, short links are opened through that host (a stand-in) as {BaseUrl}/places/{host}/{path}.</summary>
+/// <summary>The "Places" settings: when BaseUrl is set, short links are opened through that host as {BaseUrl}/places/{host}/{path}.</summary>
 public class PlacesOptions
 {
     public string? BaseUrl { get; set; }

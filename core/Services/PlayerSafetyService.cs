@@ -149,9 +149,9 @@ public class PlayerSafetyService(AldenoDbContext db, IGeoChatReaderResolver reso
         }
     }
 
-    private void Forget(int a, int b)
+    private void Forget(int userId, int playerId)
     {
-        resolver.Forget(a);
-        resolver.Forget(b);
+        resolver.Forget(userId);
+        resolver.Forget(playerId);
     }
 }

@@ -74,7 +74,7 @@ public class TournamentCalculator : ITournamentCalculator
             {
                 TournamentStage.Swiss => (groups * (size / 2) * Rounds(stage, size), Rounds(stage, size), Rounds(stage, size), Rounds(stage, size)),
                 TournamentStage.Playoff => (players - 1 + (stage.ThirdPlace && players >= 4 ? 1 : 0), (int)Math.Ceiling(Math.Log2(players)), 1,
-                    (int)Math.Ceiling(Math.Log2(players)) + 0),
+                    (int)Math.Ceiling(Math.Log2(players))),
                 _ => (groups * size * (size - 1) / 2, size % 2 == 0 ? size - 1 : size, smallest - 1, size - 1),
             };
             int parallel = Math.Max(1, players / 2), used = Math.Min(tables, parallel);
@@ -95,7 +95,7 @@ public class TournamentCalculator : ITournamentCalculator
         estimate.RecommendedTablesCount = firstParallel;
         estimate.PerPlayerMin = perMin;
         estimate.PerPlayerMax = perMax;
-        estimate.AverageWaitMinutes = perMax == 0 ? 0 : Math.Max(0, estimate.TotalDurationMinutes / perMax - (int)(3 * MinutesPerSet));
+        estimate.AverageWaitMinutes = perMax == 0 ? 0 : Math.Max(0, estimate.TotalDurationMinutes / perMax - 3 * MinutesPerSet);
         estimate.FinishTime = startTime?.AddMinutes(estimate.TotalDurationMinutes);
         if (tables > estimate.CapMaxTables) estimate.Warnings.Add(new CalcWarning("info", CalcWarningCode.TablesIdle, [estimate.CapMaxTables]));
         estimate.SchemaSummary = $"{estimate.MatchCount} matches, {estimate.TotalDurationMinutes / 60}h {estimate.TotalDurationMinutes % 60:00}m";

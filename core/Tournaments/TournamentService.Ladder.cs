@@ -30,9 +30,9 @@ public partial class TournamentService
         if (row is { IsActive: true } || t.Waitlist.Any(w => w.PlayerId == playerId)) return (null, TournamentServiceError.AlreadyRegistered);
         var player = await db.Set<PlayerModel>().Include(p => p.Hands).Include(p => p.Images).FirstAsync(p => p.Id == playerId, cancellationToken);
         var hand = HandOf(player, handType);
-        var rated = player.Hands.FirstOrDefault(h => h.HandType == hand);
-        int rating = rated?.Rating ?? HandModel.DefaultRating;
-        if (rating < t.MinRating || rating > t.MaxRating || t.OnlyRated && rated is not { IsRated: true })
+        var playerHand = player.Hands.FirstOrDefault(h => h.HandType == hand);
+        int rating = playerHand?.Rating ?? HandModel.DefaultRating;
+        if (rating < t.MinRating || rating > t.MaxRating || t.OnlyRated && playerHand is not { IsRated: true })
             return (null, TournamentServiceError.RatingOutOfRange);
         if (rememberPhone && contactPhone is not null) player.ContactPhone = contactPhone;
 

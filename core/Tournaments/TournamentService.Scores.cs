@@ -101,25 +101,25 @@ public partial class TournamentService
     public async Task<(TournamentMatchModel? Match, ScoreEditImpact Impact, TournamentServiceError? Error)> EditMatchScoreAsync(int tournamentId,
         int matchId, int playerId, bool isOrganizer, bool isAdmin, decimal score1, decimal score2, CancellationToken cancellationToken)
     {
-        const ScoreEditImpact none = ScoreEditImpact.Applied;
+        const ScoreEditImpact ignoredImpact = ScoreEditImpact.Applied;
         var t = await LoadAsync(tournamentId, cancellationToken);
         var m = t?.Matches.FirstOrDefault(x => x.Id == matchId);
-        if (m is null) return (null, none, t is null ? TournamentServiceError.TournamentNotFound : TournamentServiceError.MatchNotFound);
-        if (!isOrganizer && !isAdmin) return (null, none, TournamentServiceError.OrganizerOnly);
-        if (t!.Status is not (TournamentStatus.InProgress or TournamentStatus.Finished)) return (null, none, TournamentServiceError.TournamentNotActive);
-        if (m.Status != TournamentMatchStatus.Completed) return (null, none, TournamentServiceError.MatchNotCompleted);
-        if (m.IsWalkover) return (null, none, TournamentServiceError.WalkoverScoreNotEditable);
-        if (ScoreError(m, score1, score2) is { } error) return (null, none, error);
+        if (m is null) return (null, ignoredImpact, t is null ? TournamentServiceError.TournamentNotFound : TournamentServiceError.MatchNotFound);
+        if (!isOrganizer && !isAdmin) return (null, ignoredImpact, TournamentServiceError.OrganizerOnly);
+        if (t!.Status is not (TournamentStatus.InProgress or TournamentStatus.Finished)) return (null, ignoredImpact, TournamentServiceError.TournamentNotActive);
+        if (m.Status != TournamentMatchStatus.Completed) return (null, ignoredImpact, TournamentServiceError.MatchNotCompleted);
+        if (m.IsWalkover) return (null, ignoredImpact, TournamentServiceError.WalkoverScoreNotEditable);
+        if (ScoreError(m, score1, score2) is { } error) return (null, ignoredImpact, error);
         if (!isAdmin && t.Status == TournamentStatus.Finished && (t.ResultsPublishedAt ?? t.UpdatedAt) + CorrectionWindow < Now)
-            return (null, none, TournamentServiceError.CorrectionWindowExpired);
+            return (null, ignoredImpact, TournamentServiceError.CorrectionWindowExpired);
         if (m.Participant1?.LinkMode == GuestLinkMode.Append || m.Participant2?.LinkMode == GuestLinkMode.Append)
-            return (null, none, TournamentServiceError.GuestResultNotEditable);
+            return (null, ignoredImpact, TournamentServiceError.GuestResultNotEditable);
         if (m.Game is { } game)
         {
-            var (hand1, hand2) = (game.PlayerHand1Id, game.PlayerHand2Id);
-            if (await db.Set<GameModel>().AnyAsync(g => g.Id > game.Id && g.DiscardedById == null && (g.PlayerHand1Id == hand1
-                    || g.PlayerHand2Id == hand1 || g.PlayerHand1Id == hand2 || g.PlayerHand2Id == hand2), cancellationToken))
-                return (null, none, TournamentServiceError.RatingDependsOnLaterMatches);
+            var (hand1Id, hand2Id) = (game.PlayerHand1Id, game.PlayerHand2Id);
+            if (await db.Set<GameModel>().AnyAsync(g => g.Id > game.Id && g.DiscardedById == null && (g.PlayerHand1Id == hand1Id
+                    || g.PlayerHand2Id == hand1Id || g.PlayerHand1Id == hand2Id || g.PlayerHand2Id == hand2Id), cancellationToken))
+                return (null, ignoredImpact, TournamentServiceError.RatingDependsOnLaterMatches);
         }
 
         var stage = SchemaCalculator.StageOf(m.Bracket);
@@ -190,9 +190,9 @@ public partial class TournamentService
             if (placed.Add(row.ParticipantId) && t.Participants.FirstOrDefault(p => p.Id == row.ParticipantId) is { } p) p.Placement = ++placement;
         foreach (var p in t.Participants)
         {
-            var hand = p.Player?.Hands.FirstOrDefault(h => h.HandType == p.HandType)?.Id;
-            var deltas = t.Matches.Select(m => m.Game).OfType<GameModel>().Where(g => g.DiscardedById == null && (g.PlayerHand1Id == hand || g.PlayerHand2Id == hand))
-                .Select(g => g.PlayerHand1Id == hand ? (g.RatingNotApplied1 ? 0 : g.RatingDelta1) : (g.RatingNotApplied2 ? 0 : g.RatingDelta2)).ToList();
+            var handId = p.Player?.Hands.FirstOrDefault(h => h.HandType == p.HandType)?.Id;
+            var deltas = t.Matches.Select(m => m.Game).OfType<GameModel>().Where(g => g.DiscardedById == null && (g.PlayerHand1Id == handId || g.PlayerHand2Id == handId))
+                .Select(g => g.PlayerHand1Id == handId ? (g.RatingNotApplied1 ? 0 : g.RatingDelta1) : (g.RatingNotApplied2 ? 0 : g.RatingDelta2)).ToList();
             p.RatingDelta = deltas.Count > 0 ? deltas.Sum() : null;
         }
         (t.Status, t.ResultsPublishedAt) = (TournamentStatus.Finished, Now);

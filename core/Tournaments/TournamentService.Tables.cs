@@ -4,7 +4,7 @@ using ALDENO.Types;
 
 namespace ALDENO.Tournaments;
 
-// The tables of a running tournament, the sets of its stages and its format. The flag these take is "may manage".
+// The tables of a running tournament, the sets of its stages and its format.
 public partial interface ITournamentService
 {
     Task<(TournamentMatchModel? Match, TournamentServiceError? Error, byte? OccupiedBy)> CallMatchAsync(int tournamentId, int matchId, int requesterId,
@@ -16,17 +16,17 @@ public partial interface ITournamentService
     Task<(TournamentMatchModel? Match, TournamentServiceError? Error)> UnassignMatchAsync(int tournamentId, int matchId, int requesterId,
         CancellationToken cancellationToken);
 
-    Task<(TournamentModel? Tournament, TournamentServiceError? Error)> SetTablesCountAsync(int tournamentId, int requesterId, bool isAdmin, byte tablesCount,
+    Task<(TournamentModel? Tournament, TournamentServiceError? Error)> SetTablesCountAsync(int tournamentId, int requesterId, bool canManage, byte tablesCount,
         CancellationToken cancellationToken);
 
-    Task<(TournamentModel? Tournament, TournamentServiceError? Error)> FillFreeTablesAsync(int tournamentId, int requesterId, bool isAdmin,
+    Task<(TournamentModel? Tournament, TournamentServiceError? Error)> FillFreeTablesAsync(int tournamentId, int requesterId, bool canManage,
         CancellationToken cancellationToken);
 
-    Task<(TournamentModel? Tournament, TournamentServiceError? Error)> SetStageSetsAsync(int tournamentId, int requesterId, bool isAdmin,
+    Task<(TournamentModel? Tournament, TournamentServiceError? Error)> SetStageSetsAsync(int tournamentId, int requesterId, bool canManage,
         TournamentStage stage, byte setsToWin, CancellationToken cancellationToken);
 
     Task<(TournamentModel? Tournament, TournamentServiceError? Error, IReadOnlyList<string>? InapplicableFields)> ChangeFormatAsync(int tournamentId,
-        int requesterId, bool isAdmin, TournamentType tournamentType, TournamentSchema? schema, CancellationToken cancellationToken);
+        int requesterId, bool canManage, TournamentType tournamentType, TournamentSchema? schema, CancellationToken cancellationToken);
 }
 
 public partial class TournamentService
@@ -118,8 +118,8 @@ public partial class TournamentService
     }
 
     /// <summary>The venue's tables; not fewer than the highest table in use. New tables take the next pairs when auto-call is on.</summary>
-    public Task<(TournamentModel? Tournament, TournamentServiceError? Error)> SetTablesCountAsync(int tournamentId, int requesterId, bool isAdmin,
-        byte tablesCount, CancellationToken cancellationToken) => ManageAsync(tournamentId, isAdmin, t =>
+    public Task<(TournamentModel? Tournament, TournamentServiceError? Error)> SetTablesCountAsync(int tournamentId, int requesterId, bool canManage,
+        byte tablesCount, CancellationToken cancellationToken) => ManageAsync(tournamentId, canManage, t =>
     {
         if (tablesCount is < 1 or > MaxTables) return TournamentServiceError.TableNumberOutOfRange;
         if (t.Matches.Any(m => TableQueuePlanner.IsAtTable(m) && m.TableNumber > tablesCount)) return TournamentServiceError.TablesInUse;
@@ -128,8 +128,8 @@ public partial class TournamentService
     }, TournamentChange.Settings, cancellationToken);
 
     /// <summary>Calls the next ready pairs of the queue to the free tables, whether auto-call is on or not.</summary>
-    public Task<(TournamentModel? Tournament, TournamentServiceError? Error)> FillFreeTablesAsync(int tournamentId, int requesterId, bool isAdmin,
-        CancellationToken cancellationToken) => ManageAsync(tournamentId, isAdmin, t =>
+    public Task<(TournamentModel? Tournament, TournamentServiceError? Error)> FillFreeTablesAsync(int tournamentId, int requesterId, bool canManage,
+        CancellationToken cancellationToken) => ManageAsync(tournamentId, canManage, t =>
     {
         if (t.Status != TournamentStatus.InProgress) return TournamentServiceError.InvalidInput;
         foreach (var slot in TableQueuePlanner.Build(t.Matches, t.TablesCount ?? 0, Now).Tables.Where(s => s.CurrentMatch is null && s.NextInQueue is not null))
@@ -138,8 +138,8 @@ public partial class TournamentService
     }, TournamentChange.Matches, cancellationToken);
 
     /// <summary>The sets to win in a stage of the format (the planned one before the start); its matches not begun yet follow.</summary>
-    public Task<(TournamentModel? Tournament, TournamentServiceError? Error)> SetStageSetsAsync(int tournamentId, int requesterId, bool isAdmin,
-        TournamentStage stage, byte setsToWin, CancellationToken cancellationToken) => ManageAsync(tournamentId, isAdmin, t =>
+    public Task<(TournamentModel? Tournament, TournamentServiceError? Error)> SetStageSetsAsync(int tournamentId, int requesterId, bool canManage,
+        TournamentStage stage, byte setsToWin, CancellationToken cancellationToken) => ManageAsync(tournamentId, canManage, t =>
     {
         if (setsToWin is < 1 or > 5) return TournamentServiceError.TournamentSetsToWinOutOfRange;
         if (BeforeStart(t) && t.Plan is null && t.TournamentType is TournamentType type and not TournamentType.Ladder)
@@ -165,10 +165,10 @@ public partial class TournamentService
     /// settings that do not fit the type are named back.
     /// </summary>
     public async Task<(TournamentModel? Tournament, TournamentServiceError? Error, IReadOnlyList<string>? InapplicableFields)> ChangeFormatAsync(
-        int tournamentId, int requesterId, bool isAdmin, TournamentType tournamentType, TournamentSchema? schema, CancellationToken cancellationToken)
+        int tournamentId, int requesterId, bool canManage, TournamentType tournamentType, TournamentSchema? schema, CancellationToken cancellationToken)
     {
         IReadOnlyList<string>? fields = null;
-        var (t, error) = await ManageAsync(tournamentId, isAdmin, t =>
+        var (t, error) = await ManageAsync(tournamentId, canManage, t =>
         {
             if (t.TournamentType == TournamentType.Ladder || tournamentType == TournamentType.Ladder) return TournamentServiceError.TournamentIsLadder;
             fields = InapplicableFields(tournamentType, schema);

@@ -29,7 +29,7 @@ public partial class TournamentService(AldenoDbContext db, ITournamentReadCache 
     public const int MaxCoOrganizers = 5;
 
     /// <summary>Seats a played pair needs on the waitlist of an even-only ladder.</summary>
-    public static int? LadderPairSeats(TournamentModel m) => m.TournamentType == TournamentType.Ladder && m.LadderEvenOnly ? 2 : null;
+    public static int? LadderPairSeats(TournamentModel t) => t.TournamentType == TournamentType.Ladder && t.LadderEvenOnly ? 2 : null;
 
     private DateTime Now => time.GetUtcNow().UtcDateTime;
 
@@ -101,8 +101,8 @@ public partial class TournamentService(AldenoDbContext db, ITournamentReadCache 
             if (await db.Set<PlayerModel>().CountAsync(p => ids.Contains(p.Id) && !p.IsTournamentGuest, cancellationToken) != ids.Count)
                 return (t, TournamentServiceError.CoOrganizerNotFound, null);
         }
-        int? chatId = update.ChatId is int c ? (c > 0 ? c : null) : t.ChatId;
-        int? topicId = update.AnnounceTopicId is int a ? (a > 0 ? a : null) : t.AnnounceTopicId;
+        int? chatId = update.ChatId is int requestedChatId ? (requestedChatId > 0 ? requestedChatId : null) : t.ChatId;
+        int? topicId = update.AnnounceTopicId is int requestedTopicId ? (requestedTopicId > 0 ? requestedTopicId : null) : t.AnnounceTopicId;
         if ((chatId != t.ChatId || topicId != t.AnnounceTopicId) && chatId is int chat
             && (await db.Set<ChatModel>().FindAsync([chat], cancellationToken) is null
                 || topicId is int topic && !await CanPostToAnnounceTopicAsync(chat, topic, cancellationToken)))

@@ -1,8 +1,8 @@
 namespace ALDENO.Types;
 
 /// <summary>
-/// A rating line of a player. Names from different versions of the clients that mean the same hand share one value;
-/// the first name of each value is the one written to JSON.
+/// A rating line of a player. The other names of a hand are read as that hand; the first name of each value is the one
+/// written to JSON.
 /// </summary>
 public enum HandType
 {

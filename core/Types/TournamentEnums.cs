@@ -1,7 +1,6 @@
 namespace ALDENO.Types;
 
-// Names from different versions of the code that mean one state share one value; the first name of a value is the one
-// written to JSON.
+// The other names of a state are read as that state; the first name of a value is the one written to JSON.
 
 /// <summary>Where a tournament stands: a draft, published (registration), running, over or cancelled.</summary>
 public enum TournamentStatus

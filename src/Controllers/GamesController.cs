@@ -6,7 +6,6 @@ using ALDENO.API.Models.Requests;
 using ALDENO.API.Models.Responses;
 using ALDENO.API.Services;
 using ALDENO.Configuration;
-using ALDENO.Controllers;
 using ALDENO.DataProviders.Abstractions;
 using ALDENO.DataProviders.Models;
 using ALDENO.Exceptions;

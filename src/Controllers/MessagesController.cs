@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using NetTopologySuite.Geometries;
 using ALDENO.API.Auth;
 using ALDENO.API.Models.Responses;
-using ALDENO.Controllers;
 using ALDENO.Exceptions;
 using ALDENO.Extensions;
 using ALDENO.Pagination;
@@ -27,7 +26,7 @@ namespace ALDENO.API.Controllers
             var userId = GetUserId();
             var conversations = await _messagesService.GetConversationsAsync(userId, cancellationToken);
             return conversations
-                .Select(c => new ConversationInfoResponse(new PlayerResponse(c.Sender), 
+                .Select(c => new ConversationInfoResponse(new PlayerResponse(c.OtherPlayer), 
                     new PrivateMessageResponse(c.LatestMessage)))
                 .ToList();
         }

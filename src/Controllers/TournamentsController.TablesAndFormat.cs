@@ -301,8 +301,7 @@ public partial class TournamentsController
             cancellationToken: cancellationToken
         );
 
-        // The CanManage result is passed in the service's isAdmin slot, so the service receives
-        // "may manage" here and not an admin flag.
+        // The service receives "may manage" here, not an admin flag.
         var canManage = CanManage(tournament, requesterId);
 
         var (result, error) = await _tournamentService.SetTablesCountAsync(

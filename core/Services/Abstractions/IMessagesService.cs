@@ -19,5 +19,5 @@ public interface IMessagesService
     Task SendMessageAsync(int senderId, int recipientId, string content, Point? location, CancellationToken cancellationToken = default);
 }
 
-/// <summary>A conversation: the other player (Sender) and the newest message exchanged.</summary>
-public record PrivateConversation(PlayerModel Sender, PrivateMessagesModel LatestMessage);
+/// <summary>A conversation: the other player and the newest message exchanged.</summary>
+public record PrivateConversation(PlayerModel OtherPlayer, PrivateMessagesModel LatestMessage);

@@ -67,7 +67,7 @@ public static class TournamentCalendar
         var title = "🏓 " + t.Name;
         string Utc(DateTime d) => d.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
         string Iso(DateTime d) => d.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
-        string E(string s) => Uri.EscapeDataString(s);
+        string Escape(string s) => Uri.EscapeDataString(s);
         return new TournamentCalendarEvent
         {
             Uid = $"tournament-{t.Id}@{new Uri(configuration.SiteUrl).Host}",
@@ -87,8 +87,8 @@ public static class TournamentCalendar
             Description = description.ToString(),
             Url = url,
             PhoneUrl = $"webcal://{url[(url.IndexOf("://", StringComparison.Ordinal) + 3)..]}/calendar.ics",
-            GoogleUrl = $"https://calendar.google.com/calendar/render?action=TEMPLATE&text={E(title)}&dates={Utc(start)}/{Utc(end)}&details={E(description.ToString())}&location={E(location)}",
-            OutlookUrl = $"https://outlook.live.com/calendar/0/deeplink/compose?subject={E(title)}&startdt={Iso(start)}&enddt={Iso(end)}&body={E(description.ToString())}&location={E(location)}",
+            GoogleUrl = $"https://calendar.google.com/calendar/render?action=TEMPLATE&text={Escape(title)}&dates={Utc(start)}/{Utc(end)}&details={Escape(description.ToString())}&location={Escape(location)}",
+            OutlookUrl = $"https://outlook.live.com/calendar/0/deeplink/compose?subject={Escape(title)}&startdt={Iso(start)}&enddt={Iso(end)}&body={Escape(description.ToString())}&location={Escape(location)}",
         };
     }
 }

@@ -24,8 +24,8 @@ public interface ITournamentTemplateService
 }
 
 /// <summary>
-/// A club's templates are kept by the venue's owner (venue representatives are not modelled yet); a personal one by its
-/// author, and it is not found for anyone else.
+/// A club's templates are kept by the venue's owner and representatives; a personal one by its author, and it is not found
+/// for anyone else.
 /// </summary>
 public class TournamentTemplateService(AldenoDbContext db, TimeProvider time) : ITournamentTemplateService
 {
