@@ -1,4 +1,4 @@
-// Stand-in for the Telegram Bot API, Firebase Cloud Messaging, Google sign-in (Google.cs), the RTTF site (Rttf.cs) and a peer API instance's live-refresh, used in development and tests; not a real implementation.
+// Stand-in for the Telegram Bot API, Firebase Cloud Messaging, Google sign-in (Google.cs), the RTTF site (Rttf.cs), the map services' short links (Places.cs) and a peer API instance's live-refresh, used in development and tests; not a real implementation.
 // Every call received is kept in memory and can be read back with GET /sent (?host=telegram|fcm|peer|...) and cleared with DELETE /sent.
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -59,8 +59,6 @@ app.MapPost("/internal/live-refresh", async (HttpRequest req) =>
     log.Add("peer", "live-refresh", req.Headers["X-Internal-Key"].ToString(), await Body.Read(req));
     return Results.Ok();
 });
-
-// New outside hosts (map short links, IP geolocation...) go here as more Map* calls using log.Add(...).
 
 app.Run();
 

@@ -16,7 +16,7 @@ static class Rttf
             return new StatusWithRetry(status, (int?)profile["retryAfter"]);
         }
 
-        string Text(string key) => WebUtility.HtmlEncode((string?)profile[key]?.ToString() ?? "");
+        string Text(string key) => WebUtility.HtmlEncode(profile[key]?.ToString() ?? "");
         var ratings = (profile["ratings"] as JsonObject ?? [])
             .Select(r => $"<tr><th>{WebUtility.HtmlEncode(r.Key)}</th><td data-hand=\"{WebUtility.HtmlEncode(r.Key)}\">{r.Value}</td></tr>");
         var html = $"""
