@@ -21,8 +21,8 @@ public class GoogleSignInTests(AccountsFixture fx)
         var back = await browser.GetAsync(challenge.Headers.Location + "&login_hint=" + Uri.EscapeDataString(email));
         var callback = await client.GetAsync(back.Headers.Location!.PathAndQuery);
         Assert.StartsWith("/Account/Google/response", callback.Headers.Location!.OriginalString);
-        var response = callback.Headers.Location.OriginalString;
-        return await client.GetAsync(query.Contains("showData") ? response + (response.Contains('?') ? "&" : "?") + "showData=true" : response);
+        var responseUrl = callback.Headers.Location.OriginalString;
+        return await client.GetAsync(query.Contains("showData") ? responseUrl + (responseUrl.Contains('?') ? "&" : "?") + "showData=true" : responseUrl);
     }
 
     [Fact]
@@ -66,7 +66,7 @@ public class GoogleSignInTests(AccountsFixture fx)
         var removed = await SignInAsync(email, "?redirectUri=" + Uri.EscapeDataString("/after-login"));
         Assert.Equal($"/after-login#ErrorCode={(int)ErrorCode.AccountRemoved}&PlayerId=&Name=&Email=&Token=&RefreshToken=",
             removed.Headers.Location!.OriginalString);
-        var json = await SignInAsync(email, "?showData=true");
-        Assert.Equal(HttpStatusCode.Forbidden, json.StatusCode);
+        var dataResponse = await SignInAsync(email, "?showData=true");
+        Assert.Equal(HttpStatusCode.Forbidden, dataResponse.StatusCode);
     }
 }

@@ -34,7 +34,7 @@ public class OpenIdServerTests(AccountsFixture fx)
         return code;
     }
 
-    /// <summary>authorize → login page → login-callback with the code → authorize → the client's redirect with its code.</summary>
+    /// <summary>authorize → login page: the return URL and the state the login page is given.</summary>
     private static async Task<(string ReturnUrl, string State)> StartAsync(HttpClient browser)
     {
         var toLogin = await browser.GetAsync(AuthorizeUrl());

@@ -82,7 +82,7 @@ public class ModerationTests(ApiFixture api)
         var mod = await MessageSeed.Player(role: Role.Admin);
         var m = Moderator(mod.Id);
         var target = await MessageSeed.Player();
-        var elses = await MessageSeed.GeoMessage(mod.Id, MessageSeed.Spot());
+        var someoneElses = await MessageSeed.GeoMessage(mod.Id, MessageSeed.Spot());
         async Task<HttpStatusCode> Decide(object body) => (await m.PostAsJsonAsync("/Moderation/decisions", body)).StatusCode;
 
         Assert.Equal(HttpStatusCode.NotFound, await Decide(new { targetPlayerId = 2147483000, action = "Warning" }));
@@ -91,7 +91,7 @@ public class ModerationTests(ApiFixture api)
         Assert.Equal(HttpStatusCode.UnprocessableEntity, await Decide(new { targetPlayerId = target.Id, action = "Warning", term = "3d" }));
         Assert.Equal(HttpStatusCode.UnprocessableEntity, await Decide(new { targetPlayerId = target.Id, action = "NoViolation", purge = "AllGeoMessages" }));
         Assert.Equal(HttpStatusCode.UnprocessableEntity, await Decide(new { targetPlayerId = target.Id, action = "Warning", purge = "Message" }));
-        Assert.Equal(HttpStatusCode.NotFound, await Decide(new { targetPlayerId = target.Id, action = "Warning", messageId = elses.Id }));
+        Assert.Equal(HttpStatusCode.NotFound, await Decide(new { targetPlayerId = target.Id, action = "Warning", messageId = someoneElses.Id }));
 
         // From the queue: once a moderator has ruled on the reports, the next one learns of it.
         await api.Client((await MessageSeed.Player()).Id).PostAsJsonAsync("/Reports", SafetyTests.Report(target.Id, "Profile", null));

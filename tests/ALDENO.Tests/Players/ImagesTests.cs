@@ -7,7 +7,7 @@ namespace ALDENO.Tests.Players;
 [Collection("api")]
 public class ImagesTests(ApiFixture api)
 {
-    private static MultipartFormDataContent File(byte[] bytes) =>
+    private static MultipartFormDataContent AvatarForm(byte[] bytes) =>
         new() { { new ByteArrayContent(bytes), "file", "avatar.png" } };
 
     [Fact]
@@ -15,10 +15,10 @@ public class ImagesTests(ApiFixture api)
     {
         var player = await PlayerSeed.AddAsync();
         var client = api.Client(player.Id);
-        var first = await (await client.PostAsync("/Images/avatar", File([1, 2, 3]))).Content.ReadFromJsonAsync<Guid>();
+        var first = await (await client.PostAsync("/Images/avatar", AvatarForm([1, 2, 3]))).Content.ReadFromJsonAsync<Guid>();
         var bytes = Guid.NewGuid().ToByteArray();
 
-        var upload = await client.PostAsync("/Images/avatar", File(bytes));
+        var upload = await client.PostAsync("/Images/avatar", AvatarForm(bytes));
         var name = await upload.Content.ReadFromJsonAsync<Guid>();
         Assert.Equal(HttpStatusCode.OK, upload.StatusCode);
 
@@ -36,10 +36,10 @@ public class ImagesTests(ApiFixture api)
     {
         var player = await PlayerSeed.AddAsync();
 
-        Assert.Equal(HttpStatusCode.BadRequest, (await api.Client(player.Id).PostAsync("/Images/avatar", File([]))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await api.Client(player.Id).PostAsync("/Images/avatar", AvatarForm([]))).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden,
-            (await api.Client(player.Id + 100000).PostAsync($"/Images/avatar?playerId={player.Id}", File([1]))).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await api.Client(1, "Admin").PostAsync($"/Images/avatar?playerId={player.Id}", File([1]))).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await api.Client(1, "Admin").PostAsync("/Images/avatar?playerId=987654321", File([1]))).StatusCode);
+            (await api.Client(player.Id + 100000).PostAsync($"/Images/avatar?playerId={player.Id}", AvatarForm([1]))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await api.Client(1, "Admin").PostAsync($"/Images/avatar?playerId={player.Id}", AvatarForm([1]))).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.Client(1, "Admin").PostAsync("/Images/avatar?playerId=987654321", AvatarForm([1]))).StatusCode);
     }
 }

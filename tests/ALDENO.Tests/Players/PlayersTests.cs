@@ -93,8 +93,8 @@ public class PlayersTests(ApiFixture api)
         await using var check = ApiFixture.Db();
         Assert.False(await check.Players.AnyAsync(p => p.Id == source.Id));
         // The source's Left hand with its games replaced the destination's empty one; its empty Right hand gave way.
-        var hands = await check.Hands.Where(h => h.PlayerId == destination.Id).OrderBy(h => h.HandType).Select(h => h.Rating).ToListAsync();
-        Assert.Equal([1234, 1010], hands);
+        var ratings = await check.Hands.Where(h => h.PlayerId == destination.Id).OrderBy(h => h.HandType).Select(h => h.Rating).ToListAsync();
+        Assert.Equal([1234, 1010], ratings);
         Assert.Equal(new[] { shared.Id, own.Id }.Order(),
             await check.PlayersChats.Where(c => c.PlayerId == destination.Id).Select(c => c.ChatId).OrderBy(c => c).ToListAsync());
         var tokens = await check.RefreshTokens.Where(t => t.PlayerId == destination.Id).ToListAsync();
@@ -119,8 +119,8 @@ public class PlayersTests(ApiFixture api)
 
         Assert.Equal(HttpStatusCode.OK, (await api.Client(destination.Id).PutAsync($"/Players/merge?token={token}", null)).StatusCode);
         await using var check = ApiFixture.Db();
-        var hands = await check.Set<GameModel>().Where(g => g.Id == games[0].Id || g.Id == games[1].Id).OrderBy(g => g.Id).Select(g => g.PlayerHand1Id).ToListAsync();
-        Assert.Equal([Hand(source, HandType.Left).Id, Hand(destination, HandType.Right).Id], hands);
+        var player1HandIds = await check.Set<GameModel>().Where(g => g.Id == games[0].Id || g.Id == games[1].Id).OrderBy(g => g.Id).Select(g => g.PlayerHand1Id).ToListAsync();
+        Assert.Equal([Hand(source, HandType.Left).Id, Hand(destination, HandType.Right).Id], player1HandIds);
     }
 
     [Fact]

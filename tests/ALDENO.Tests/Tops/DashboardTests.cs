@@ -21,15 +21,15 @@ public class DashboardTests(ApiFixture api)
     public async Task DashboardSumsUpTheHandsConfirmedGames()
     {
         var me = await TopSeed.Hand(1350);
-        var (fav, nem, once) = (await TopSeed.Hand(1000), await TopSeed.Hand(1000), await TopSeed.Hand(1000));
+        var (favorite, nemesis, once) = (await TopSeed.Hand(1000), await TopSeed.Hand(1000), await TopSeed.Hand(1000));
         var today = DateTime.UtcNow.Date.AddHours(12);
         // Oldest first, the hand's rating after each game: 1310, 1320, 1310, 1300, 1290, 1285, 1350.
-        await TopSeed.Game(me, fav, 3, 1, 10, today.AddDays(-40), start1: 1300);
-        await TopSeed.Game(fav, me, 1, 3, -10, today.AddDays(-35), start2: 1310);
-        await TopSeed.Game(me, nem, 0, 3, -10, today.AddDays(-20), start1: 1320);
-        await TopSeed.Game(nem, me, 3, 1, 10, today.AddDays(-6), start2: 1310);
-        await TopSeed.Game(me, nem, 2, 3, -10, today.AddDays(-5), start1: 1300);
-        await TopSeed.Game(me, fav, 2, 3, -5, today.AddDays(-2), start1: 1290);
+        await TopSeed.Game(me, favorite, 3, 1, 10, today.AddDays(-40), start1: 1300);
+        await TopSeed.Game(favorite, me, 1, 3, -10, today.AddDays(-35), start2: 1310);
+        await TopSeed.Game(me, nemesis, 0, 3, -10, today.AddDays(-20), start1: 1320);
+        await TopSeed.Game(nemesis, me, 3, 1, 10, today.AddDays(-6), start2: 1310);
+        await TopSeed.Game(me, nemesis, 2, 3, -10, today.AddDays(-5), start1: 1300);
+        await TopSeed.Game(me, favorite, 2, 3, -5, today.AddDays(-2), start1: 1290);
         await TopSeed.Game(me, once, 3, 0, 65, today, start1: 1285);
 
         var data = (await Dashboard(me.PlayerId))!;
@@ -37,9 +37,9 @@ public class DashboardTests(ApiFixture api)
         Assert.Equal((1350, today), (data.Record, data.RecordDate));
         Assert.Equal((7, 3, 4, 0, 43, 1, 2), (data.Stats.Games, data.Stats.Wins, data.Stats.Losses, data.Stats.Draws, data.Stats.Winrate,
             data.Stats.Streak, data.Stats.BestStreak));
-        Assert.Equal((fav.PlayerId, 2, 1), (data.Favorite!.Opponent.PlayerId, data.Favorite.Wins, data.Favorite.Losses));
-        Assert.Equal((nem.PlayerId, 0, 3), (data.Nemesis!.Opponent.PlayerId, data.Nemesis.Wins, data.Nemesis.Losses));
-        Assert.Equal(new[] { (once.PlayerId, DashboardResult.Win, 65), (fav.PlayerId, DashboardResult.Loss, -5), (nem.PlayerId, DashboardResult.Loss, -10) },
+        Assert.Equal((favorite.PlayerId, 2, 1), (data.Favorite!.Opponent.PlayerId, data.Favorite.Wins, data.Favorite.Losses));
+        Assert.Equal((nemesis.PlayerId, 0, 3), (data.Nemesis!.Opponent.PlayerId, data.Nemesis.Wins, data.Nemesis.Losses));
+        Assert.Equal(new[] { (once.PlayerId, DashboardResult.Win, 65), (favorite.PlayerId, DashboardResult.Loss, -5), (nemesis.PlayerId, DashboardResult.Loss, -10) },
             data.Recent.Select(r => (r.Opponent.PlayerId, r.Result, r.MyDelta)));
         var week = data.Periods[DashboardPeriodKind.Week];
         Assert.Equal((40, 4), (week.Delta, week.Games));

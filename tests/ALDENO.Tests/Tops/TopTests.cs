@@ -78,12 +78,12 @@ public class TopTests(ApiFixture api)
     public async Task PlayerSearchFindsTheNameInTheOtherLayoutNearestFirst()
     {
         var spot = TopSeed.Spot();
-        var token = "Жуков" + Random.Shared.Next(100000, 999999); // typed as ";erjd…" on a Latin keyboard
-        var typed = ";erjd" + token[5..];
-        var far = await TopSeed.Hand(1500, (spot.Lon + 0.5, spot.Lat), name: token + " Far");
-        var near = await TopSeed.Hand(1200, (spot.Lon + 0.1, spot.Lat), name: "Ivan " + token.ToUpperInvariant());
-        var empty = await TopSeed.Hand(1000, spot, games: 0, name: token + " Empty");
-        var me = await TopSeed.Hand(1000, name: token + " Me");
+        var surname = "Жуков" + Random.Shared.Next(100000, 999999); // typed as ";erjd…" on a Latin keyboard
+        var typed = ";erjd" + surname[5..];
+        var far = await TopSeed.Hand(1500, (spot.Lon + 0.5, spot.Lat), name: surname + " Far");
+        var near = await TopSeed.Hand(1200, (spot.Lon + 0.1, spot.Lat), name: "Ivan " + surname.ToUpperInvariant());
+        var empty = await TopSeed.Hand(1000, spot, games: 0, name: surname + " Empty");
+        var me = await TopSeed.Hand(1000, name: surname + " Me");
 
         var found = (await api.Client(me.PlayerId).GetFromJsonAsync<JsonObject>(
             $"/Search/player?Pattern={Uri.EscapeDataString(typed)}&GeoPoint.Longitude={spot.Lon}&GeoPoint.Latitude={spot.Lat}"))!;
@@ -91,7 +91,7 @@ public class TopTests(ApiFixture api)
         Assert.InRange((int)found["players"]![0]!["distance"]!, 5000, 15000);
 
         // The point is now the caller's place; players without games come when asked for.
-        var withEmpty = (await api.Client(me.PlayerId).GetFromJsonAsync<JsonObject>($"/Search/player?Pattern={token}&IncludeEmptyPlayers=true"))!;
+        var withEmpty = (await api.Client(me.PlayerId).GetFromJsonAsync<JsonObject>($"/Search/player?Pattern={surname}&IncludeEmptyPlayers=true"))!;
         Assert.Equal(new[] { empty.PlayerId, near.PlayerId, far.PlayerId }, withEmpty["players"]!.AsArray().Select(p => (int)p!["player"]!["id"]!));
     }
 

@@ -10,8 +10,6 @@ namespace ALDENO.Tests.Tournaments;
 [Collection("api")]
 public class GuestLinkTests(ApiFixture api)
 {
-    private readonly IServiceProvider _started = api.Services;
-
     private static async Task<JsonNode> Json(HttpResponseMessage response) => (await response.Content.ReadFromJsonAsync<JsonNode>())!;
 
     /// <summary>A running tournament of p[0] where a guest (seed 1300) beat p[1] 3:0 in a rated game; p[2] (1200) may claim the guest.</summary>

@@ -13,7 +13,6 @@ namespace ALDENO.Tests.Tournaments;
 [Collection("api")]
 public class LadderTests(ApiFixture api)
 {
-    private readonly IServiceProvider _started = api.Services;
     private static async Task<JsonNode> Json(HttpResponseMessage response) => (await response.Content.ReadFromJsonAsync<JsonNode>())!;
 
     private static async Task<string> Code(HttpResponseMessage response) => (string)(await Json(response))["errorCode"]!;
@@ -113,12 +112,12 @@ public class LadderTests(ApiFixture api)
         var s = await Seats(id, p[1], p[2], p[3]);
         Assert.Equal("InvalidTournamentState", await Code(await api.Client(p[1]).PostAsJsonAsync(games, new { opponentParticipantId = s[1], setsMine = 1 })));
         await api.Client(p[0]).PostAsync($"/tournaments/{id}/ladder/start", null);
-        var a = api.Client(p[1]);
+        var recorder = api.Client(p[1]);
 
-        var one = await Json(await a.PostAsJsonAsync(games, new { opponentParticipantId = s[1], setsMine = 3, setsOpponent = 1 }));
+        var one = await Json(await recorder.PostAsJsonAsync(games, new { opponentParticipantId = s[1], setsMine = 3, setsOpponent = 1 }));
         int g1 = (int)one["games"]![0]!["id"]!;
         Assert.Equal("Recorded", (string)one["games"]![0]!["status"]!);
-        var batch = (await Json(await a.PostAsJsonAsync($"{games}/batch", new
+        var batch = (await Json(await recorder.PostAsJsonAsync($"{games}/batch", new
         {
             items = new[] { new { opponentParticipantId = s[2], setsMine = 2, setsOpponent = 3 }, new { opponentParticipantId = s[2], setsMine = 1, setsOpponent = 0 },
                 new { opponentParticipantId = s[1], setsMine = 0, setsOpponent = 1 } },
@@ -127,20 +126,20 @@ public class LadderTests(ApiFixture api)
 
         // A whole batch is refused for one bad item; nobody records for another player or against himself.
         var bad = new { items = new[] { new { opponentParticipantId = s[1], setsMine = 1, setsOpponent = 0 }, new { opponentParticipantId = s[1], setsMine = 0, setsOpponent = 0 } } };
-        Assert.Equal("InvalidSetsCount", await Code(await a.PostAsJsonAsync($"{games}/batch", bad)));
-        Assert.Equal("OpponentNotParticipant", await Code(await a.PostAsJsonAsync(games, new { opponentParticipantId = s[0], setsMine = 1 })));
+        Assert.Equal("InvalidSetsCount", await Code(await recorder.PostAsJsonAsync($"{games}/batch", bad)));
+        Assert.Equal("OpponentNotParticipant", await Code(await recorder.PostAsJsonAsync(games, new { opponentParticipantId = s[0], setsMine = 1 })));
         Assert.Equal("RecorderNotParticipant", await Code(await api.Client(p[0]).PostAsJsonAsync(games, new { opponentParticipantId = s[1], setsMine = 1 })));
-        Assert.Equal(HttpStatusCode.BadRequest, (await a.PostAsJsonAsync($"{games}/batch", new { items = Array.Empty<object>() })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await recorder.PostAsJsonAsync($"{games}/batch", new { items = Array.Empty<object>() })).StatusCode);
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await a.PostAsync($"{games}/{g1}/confirm", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await recorder.PostAsync($"{games}/{g1}/confirm", null)).StatusCode);
         Assert.Equal("Confirmed", (string)(await Json(await api.Client(p[2]).PostAsync($"{games}/{g1}/confirm", null)))["status"]!);
         Assert.Equal(HttpStatusCode.Conflict, (await api.Client(p[2]).PostAsync($"{games}/{g1}/confirm", null)).StatusCode);
         var rejected = await Json(await api.Client(p[3]).PostAsJsonAsync($"{games}/{batch[0]}/reject", new { reason = "NotPlayed" }));
         Assert.Equal(("Rejected", "NotPlayed"), ((string)rejected["status"]!, (string)rejected["rejectReason"]!));
         Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(p[3]).DeleteAsync($"{games}/{batch[1]}")).StatusCode);
-        Assert.Equal(HttpStatusCode.NoContent, (await a.DeleteAsync($"{games}/{batch[1]}")).StatusCode);
-        Assert.Equal(HttpStatusCode.Conflict, (await a.DeleteAsync($"{games}/{batch[1]}")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await a.PostAsync($"{games}/99999999/confirm", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await recorder.DeleteAsync($"{games}/{batch[1]}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await recorder.DeleteAsync($"{games}/{batch[1]}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await recorder.PostAsync($"{games}/99999999/confirm", null)).StatusCode);
 
         // Confirm-all takes only what awaits the caller; nothing is rated before the finish.
         var all = (await Json(await api.Client(p[2]).PostAsync($"{games}/confirm-all", null))).AsArray();
@@ -159,8 +158,8 @@ public class LadderTests(ApiFixture api)
         var organizer = api.Client(p[0]);
         string ladder = $"/tournaments/{id}/ladder";
         await organizer.PostAsync($"{ladder}/start", null);
-        var a = api.Client(p[1]);
-        var recorded = (await Json(await a.PostAsJsonAsync($"{ladder}/games/batch", new
+        var recorder = api.Client(p[1]);
+        var recorded = (await Json(await recorder.PostAsJsonAsync($"{ladder}/games/batch", new
         {
             items = new[] { new { opponentParticipantId = s[1], setsMine = 2, setsOpponent = 1 }, new { opponentParticipantId = s[1], setsMine = 1, setsOpponent = 0 },
                 new { opponentParticipantId = s[2], setsMine = 0, setsOpponent = 1 } },
@@ -169,7 +168,7 @@ public class LadderTests(ApiFixture api)
 
         await organizer.PostAsJsonAsync($"/tournaments/{id}/co-organizers", new { playerId = p[4], canFinish = false });
         Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(p[4]).PostAsync($"{ladder}/finish", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await a.PostAsync($"{ladder}/finish", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await recorder.PostAsync($"{ladder}/finish", null)).StatusCode);
         await organizer.PatchAsJsonAsync($"/tournaments/{id}/co-organizers/{p[4]}", new { canFinish = true });
         var finished = await Json(await api.Client(p[4]).PostAsJsonAsync($"{ladder}/finish", new { autoConfirmDays = 1, regMode = "SelfOnly" }));
         Assert.Equal(("Finished", "SelfOnly"), ((string)finished["status"]!, (string)finished["ladder"]!["regMode"]!));

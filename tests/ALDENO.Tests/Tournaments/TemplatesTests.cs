@@ -8,8 +8,6 @@ namespace ALDENO.Tests.Tournaments;
 [Collection("api")]
 public class TemplatesTests(ApiFixture api)
 {
-    private readonly IServiceProvider _started = api.Services;
-
     private static async Task<JsonNode> Json(HttpResponseMessage response) => (await response.Content.ReadFromJsonAsync<JsonNode>())!;
 
     private static async Task<JsonArray> Mine(HttpClient client) => (await client.GetFromJsonAsync<JsonArray>("/me/tournament-templates"))!;

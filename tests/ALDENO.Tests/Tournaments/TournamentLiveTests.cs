@@ -14,9 +14,6 @@ namespace ALDENO.Tests.Tournaments;
 [Collection("api")]
 public class TournamentLiveTests(ApiFixture shared)
 {
-    // The host makes the tables at start, before anything is seeded.
-    private readonly IServiceProvider _started = shared.Services;
-
     private const string Key = "test-internal-key";
 
     [Fact]

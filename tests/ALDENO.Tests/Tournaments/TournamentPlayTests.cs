@@ -11,8 +11,6 @@ namespace ALDENO.Tests.Tournaments;
 [Collection("api")]
 public class TournamentPlayTests(ApiFixture api)
 {
-    private readonly IServiceProvider _started = api.Services;
-
     private static async Task<JsonNode> Json(HttpResponseMessage response) => (await response.Content.ReadFromJsonAsync<JsonNode>())!;
 
     private static async Task<string> Code(Task<HttpResponseMessage> response) => (string)(await Json(await response))["errorCode"]!;
@@ -30,27 +28,27 @@ public class TournamentPlayTests(ApiFixture api)
         var organizer = api.Client(p[0]);
         var all = await Matches(id);
         var m = all.First(x => (string)x!["status"]! == "Called")!;
-        int a = (int)m["participant1PlayerId"]!, b = (int)m["participant2PlayerId"]!;
+        int submitter = (int)m["participant1PlayerId"]!, opponent = (int)m["participant2PlayerId"]!;
         string Url(JsonNode x, string path) => $"/tournaments/{id}/matches/{x["id"]}/{path}";
-        var outsider = api.Client(p[1..].First(x => x != a && x != b));
+        var outsider = api.Client(p[1..].First(x => x != submitter && x != opponent));
         Assert.Equal("OrganizerOnly", await Code(outsider.PostAsJsonAsync(Url(m, "submit"), new { score1 = 2, score2 = 1 })));
-        Assert.Equal("MatchCannotTie", await Code(api.Client(a).PostAsJsonAsync(Url(m, "submit"), new { score1 = 1, score2 = 1 })));
-        Assert.Equal("ScoreOutOfRange", await Code(api.Client(a).PostAsJsonAsync(Url(m, "submit"), new { score1 = 3, score2 = 0 })));
+        Assert.Equal("MatchCannotTie", await Code(api.Client(submitter).PostAsJsonAsync(Url(m, "submit"), new { score1 = 1, score2 = 1 })));
+        Assert.Equal("ScoreOutOfRange", await Code(api.Client(submitter).PostAsJsonAsync(Url(m, "submit"), new { score1 = 3, score2 = 0 })));
         var waiting = all.First(x => (string)x!["status"]! == "Scheduled" && Shares(x, m))!;
-        Assert.Equal("MatchNotStarted", await Code(api.Client(a).PostAsJsonAsync(Url(waiting, "submit"), new { score1 = 2, score2 = 0 })));
+        Assert.Equal("MatchNotStarted", await Code(api.Client(submitter).PostAsJsonAsync(Url(waiting, "submit"), new { score1 = 2, score2 = 0 })));
 
-        var pending = await Json(await api.Client(a).PostAsJsonAsync(Url(m, "submit"), new { score1 = 2, score2 = 1 }));
+        var pending = await Json(await api.Client(submitter).PostAsJsonAsync(Url(m, "submit"), new { score1 = 2, score2 = 1 }));
         Assert.Equal("ResultPendingConfirmation", (string)pending["status"]!);
         Assert.NotNull(pending["confirmDeadline"]);
-        Assert.Equal("Completed", (string)(await Json(await api.Client(b).PostAsync(Url(m, "confirm"), null)))["status"]!);
+        Assert.Equal("Completed", (string)(await Json(await api.Client(opponent).PostAsync(Url(m, "confirm"), null)))["status"]!);
         async Task<int> Leader() => (int)(await api.Client().GetFromJsonAsync<JsonArray>($"/tournaments/{id}/standings"))![0]!["playerId"]!;
-        Assert.Equal(a, await Leader());
+        Assert.Equal(submitter, await Leader());
 
         // The correction turns the result round; the standings follow, and the game is rated anew.
         var corrected = await Json(await organizer.PutAsJsonAsync(Url(m, "score"), new { score1 = 0, score2 = 2 }));
         Assert.Equal(("Applied", false), ((string)corrected["impact"]!, (bool)corrected["doesNotAffectTournament"]!));
         Assert.True((int)corrected["match"]!["participant2RatingDelta"]! > 0);
-        Assert.Equal(b, await Leader());
+        Assert.Equal(opponent, await Leader());
 
         // A manager's score ends even a waiting match at once; the corrected match's hand has played on since.
         Assert.Equal("Completed", (string)(await Json(await organizer.PostAsJsonAsync(Url(waiting, "submit"), new { score1 = 2, score2 = 0 })))["status"]!);
@@ -206,8 +204,8 @@ public class TournamentPlayTests(ApiFixture api)
         var p = await TournamentSeed.Players(1000, 1000, 1000, 1000);
         int id = await Published(p[0]);
         var organizer = api.Client(p[0]);
-        int pid = (int)(await Json(await Register(id, p[1])))["id"]!;
-        string Url(string path) => $"/tournaments/{id}/participants/{pid}/{path}";
+        int participantId = (int)(await Json(await Register(id, p[1])))["id"]!;
+        string Url(string path) => $"/tournaments/{id}/participants/{participantId}/{path}";
         Assert.Equal(1800, (int)(await Json(await organizer.PutAsJsonAsync(Url("seed-rating"), new { seedRating = 1800 })))["seedRating"]!);
         Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(p[1]).PutAsJsonAsync(Url("seed-rating"), new { seedRating = 1500 })).StatusCode);
         Assert.True((bool)(await Json(await organizer.PatchAsJsonAsync(Url("paid"), new { paid = true })))["paid"]!);
@@ -217,7 +215,7 @@ public class TournamentPlayTests(ApiFixture api)
         Assert.True((bool)(await Json(await api.Client(p[2]).DeleteAsync($"/tournaments/{id}/participants/{other}")))["declined"]!);
         Assert.Equal(HttpStatusCode.NoContent, (await organizer.DeleteAsync($"/tournaments/{id}/declined/{p[2]}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await organizer.DeleteAsync($"/tournaments/{id}/declined/{p[2]}")).StatusCode);
-        var removal = await Json(await organizer.DeleteAsync($"/tournaments/{id}/participants/{pid}"));
+        var removal = await Json(await organizer.DeleteAsync($"/tournaments/{id}/participants/{participantId}"));
         Assert.Equal((false, true, 0), ((bool)removal["declined"]!, (bool)removal["hard"]!, removal["participants"]!.AsArray().Count));
 
         var started = await TournamentSeed.Tournament(api, p[0], p[1..], "RoundRobin");

@@ -10,9 +10,6 @@ namespace ALDENO.Tests.Tournaments;
 [Collection("api")]
 public class TournamentsTests(ApiFixture api)
 {
-    // The host makes the tables at start, before anything is seeded.
-    private readonly IServiceProvider _started = api.Services;
-
     private static async Task<JsonNode> Json(HttpResponseMessage response) => (await response.Content.ReadFromJsonAsync<JsonNode>())!;
 
     [Fact]
@@ -88,9 +85,9 @@ public class TournamentsTests(ApiFixture api)
         Assert.Equal(HttpStatusCode.Conflict, (await organizer.PostAsJsonAsync($"/tournaments/{id}/participants/guest", new { name = "greg" })).StatusCode);
 
         // Someone else may not confirm a player's entry; the player and a manager may.
-        int pid = (int)added["id"]!;
-        Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(p[2]).PostAsync($"/tournaments/{id}/participants/{pid}/confirm", null)).StatusCode);
-        Assert.True((bool)(await Json(await api.Client(p[1]).PostAsync($"/tournaments/{id}/participants/{pid}/confirm", null)))["confirmed"]!);
+        int participantId = (int)added["id"]!;
+        Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(p[2]).PostAsync($"/tournaments/{id}/participants/{participantId}/confirm", null)).StatusCode);
+        Assert.True((bool)(await Json(await api.Client(p[1]).PostAsync($"/tournaments/{id}/participants/{participantId}/confirm", null)))["confirmed"]!);
 
         var third = await Json(await organizer.PostAsync($"/tournaments/{id}/participants?playerId={p[2]}", null));
         await TournamentSeed.Token("tok-" + id, id, (int)third["id"]!, p[2], DateTime.UtcNow.AddDays(1));
@@ -102,7 +99,7 @@ public class TournamentsTests(ApiFixture api)
         }
         Assert.Equal(HttpStatusCode.BadRequest, (await api.Client().PostAsJsonAsync("/tournaments/participants/confirm-by-token", new { token = "old-" + id })).StatusCode);
 
-        var corrected = await Json(await organizer.PutAsJsonAsync($"/tournaments/{id}/participants/{pid}", new { handType = "Right" }));
+        var corrected = await Json(await organizer.PutAsJsonAsync($"/tournaments/{id}/participants/{participantId}", new { handType = "Right" }));
         Assert.Equal("Right", (string)corrected["handType"]!);
         Assert.Equal(HttpStatusCode.OK, (await organizer.PostAsJsonAsync($"/tournaments/{id}/participants/guest", new { name = "Fifth" })).StatusCode);
         Assert.Equal("TournamentFull", (string)(await Json(await organizer.PostAsJsonAsync($"/tournaments/{id}/participants/guest", new { name = "Sixth" })))["errorCode"]!);
@@ -110,7 +107,7 @@ public class TournamentsTests(ApiFixture api)
         // The player withdraws himself from an open tournament (declined); the organizer removes the guest.
         var withdrawn = await api.Client(p[2]).DeleteAsync($"/tournaments/{id}/participants/{third["id"]}");
         Assert.True((bool)(await Json(withdrawn))["declined"]!);
-        Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(p[3]).DeleteAsync($"/tournaments/{id}/participants/{pid}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await api.Client(p[3]).DeleteAsync($"/tournaments/{id}/participants/{participantId}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await organizer.DeleteAsync($"/tournaments/{id}/participants/{guest["id"]}")).StatusCode);
         var list = (await api.Client().GetFromJsonAsync<JsonArray>($"/tournaments/{id}/participants"))!;
         Assert.Equal(["Fifth", added["playerName"]!.ToString()], list.Select(x => (string)x!["playerName"]!).Order().ToArray());
@@ -207,8 +204,8 @@ public class TournamentsTests(ApiFixture api)
         var started = await TournamentSeed.Tournament(api, p[0], p[1..], "SingleElimination");
         int id = (int)started["id"]!;
         var player = api.Client(p[1]);
-        var evt = (await player.GetFromJsonAsync<JsonObject>($"/tournaments/{id}/calendar?lang=ru"))!;
-        Assert.Contains("Организатор", (string)evt["description"]!);
+        var calendarEvent = (await player.GetFromJsonAsync<JsonObject>($"/tournaments/{id}/calendar?lang=ru"))!;
+        Assert.Contains("Организатор", (string)calendarEvent["description"]!);
         var ics = await player.GetStringAsync($"/tournaments/{id}/calendar.ics?alarms=audio");
         Assert.Contains("ACTION:AUDIO", ics);
         Assert.Contains($"UID:tournament-{id}@", ics);
